@@ -1,0 +1,26 @@
+public enum LevelScene {
+    Forest = 0,
+    Scorched = 1,
+    Gnome = 2,
+    Swamp = 3,
+    Farms = 4,
+    Magical = 5,
+    Cursed = 6,
+    Mushroom = 7,
+    Chess = 8,
+    Cyclopse = 9,
+    InnerCursed = 10,
+    OuterCursed = 11,
+    FinalCursed = 12,
+}
+public enum LevelScore {
+    Forest = 0,
+    Swamp = 1,
+    Scorched = 2,
+    Gnome = 3,
+    Farm = 4,
+    Magic = 5,
+    Cursed = 6,
+    Clown = 7,
+    Mushroom = 8,
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+    public struct VisibilityRequestData
+{
+    public EntityId   instanceId;
+    public bool       shouldBeVisible;
+}

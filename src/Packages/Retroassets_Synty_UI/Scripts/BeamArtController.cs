@@ -1,0 +1,10 @@
+using UnityEngine;
+namespace RetroArsenal
+{
+    public enum BeamType
+    {
+        Type1,
+        Type2,
+        Type3
+    }
+}

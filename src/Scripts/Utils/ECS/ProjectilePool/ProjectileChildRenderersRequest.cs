@@ -1,0 +1,5 @@
+using Unity.Entities;
+    public struct ProjectileChildRenderersRequest : IComponentData
+    {
+        public bool               shouldBeVisible;
+    }

@@ -1,0 +1,5 @@
+using Unity.Entities;
+    public struct ProjectileVisibilityRequest : IComponentData
+    {
+        public bool               shouldBeVisible;
+    }

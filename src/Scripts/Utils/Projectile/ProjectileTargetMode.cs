@@ -1,0 +1,5 @@
+    public enum ProjectileTargetMode
+    {
+        FollowTarget       = 0,
+        LockInitialPosition = 1,
+    }

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+    public enum SteamAchievementType {
+        SkillOrResearchUnlocked,
+        LevelStarted,
+        LevelCompleted,
+        EnemyDefeated,
+        TotalEnemiesDefeated,
+    }
