@@ -1,0 +1,110 @@
+// Stand-in for the player's devices (keyboard, mouse and screen): what the device commands press, point at and type,
+// held per frame the way Unity reports it (down this frame, held, up this frame).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.StandIn
+{
+    public static partial class Device
+    {
+        private static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
+        private static readonly List<KeyCode> s_PendingDown = new List<KeyCode>();
+        private static readonly List<KeyCode> s_PendingUp = new List<KeyCode>();
+        private static Vector2 s_PendingScroll;
+        private static string s_PendingText = string.Empty;
+
+        /// <summary>The pointer in screen pixels (0,0 bottom left of the 1920x1080 screen).</summary>
+        public static Vector2 PointerScreenPosition { get; set; } = new Vector2(960f, 540f);
+
+        public static Vector2 ScrollDelta { get; private set; }
+
+        /// <summary>The characters typed this frame.</summary>
+        public static string InputString { get; private set; } = string.Empty;
+
+        public static bool AnyHeld => s_Held.Count > 0;
+        public static bool AnyDown => s_Down.Count > 0;
+
+        public static bool IsHeld(KeyCode key) => s_Held.Contains(key);
+        public static bool WentDown(KeyCode key) => s_Down.Contains(key);
+        public static bool WentUp(KeyCode key) => s_Up.Contains(key);
+
+        /// <summary>The keys that went down this frame (IMGUI's key events).</summary>
+        public static IEnumerable<KeyCode> DownThisFrame => s_Down;
+
+        /// <summary>Keys go down at the start of the next frame.</summary>
+        public static void Press(KeyCode key)
+        {
+            s_PendingDown.Add(key);
+        }
+
+        /// <summary>Keys go up at the start of the next frame.</summary>
+        public static void Release(KeyCode key)
+        {
+            s_PendingUp.Add(key);
+        }
+
+        public static void Scroll(Vector2 delta)
+        {
+            s_PendingScroll += delta;
+        }
+
+        /// <summary>Characters arrive in InputString at the start of the next frame.</summary>
+        public static void QueueText(string text)
+        {
+            s_PendingText += text;
+        }
+
+        /// <summary>The pointer at a world position, through the main camera (the world itself where there is none).</summary>
+        public static void PointAtWorld(Vector2 world)
+        {
+            Camera camera = Camera.main;
+            PointerScreenPosition = camera != null ? (Vector2)camera.WorldToScreenPoint(world) : world;
+        }
+
+        /// <summary>The pointer's world position through the main camera.</summary>
+        public static Vector2 PointerWorldPosition
+        {
+            get
+            {
+                Camera camera = Camera.main;
+                return camera != null ? (Vector2)camera.ScreenToWorldPoint(PointerScreenPosition) : PointerScreenPosition;
+            }
+        }
+
+        internal static void OnBeginFrame()
+        {
+            s_Down.Clear();
+            s_Up.Clear();
+            foreach (KeyCode key in s_PendingUp)
+            {
+                if (s_Held.Remove(key)) s_Up.Add(key);
+            }
+            s_PendingUp.Clear();
+            foreach (KeyCode key in s_PendingDown)
+            {
+                if (s_Held.Add(key)) s_Down.Add(key);
+            }
+            s_PendingDown.Clear();
+            ScrollDelta = s_PendingScroll;
+            s_PendingScroll = Vector2.zero;
+            InputString = s_PendingText;
+            s_PendingText = string.Empty;
+        }
+
+        internal static void Clear()
+        {
+            s_Held.Clear();
+            s_Down.Clear();
+            s_Up.Clear();
+            s_PendingDown.Clear();
+            s_PendingUp.Clear();
+            s_PendingScroll = Vector2.zero;
+            s_PendingText = string.Empty;
+            ScrollDelta = Vector2.zero;
+            InputString = string.Empty;
+            PointerScreenPosition = new Vector2(960f, 540f);
+        }
+    }
+}
