@@ -16,6 +16,7 @@ namespace UnityEngine.StandIn
         {
             if (Object.IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is ScriptableObject so) return CloneScriptableObject(so);
+            if (original is Material material) return new Material(material) { name = material.name + "(Clone)" };
             GameObject sourceRoot = original is GameObject g ? g : ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
             GameObject cloneRoot = CloneHierarchy(sourceRoot, map);
