@@ -185,7 +185,7 @@ public class Pickup : MonoBehaviour
 
         if (CursorManager.Instance != null)
         {
-            CursorManager.Instance.SetCursor(isHovered ? CursorManager.CursorState.Interact : CursorManager.CursorState.Normal);
+            CursorManager.Instance.SetCursor(isHovered ? CursorManager.CursorState.Clickable : CursorManager.CursorState.Default);
         }
     }
 

@@ -59,13 +59,12 @@ public sealed class AttackSource : MonoBehaviour
     {
         return new AttackInformation(
             creditedSourceObject != null ? creditedSourceObject : gameObject,
-            isCriticalStrike: false,
-            normalDamage: damage,
-            isWeaknessStrike: false,
-            weaknessMultiplierPercent: 0,
+            wasStrengthBuffed: false,
+            originalDamage: damage,
+            isCritical: false,
             isFireAttack: isFireAttack,
             mainDamageType: mainDamageType,
             secondaryDamageType: hasSecondaryDamageType ? secondaryDamageType : null,
-            creditedDamageDealer: creditedDamageDealer);
+            damageDealer: creditedDamageDealer);
     }
 }

@@ -3,7 +3,8 @@ using UnityEngine;
 public enum ProjectileTargetMode
 {
     PointAsTarget,
-    SpawnRange
+    SpawnRange,
+    FixedLocation
 }
 
 public enum ProjectileFlightMode

@@ -195,7 +195,7 @@ public sealed class TargetableTrap : MonoBehaviour, Damagable
         if (direction.sqrMagnitude <= 0.0001f)
             direction = Vector2.right;
 
-        AttackInformation reflectedInformation = new AttackInformation(gameObject, false, reflectedDamage, damageType: DamageType.Physical, isReflected: true);
+        AttackInformation reflectedInformation = new AttackInformation(gameObject, false, reflectedDamage, mainDamageType: DamageType.Physical, isReflected: true);
         source.TakeDamage(reflectedDamage, direction.normalized, AttackType.Normal, 0f, reflectedInformation);
     }
 

@@ -30,6 +30,7 @@ namespace UnityEngine.StandIn
         public static bool Click(string name, int button)
         {
             GameObject go = FindVisible(name);
+            if (go == null && button == 0 && ClickGui(name)) return true;
             if (go == null) return Fail($"no visible object named '{name}'");
             KeyCode key = KeyCode.Mouse0 + button;
             if (!IsUi(go))

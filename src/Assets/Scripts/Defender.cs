@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.EventSystems;
-using ElementalDefense.Configuration;
 
 public class Defender : FactionUnit
 {
@@ -633,7 +632,7 @@ public class Defender : FactionUnit
         return AuraResearchApplicator.GetMovementSpeedMultiplier(
             IsAffectedByAuraType(AuraType.Strength),
             IsAffectedByAuraType(AuraType.Banner),
-            includeStrength: true,
+            applyPlayerResearch: true,
             research);
     }
 

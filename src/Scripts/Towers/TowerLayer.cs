@@ -84,7 +84,7 @@ public class TowerLayer : Unit
     }
     public override void UpdateUnitAttack()
     {
-        if (layerType == TowerLayerType.None) return;
+        if (layerType == TowerLayerType.Standard) return;
         if (!activeLayer) return;
         if (!useCursorTargeting)
         {
@@ -225,7 +225,7 @@ public class TowerLayer : Unit
     private void OnDrawGizmosSelected()
     {
         if (useCursorTargeting) return;
-        if (layerType == TowerLayerType.None) return;
+        if (layerType == TowerLayerType.Standard) return;
 
         Gizmos.color = new Color(0.984f, 0.749f, 0.141f, 0.7f);
         Gizmos.DrawWireSphere(transform.position, attackRange);

@@ -56,7 +56,7 @@ public class CursorPositionManager : MonoBehaviour
             return;
         }
 
-        if (_inputManager.CurrentInputMethod == InputManager.InputMethod.Mouse)
+        if (_inputManager.CurrentInputMethod == InputManager.InputMethod.Keyboard)
         {
             _currentCursorPosition = _inputManager.GetPointerPosition();
         }

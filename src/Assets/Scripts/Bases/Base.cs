@@ -28,7 +28,7 @@ public class Base : MonoBehaviour, Damagable {
     public bool TakeDamage(int amount, Vector2 hitDirection, AttackType attackType = AttackType.Normal, float knockbackMultiplier = 1, AttackInformation attackInformation = null) {
         if(!IsAlive()) return false;
         if(tower != null) tower.StartHitFlash();
-        if(faction == UnitFaction.Friendly && GameManager.Instance.HasActiveCrownPickup()) return false;
+        if(faction == UnitFaction.Defender && GameManager.Instance.HasActiveCrownPickup()) return false;
         if(CinematicBars.Instance != null && CinematicBars.Instance.IsShowing()) return false;
         if(amount > 0) {
             amount = 1;
@@ -37,7 +37,7 @@ public class Base : MonoBehaviour, Damagable {
         if(!IsAlive()) {
             tower?.StartDestructionAnimation();
         }
-        if(faction == UnitFaction.Friendly && GameManager.Instance.research.GetBool(Research.ReduceTroopCostWhenDamaged)) {
+        if(faction == UnitFaction.Defender && GameManager.Instance.research.GetBool(Research.ReduceTroopCostWhenDamaged)) {
             GameManager.Instance.DiscountTroops(0.01f);
         }
         return false;

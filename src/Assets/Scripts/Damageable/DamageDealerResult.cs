@@ -1,4 +1,3 @@
-using Generics;
 using UnityEngine;
 
 public readonly struct DamageDealerResult

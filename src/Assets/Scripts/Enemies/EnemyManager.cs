@@ -1,4 +1,3 @@
-using Febucci.UI;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -535,7 +534,7 @@ public class EnemyManager : UnitFactionManager<Enemy>
             defenderPos,
             optimalDistance,
             ignoreFlying,
-            ignorePerimeter: !allEnemies,
+            perimeterOnly: !allEnemies,
             secondaryPos,
             UnitTargetType.None
         );

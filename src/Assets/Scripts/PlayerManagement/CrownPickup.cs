@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Generics;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.Events;
@@ -96,7 +95,7 @@ public class CrownPickup : MonoBehaviour
     public void DuringRun()
     {
         OnClicked.AddListener(ClickedDuringRun);
-        CameraController.FocusAndZoomOnTransform(transform, runFocusWeight, runFocusZoom);
+        CameraController.FocusAndZoomOnTransform(transform, runFocusWeight, runFocusZoom, 0f);
         CinematicBars.Instance.AnimateOn();
         TimeManager.Instance.SetTimeScale(RunTimeScaleId, ClickSettleStepMultiplier, RunTimeScalePriority);
     }
@@ -295,7 +294,7 @@ public class CrownPickup : MonoBehaviour
             return;
         }
         isHovered = nextHoverState;
-        CursorManager.Instance.SetCursor(isHovered ? CursorManager.CursorState.Click : CursorManager.CursorState.Default);
+        CursorManager.Instance.SetCursor(isHovered ? CursorManager.CursorState.Clickable : CursorManager.CursorState.Default);
     }
 
     private void UpdateHoverScale()

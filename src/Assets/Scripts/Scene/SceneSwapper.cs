@@ -27,7 +27,7 @@ public class SceneSwapper : MonoBehaviour
 
     public void SetSceneForLevel(Level level)
     {
-        LevelScene sceneType = level != null ? level.scene : LevelScene.Normal;
+        LevelScene sceneType = level != null ? level.scene : LevelScene.None;
         bool animateKingOfTheHillCircle = level != null && level.mode.UsesKingOfTheHill();
         SetScene(sceneType, animateKingOfTheHillCircle);
     }

@@ -718,7 +718,7 @@ public abstract class Unit : MonoBehaviour, Damagable
             ? DamageNumberHitType.Normal
             : DamageNumberHitType.Damage;
         if (attackInformation?.MainDamageType == DamageType.Magical || attackInformation?.SecondaryDamageType == DamageType.Magical)
-            hitType = DamageNumberHitType.Magic;
+            hitType = DamageNumberHitType.Magical;
         if (attackInformation != null && attackInformation.WasStrengthBuffed)
             hitType = DamageNumberHitType.Strength;
 

@@ -29,3 +29,13 @@ public static class DamagableExtensions
         return TryGetTransform(target, out targetTransform) && target.IsAlive();
     }
 }
+
+public interface Damagable
+{
+    // True when the hit killed the target.
+    bool TakeDamage(int amount, Vector2 hitDirection, AttackType attackType, float knockback, AttackInformation attackInformation);
+    bool IsAlive();
+    Transform GetTransform();
+    Vector3 GetLastDesiredDirection();
+    UnitTargetType GetUnitTargetType();
+}

@@ -231,7 +231,7 @@ public abstract class CursorPlacedSpell : Spell
     {
         result.Clear();
 
-        if (TargetFaction == UnitFaction.Player)
+        if (TargetFaction == UnitFaction.Defender)
         {
             if (DefenderManager.Instance == null)
             {

@@ -271,7 +271,7 @@ public class OrbitalLaser : Spell
 
     void DamageTargetFactionInRange()
     {
-        if (TargetFaction == UnitFaction.Player)
+        if (TargetFaction == UnitFaction.Defender)
         {
             if (DefenderManager.Instance != null)
             {

@@ -306,23 +306,23 @@ public sealed class DebugConsole : MonoBehaviour
         {
             for (int i = 0; i < levelManager.LevelCount; i++)
             {
-                string levelId = levelManager.GetLevelIdAt(i);
-                if (string.IsNullOrWhiteSpace(levelId))
+                string id = levelManager.GetLevelIdAt(i);
+                if (string.IsNullOrWhiteSpace(id))
                 {
                     continue;
                 }
 
                 bool wasAlreadyDone = complete
-                    ? levelManager.Progress.IsCompleted(levelId)
-                    : levelManager.Progress.IsUnlocked(levelId);
+                    ? levelManager.Progress.IsCompleted(id)
+                    : levelManager.Progress.IsUnlocked(id);
 
                 if (complete)
                 {
-                    CompleteLevel(levelManager, levelId);
+                    CompleteLevel(levelManager, id);
                 }
                 else
                 {
-                    levelManager.UnlockLevel(levelId);
+                    levelManager.UnlockLevel(id);
                 }
 
                 if (!wasAlreadyDone)
@@ -398,18 +398,18 @@ public sealed class DebugConsole : MonoBehaviour
         {
             for (int i = 0; i < levelManager.LevelCount; i++)
             {
-                string levelId = levelManager.GetLevelIdAt(i);
-                if (string.IsNullOrWhiteSpace(levelId))
+                string id = levelManager.GetLevelIdAt(i);
+                if (string.IsNullOrWhiteSpace(id))
                 {
                     continue;
                 }
 
-                if (!levelManager.Progress.IsCompleted(levelId))
+                if (!levelManager.Progress.IsCompleted(id))
                 {
                     continue;
                 }
 
-                levelManager.Progress.SetCompleted(levelId, false);
+                levelManager.Progress.SetCompleted(id, false);
                 changedCount++;
             }
 

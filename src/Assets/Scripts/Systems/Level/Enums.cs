@@ -1,4 +1,5 @@
 public enum LevelScene {
+    None = -1,
     Forest = 0,
     Scorched = 1,
     Gnome = 2,
@@ -23,4 +24,21 @@ public enum LevelScore {
     Cursed = 6,
     Clown = 7,
     Mushroom = 8,
+}
+public enum LevelMode {
+    Defend = 0,
+    Attack = 1,
+    Both = 2,
+    Rush = 3,
+    Protect = 4,
+}
+public enum LevelBiome {
+    Swamp = 0,
+    Forest = 1,
+    Scorched = 2,
+    Cursed = 3,
+}
+public static class LevelModeExtensions {
+    // Both: no bases; the centre is captured (KingOfTheHillManager).
+    public static bool UsesKingOfTheHill(this LevelMode mode) => mode == LevelMode.Both;
 }

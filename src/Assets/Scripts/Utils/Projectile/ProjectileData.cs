@@ -35,8 +35,3 @@ using UnityEngine;
         public int                rangerRicochetsRemaining;
         public int                originalDamage;
     }
-    public enum ProjectileFlightMode
-    {
-        Direct = 0,
-        Arc    = 1,
-    }

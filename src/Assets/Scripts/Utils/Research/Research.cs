@@ -185,4 +185,9 @@ public enum Research {
         ScoutAttackSpeed = 185,
         AutomaticRubyPickup = 186,
         AutomaticDiamondPickup = 187,
+        GoldenTouch = 188,
+        BeamPlusSpells = 189,
+        BeamArea = 190,
+        BeamCurse = 191,
+        BeamEarthquake = 192,
 }

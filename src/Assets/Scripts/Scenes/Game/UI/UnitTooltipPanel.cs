@@ -129,7 +129,7 @@ public sealed class UnitInfoPanel : MonoBehaviour
             research,
             progression,
             upgradedKnight: upgradedKnight,
-            currentBiome: biome);
+            biome: biome);
 
         statPanel?.Refresh(displayedType, snapshot, definition);
         RefreshSubUnitInfoPanel();

@@ -212,8 +212,8 @@ public sealed class ArmyComposerDragSlot : ArmyComposerOutlinedSlot,
     private void SetCursor()
     {
         CursorManager.Instance?.SetCursor(CanDrag
-            ? CursorManager.CursorState.Open
-            : CursorManager.CursorState.Hover);
+            ? CursorManager.CursorState.Clickable
+            : CursorManager.CursorState.Inactive);
     }
 
     private void UpdateItemAlpha()

@@ -158,7 +158,7 @@ public sealed class ArmyComposerDropoffSpot : ArmyComposerOutlinedSlot,
     private void SetCursor()
     {
         CursorManager.Instance?.SetCursor(isAvailable
-            ? CursorManager.CursorState.Open
-            : CursorManager.CursorState.Hover);
+            ? CursorManager.CursorState.Clickable
+            : CursorManager.CursorState.Inactive);
     }
 }

@@ -528,11 +528,8 @@ public sealed class CursedKingBossBehaviour : UnitBehaviour
         UnitSpatialWorld.GetInRange(impactPosition, impactRadius, impactTargets);
         AttackInformation attackInformation = new AttackInformation(
             sourceObject: owner.gameObject,
-            sourceIsInDefenderLayer: false,
-            damage: damage,
-            hasLifesteal: false,
-            lifestealAmount: 0,
-            hasResistancePenetration: false,
+            wasStrengthBuffed: false,
+            originalDamage: damage,
             mainDamageType: owner.mainDamageType,
             secondaryDamageType: owner.hasSecondaryDamageType ? owner.secondaryDamageType : null);
 

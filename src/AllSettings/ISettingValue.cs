@@ -1,0 +1,7 @@
+using System;
+
+public interface ISettingValue
+{
+    Type ValueType { get; }
+    object BoxedValue { get; }
+}

@@ -1,0 +1,6 @@
+// Saved as numbers (eliminations, encountered enemies): append new ids at the end.
+public enum EnemyId {
+    None = 0,
+    NormalGoblin = 1,
+    ArcherGoblin = 2,
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface IUnitMovementQueue
+{
+    void QueueMovement(FactionUnit unit, Vector3 desired);
+}

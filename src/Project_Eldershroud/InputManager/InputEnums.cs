@@ -1,0 +1,10 @@
+public enum InputBindingGroup {
+    KeyboardMouse,
+    Gamepad,
+}
+public enum InputDeviceStyle {
+    KeyboardMouse,
+    Xbox,
+    PlayStation,
+    GenericGamepad,
+}

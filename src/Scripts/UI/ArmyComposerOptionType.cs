@@ -1,0 +1,6 @@
+public enum ArmyComposerOptionType {
+    Unit,
+    SpecialUnit,
+    Spell,
+    Aura,
+}
