@@ -1,5 +1,9 @@
-// Builds the scene Game, where the runs are played.
+// Builds the scene Game, where the runs are played: the managers, the tower and its base, the HUD with the troop
+// buttons, the game-over screen and the level set, wired as the scene file wires them.
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
+using static Player.Build;
 
 namespace Player
 {
@@ -7,9 +11,171 @@ namespace Player
     {
         public static void Build()
         {
-            var camera = new GameObject("Main Camera");
-            camera.tag = "MainCamera";
-            camera.AddComponent<Camera>();
+            GameAssets.Ensure();
+            Common.Persistent();
+            Camera camera = Common.CameraAndEvents();
+
+            var levels = Add<LevelManager>("LevelManager");
+            levels.levels.AddRange(GameAssets.Levels);
+            Add<StoryManager>("StoryManager");
+
+            var managers = Go("Managers");
+            var enemyManager = managers.AddComponent<EnemyManager>();
+            var defenderManager = managers.AddComponent<DefenderManager>();
+            foreach (Defender prefab in GameAssets.DefenderPrefabs.Values)
+            {
+                defenderManager.defenderPrefabs.Add(new DefenderPrefabEntry { prefab = prefab });
+            }
+            managers.AddComponent<ExplosionManager>();
+            managers.AddComponent<FlameManager>();
+            Set(managers.AddComponent<DamageNumberSpawner>(), "damageNumberPrefab", GameAssets.DamageNumberPrefab);
+            var coinPool = managers.AddComponent<GoldCoinPool>();
+            coinPool.goldCoinPrefab = GameAssets.GoldCoinPrefab;
+            coinPool.initialPoolSize = 20;
+            managers.AddComponent<CameraController>();
+
+            var gameManager = Add<GameManager>("GameManager");
+            gameManager.defenderManager = defenderManager;
+            gameManager.goldCoinPool = coinPool;
+            var armyComposer = gameManager.gameObject.AddComponent<ArmyComposer>();
+            var definitions = (System.Collections.Generic.List<DefenderDefinition>)Get(armyComposer, "defenderDefinitions");
+            definitions.AddRange(GameAssets.DefenderDefinitions.Values);
+            gameManager.armyComposer = armyComposer;
+            gameManager.bossSpawner = gameManager.gameObject.AddComponent<BossSpawner>();
+            gameManager.kingOfTheHillManager = gameManager.gameObject.AddComponent<KingOfTheHillManager>();
+
+            var baseObject = Add<Base>("Base");
+            gameManager.baseObject = baseObject;
+            gameManager.tower = Tower(baseObject.transform);
+            baseObject.tower = gameManager.tower;
+
+            Canvas hud = Canvas("HUD");
+            gameManager.goldText = Text("Gold", hud.transform);
+            gameManager.baseHPText = Text("Tower HP", hud.transform);
+            gameManager.troopsText = Text("Troops", hud.transform);
+            gameManager.killsText = Text("Kills", hud.transform);
+            gameManager.towerHPIndicatorRect = (RectTransform)gameManager.baseHPText.transform;
+            RectTransform troopBar = Rect("Troop Buttons", hud.transform);
+            gameManager.spawnUnitButtons = new SpawnUnitButton[4];
+            for (int i = 0; i < 4; i++) gameManager.spawnUnitButtons[i] = TroopButton(troopBar, i + 1);
+            gameManager.endRunButton = Button("End Run", hud.transform, "End run");
+            gameManager.idleMode = Toggle("Idle Mode", hud.transform);
+
+            var fader = Add<ScreenFader>("ScreenFader", hud.transform);
+            Set(fader, "fadeImage", fader.gameObject.AddComponent<Image>());
+            fader.mainGameCamera = camera.gameObject;
+            gameManager.screenFader = fader;
+            gameManager.settingsUI = Settings();
+            gameManager.gameOverUI = GameOver();
+            var intro = Add<IntroManager>("Intro");
+            gameManager.introManager = intro;
+            Dialog();
+        }
+
+        private static Tower Tower(Transform parent)
+        {
+            var tower = Add<Tower>("Tower", parent);
+            string[] ids = { "shadow", "base", "brick1", "brick2", "fort", "arrows", "canons", "orb", "spikes", "roof" };
+            TowerLayerType[] types =
+            {
+                TowerLayerType.Standard, TowerLayerType.Standard, TowerLayerType.Standard, TowerLayerType.Standard,
+                TowerLayerType.Standard, TowerLayerType.Arrow, TowerLayerType.Canon, TowerLayerType.Orb,
+                TowerLayerType.Spikes, TowerLayerType.Standard
+            };
+            for (int i = 0; i < ids.Length; i++)
+            {
+                GameObject go = Go(ids[i], tower.transform);
+                var renderer = go.AddComponent<SpriteRenderer>();
+                renderer.sprite = GameAssets.BlankSprite;
+                var layer = go.AddComponent<TowerLayer>();
+                layer.id = ids[i];
+                layer.layerType = types[i];
+                layer.height = i == 0 ? 0f : 0.5f;
+                layer.spriteRenderer = renderer;
+                if (types[i] != TowerLayerType.Standard)
+                {
+                    layer.attackRange = 6f;
+                    layer.maxAttackDistance = 6f;
+                    var spawner = go.AddComponent<ProjectileSpawner>();
+                    go.AddComponent<ProjectileUnitAttack>().projectileSpawner = spawner;
+                }
+                tower.layers.Add(layer);
+            }
+            return tower;
+        }
+
+        private static SpawnUnitButton TroopButton(Transform parent, int slot)
+        {
+            Button button = Button($"Troop {slot}", parent);
+            var troop = button.gameObject.AddComponent<SpawnUnitButton>();
+            button.gameObject.AddComponent<KeyboardButtonTrigger>();
+            Set(troop, "button", button);
+            Set(troop, "unitNameText", Text("Name", button.transform));
+            Set(troop, "costText", Text("Cost", button.transform));
+            return troop;
+        }
+
+        private static Toggle Toggle(string name, Transform parent)
+        {
+            RectTransform rect = Rect(name, parent);
+            rect.gameObject.AddComponent<Image>();
+            var toggle = rect.gameObject.AddComponent<Toggle>();
+            toggle.isOn = false;
+            Text("Label", rect, name);
+            return toggle;
+        }
+
+        private static SettingsScreen Settings()
+        {
+            Canvas canvas = Canvas("Settings", 10);
+            var settings = canvas.gameObject.AddComponent<SettingsScreen>();
+            RectTransform panel = Rect("Panel", canvas.transform);
+            settings.settingsCanvas = panel.gameObject;
+            settings.panelTransform = panel;
+            settings.canvasGroup = panel.gameObject.AddComponent<CanvasGroup>();
+            settings.closeSettingsButton = Button("Close", panel, "Close");
+            settings.endCurrentRunButton = Button("End Current Run", panel, "End run");
+            settings.mainMenuButton = Button("Main Menu", panel, "Main menu");
+            settings.exitGameButton = Button("Exit Game", panel, "Exit");
+            return settings;
+        }
+
+        private static GameOverUI GameOver()
+        {
+            Canvas canvas = Canvas("Game Over", 5);
+            var gameOver = canvas.gameObject.AddComponent<GameOverUI>();
+            Set(gameOver, "titleText", Text("Title", canvas.transform));
+            Set(gameOver, "messageText", Text("Message", canvas.transform));
+            Set(gameOver, "killsText", Text("Kills", canvas.transform));
+            Set(gameOver, "earnedText", Text("Earned", canvas.transform));
+            Set(gameOver, "continueButton", Button("Continue", canvas.transform, "Continue"));
+            canvas.gameObject.SetActive(false);
+            return gameOver;
+        }
+
+        private static void Dialog()
+        {
+            Canvas canvas = Canvas("Dialog", 20);
+            var menu = canvas.gameObject.AddComponent<DialogMenu>();
+            var portrait = Image("Portrait", canvas.transform).gameObject.AddComponent<Portrait>();
+            Set(portrait, "portraitImage", portrait.GetComponent<Image>());
+            Set(portrait, "imageRectTransform", portrait.transform);
+            var images = (System.Collections.IList)Get(portrait, "characterImages");
+            foreach (DialogCharacter character in System.Enum.GetValues(typeof(DialogCharacter)))
+            {
+                object image = System.Activator.CreateInstance(images.GetType().GetGenericArguments()[0]);
+                image = Set(image, "character", character);
+                images.Add(Set(image, "sprite", GameAssets.BlankSprite));
+            }
+            var text = Text("Dialog Text", canvas.transform);
+            Set(menu, "portrait", portrait);
+            Set(menu, "dialogText", text);
+            Set(menu, "textAnimator", text.gameObject.AddComponent<Febucci.TextAnimatorForUnity.TextMeshPro.TextAnimator_TMP>());
+            Set(menu, "typewriter", text.gameObject.AddComponent<Febucci.TextAnimatorForUnity.TypewriterComponent>());
+            Set(menu, "canvasGroup", canvas.gameObject.AddComponent<CanvasGroup>());
+            Set(menu, "dialogRectTransform", (RectTransform)text.transform);
+            Set(menu, "startHidden", true);
+            canvas.gameObject.AddComponent<DialogManager>();
         }
     }
 }

@@ -1,0 +1,162 @@
+// The game's assets in their plainest form, made once and kept across scenes as a Unity project's asset files are:
+// blank sprites, the enemy and defender prefabs (under an inactive holder, so they never wake) and their
+// ScriptableObjects.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.StandIn;
+using static Player.Build;
+
+namespace Player
+{
+    public static class GameAssets
+    {
+        private static GameObject holder;
+
+        public static Sprite BlankSprite { get; private set; }
+        public static readonly Dictionary<EnemyId, EnemyType> EnemyTypes = new Dictionary<EnemyId, EnemyType>();
+        public static readonly Dictionary<DefenderType, Defender> DefenderPrefabs = new Dictionary<DefenderType, Defender>();
+        public static readonly Dictionary<DefenderType, DefenderDefinition> DefenderDefinitions = new Dictionary<DefenderType, DefenderDefinition>();
+        public static readonly List<Level> Levels = new List<Level>();
+        public static DamageNumber DamageNumberPrefab { get; private set; }
+        public static GoldCoin GoldCoinPrefab { get; private set; }
+
+        /// <summary>Makes the assets unless they exist (a Runtime.Reset destroys them).</summary>
+        public static void Ensure()
+        {
+            if (holder != null) return;
+            EnemyTypes.Clear();
+            DefenderPrefabs.Clear();
+            DefenderDefinitions.Clear();
+            Levels.Clear();
+            holder = Runtime.CreatePrefabHolder("Prefabs");
+            BlankSprite = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 32f);
+            BlankSprite.name = "Blank";
+
+            AddEnemy(EnemyId.NormalGoblin, "Goblin", hits: 300, damage: 60, speed: 1.2f, cost: 5, value: 5);
+            AddEnemy(EnemyId.ArcherGoblin, "Goblin Archer", hits: 200, damage: 50, speed: 1.1f, cost: 8, value: 6, ranged: true);
+
+            AddDefender(DefenderType.Scout, "Scout", hits: 300, damage: 60, speed: 2.2f, cost: 10);
+            AddDefender(DefenderType.Knight, "Knight", hits: 600, damage: 120, speed: 1.6f, cost: 10);
+            AddDefender(DefenderType.GoldenKnight, "Golden Knight", hits: 900, damage: 180, speed: 1.6f, cost: 10);
+            AddDefender(DefenderType.ShadowKnight, "Shadow Knight", hits: 700, damage: 160, speed: 1.8f, cost: 20);
+            AddDefender(DefenderType.Paladin, "Paladin", hits: 900, damage: 140, speed: 1.4f, cost: 25);
+            AddDefender(DefenderType.Swordsman, "Swordsman", hits: 500, damage: 110, speed: 1.7f, cost: 12);
+            AddDefender(DefenderType.Pikeman, "Pikeman", hits: 500, damage: 100, speed: 1.5f, cost: 15);
+            AddDefender(DefenderType.Tank, "Tank", hits: 2500, damage: 150, speed: 1.0f, cost: 40);
+            AddDefender(DefenderType.Necrospawn, "Necrospawn", hits: 250, damage: 60, speed: 1.6f, cost: 5);
+            AddDefender(DefenderType.Archer, "Archer", hits: 300, damage: 80, speed: 1.5f, cost: 15, ranged: true);
+            AddDefender(DefenderType.FireArcher, "Fire Archer", hits: 300, damage: 80, speed: 1.5f, cost: 20, ranged: true);
+            AddDefender(DefenderType.Ranger, "Ranger", hits: 300, damage: 90, speed: 1.6f, cost: 20, ranged: true);
+            AddDefender(DefenderType.Crossbow, "Crossbowman", hits: 350, damage: 140, speed: 1.3f, cost: 25, ranged: true);
+            AddDefender(DefenderType.Mage, "Mage", hits: 250, damage: 120, speed: 1.3f, cost: 25, ranged: true);
+            AddDefender(DefenderType.Pyromancer, "Pyromancer", hits: 300, damage: 100, speed: 1.3f, cost: 30, ranged: true);
+            AddDefender(DefenderType.Healer, "Healer", hits: 300, damage: 60, speed: 1.4f, cost: 20, ranged: true);
+            AddDefender(DefenderType.Necromancer, "Necromancer", hits: 300, damage: 70, speed: 1.3f, cost: 30, ranged: true);
+            AddDefender(DefenderType.ElectroMage, "Electro Mage", hits: 300, damage: 90, speed: 1.3f, cost: 30, ranged: true);
+            AddDefender(DefenderType.Ballista, "Ballista", hits: 800, damage: 250, speed: 0.8f, cost: 40, ranged: true);
+            AddDefender(DefenderType.Trapper, "Trapper", hits: 300, damage: 60, speed: 1.5f, cost: 20, ranged: true);
+            AddDefender(DefenderType.Banner, "Banner", hits: 600, damage: 40, speed: 1.2f, cost: 30);
+
+            GameObject number = Go("DamageNumber", holder.transform);
+            DamageNumberPrefab = number.AddComponent<DamageNumber>();
+            Set(DamageNumberPrefab, "text", number.AddComponent<TMPro.TextMeshProUGUI>());
+
+            GameObject coin = Go("GoldCoin", holder.transform);
+            coin.AddComponent<SpriteRenderer>().sprite = BlankSprite;
+            GoldCoinPrefab = coin.AddComponent<GoldCoin>();
+
+            Level a1 = AddLevel("A1", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            Level a2 = AddLevel("A2", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            a1.unlocksWhenCompleted.Add(a2);
+        }
+
+        private static Level AddLevel(string id, LevelMode mode, LevelBiome biome, params EnemyId[] enemies)
+        {
+            var level = ScriptableObject.CreateInstance<Level>();
+            level.name = id;
+            level.levelId = id;
+            level.levelName = id;
+            level.mode = mode;
+            level.biome = biome;
+            level.scene = LevelScene.None;
+            foreach (EnemyId enemy in enemies)
+            {
+                level.enemyPool.Add(new EnemyPoolEntry { enemyType = EnemyTypes[enemy], weight = 1f });
+            }
+            Levels.Add(level);
+            return level;
+        }
+
+        private static GameObject Prefab(string name)
+        {
+            GameObject go = Go(name, holder.transform);
+            GameObject sprite = Go("Sprite", go.transform);
+            sprite.AddComponent<SpriteRenderer>().sprite = BlankSprite;
+            go.AddComponent<CircleCollider2D>().radius = 0.4f;
+            return go;
+        }
+
+        private static void Attack(GameObject go, Unit unit, bool ranged)
+        {
+            unit.spriteRenderer = go.GetComponentInChildren<SpriteRenderer>(true);
+            if (!ranged)
+            {
+                go.AddComponent<MeleeUnitAttack>();
+                return;
+            }
+            unit.attackRange = 5f;
+            unit.maxAttackDistance = 6f;
+            var spawner = go.AddComponent<ProjectileSpawner>();
+            var attack = go.AddComponent<ProjectileUnitAttack>();
+            attack.projectileSpawner = spawner;
+            attack.maxRange = 5f;
+        }
+
+        private static void AddEnemy(EnemyId id, string name, int hits, int damage, float speed, int cost, int value, bool ranged = false)
+        {
+            GameObject go = Prefab(name);
+            var enemy = go.AddComponent<Enemy>();
+            enemy.maxHits = hits;
+            enemy.damage = damage;
+            enemy.speed = speed;
+            enemy.baseValue = value;
+            Attack(go, enemy, ranged);
+
+            var description = ScriptableObject.CreateInstance<EnemyDescription>();
+            description.name = name;
+            description.enemyId = id;
+            description.icon = BlankSprite;
+            Set(enemy, "description", description);
+
+            var type = ScriptableObject.CreateInstance<EnemyType>();
+            type.name = name;
+            type.description = description;
+            type.prefab = go;
+            type.cost = cost;
+            EnemyTypes[id] = type;
+        }
+
+        private static void AddDefender(DefenderType type, string name, int hits, int damage, float speed, int cost, bool ranged = false)
+        {
+            GameObject go = Prefab(name);
+            var defender = go.AddComponent<Defender>();
+            defender.defenderType = type;
+            defender.maxHits = hits;
+            defender.damage = damage;
+            defender.speed = speed;
+            Attack(go, defender, ranged);
+            DefenderPrefabs[type] = defender;
+
+            var definition = ScriptableObject.CreateInstance<DefenderDefinition>();
+            definition.name = name;
+            definition.type = type;
+            definition.icon = BlankSprite;
+            definition.prefab = defender;
+            definition.localizedName = Localized(type == DefenderType.Pikeman ? "unit.pike"
+                : type == DefenderType.Crossbow ? "unit.crossbowman"
+                : LocalizationHelper.UnitNamePrefix + type.ToString().ToLowerInvariant());
+            Set(definition, "startingTroopCost", cost);
+            DefenderDefinitions[type] = definition;
+        }
+    }
+}
