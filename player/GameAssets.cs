@@ -19,6 +19,9 @@ namespace Player
         public static readonly List<Level> Levels = new List<Level>();
         public static DamageNumber DamageNumberPrefab { get; private set; }
         public static GoldCoin GoldCoinPrefab { get; private set; }
+        public static DamageBreakdownSegment SegmentPrefab { get; private set; }
+        public static DamageBreakdownRow BreakdownRowPrefab { get; private set; }
+        public static UnitLevelRow UnitLevelRowPrefab { get; private set; }
 
         /// <summary>Makes the assets unless they exist (a Runtime.Reset destroys them).</summary>
         public static void Ensure()
@@ -64,6 +67,22 @@ namespace Player
             GameObject coin = Go("GoldCoin", holder.transform);
             coin.AddComponent<SpriteRenderer>().sprite = BlankSprite;
             GoldCoinPrefab = coin.AddComponent<GoldCoin>();
+
+            SegmentPrefab = Rect("Segment", holder.transform).gameObject.AddComponent<DamageBreakdownSegment>();
+            Set(SegmentPrefab, "rectTransform", SegmentPrefab.transform);
+            Set(SegmentPrefab, "image", SegmentPrefab.gameObject.AddComponent<UnityEngine.UI.Image>());
+            Set(SegmentPrefab, "percentageText", Text("Percentage", SegmentPrefab.transform));
+            BreakdownRowPrefab = Rect("Dealer", holder.transform).gameObject.AddComponent<DamageBreakdownRow>();
+            Set(BreakdownRowPrefab, "colourMarker", Image("Marker", BreakdownRowPrefab.transform));
+            Set(BreakdownRowPrefab, "icon", Image("Icon", BreakdownRowPrefab.transform));
+            Set(BreakdownRowPrefab, "nameText", Text("Name", BreakdownRowPrefab.transform));
+            Set(BreakdownRowPrefab, "damageText", Text("Damage", BreakdownRowPrefab.transform));
+            UnitLevelRowPrefab = Rect("Unit Level", holder.transform).gameObject.AddComponent<UnitLevelRow>();
+            Set(UnitLevelRowPrefab, "icon", Image("Icon", UnitLevelRowPrefab.transform));
+            Set(UnitLevelRowPrefab, "levelText", Text("Level", UnitLevelRowPrefab.transform));
+            Set(UnitLevelRowPrefab, "newLevelText", Text("New Level", UnitLevelRowPrefab.transform));
+            Set(UnitLevelRowPrefab, "gainedXpText", Text("Gained XP", UnitLevelRowPrefab.transform));
+            Set(UnitLevelRowPrefab, "levelProgressSlider", Rect("XP", UnitLevelRowPrefab.transform).gameObject.AddComponent<UnityEngine.UI.Slider>());
 
             Level a1 = AddLevel("A1", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             Level a2 = AddLevel("A2", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);

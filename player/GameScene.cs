@@ -149,6 +149,15 @@ namespace Player
             Set(gameOver, "killsText", Text("Kills", canvas.transform));
             Set(gameOver, "earnedText", Text("Earned", canvas.transform));
             Set(gameOver, "continueButton", Button("Continue", canvas.transform, "Continue"));
+            var chart = Rect("Damage Breakdown", canvas.transform).gameObject.AddComponent<DamageBreakdownChart>();
+            Set(chart, "barContainer", Rect("Bar", chart.transform));
+            Set(chart, "legendContainer", Rect("Dealers", chart.transform));
+            Set(chart, "segmentPrefab", GameAssets.SegmentPrefab);
+            Set(chart, "rowPrefab", GameAssets.BreakdownRowPrefab);
+            Set(gameOver, "damageBreakdownChart", chart);
+            var levels = Rect("Unit Levels", canvas.transform).gameObject.AddComponent<UnitLevelPanel>();
+            Set(levels, "rowPrefab", GameAssets.UnitLevelRowPrefab);
+            ((System.Collections.Generic.List<DefenderDefinition>)Get(levels, "defenderDefinitions")).AddRange(GameAssets.DefenderDefinitions.Values);
             canvas.gameObject.SetActive(false);
             return gameOver;
         }
