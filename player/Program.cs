@@ -35,10 +35,12 @@ namespace Player
             return 0;
         }
 
-        /// <summary>Boots the player: scenes registered, the first scene loaded and its first frame run.</summary>
+        /// <summary>Boots the player as the game's bootstrap does: services initialised, scenes registered, the first scene
+        /// loaded and its first frame run.</summary>
         public static void Start(bool development)
         {
             Debug.isDebugBuild = development;
+            Unity.Services.Core.UnityServices.InitializeAsync();
             Scenes.Register();
             Runtime.Boot(FirstScene, typeof(GameManager).Assembly);
             Runtime.Step();
