@@ -66,6 +66,7 @@ namespace Player
 
             GameObject coin = Go("GoldCoin", holder.transform);
             coin.AddComponent<SpriteRenderer>().sprite = BlankSprite;
+            coin.AddComponent<CircleCollider2D>().radius = 0.5f;
             GoldCoinPrefab = coin.AddComponent<GoldCoin>();
 
             SegmentPrefab = Rect("Segment", holder.transform).gameObject.AddComponent<DamageBreakdownSegment>();

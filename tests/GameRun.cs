@@ -12,13 +12,17 @@ namespace Game.Tests
 {
     public sealed class GameRun : IDisposable
     {
+        // One folder a process, emptied for each run: the game keeps its save folders in statics set on first use.
+        private static readonly string SharedDataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
+
         private readonly StringWriter output = new StringWriter();
 
         public string DataPath { get; }
 
         public GameRun(bool development = false, string dataPath = null)
         {
-            DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+            DataPath = dataPath ?? SharedDataPath;
+            if (dataPath == null && Directory.Exists(DataPath)) Directory.Delete(DataPath, true);
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", DataPath);
             Runtime.Reset();
