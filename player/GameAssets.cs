@@ -19,6 +19,8 @@ namespace Player
         public static readonly List<Level> Levels = new List<Level>();
         public static DamageNumber DamageNumberPrefab { get; private set; }
         public static GoldCoin GoldCoinPrefab { get; private set; }
+        public static BloodDecal BloodDecalPrefab { get; private set; }
+        public static ParticleSystem BloodImpactPrefab { get; private set; }
         public static DamageBreakdownSegment SegmentPrefab { get; private set; }
         public static DamageBreakdownRow BreakdownRowPrefab { get; private set; }
         public static UnitLevelRow UnitLevelRowPrefab { get; private set; }
@@ -68,6 +70,11 @@ namespace Player
             coin.AddComponent<SpriteRenderer>().sprite = BlankSprite;
             coin.AddComponent<CircleCollider2D>().radius = 0.5f;
             GoldCoinPrefab = coin.AddComponent<GoldCoin>();
+
+            GameObject decal = Go("BloodDecal", holder.transform);
+            decal.AddComponent<SpriteRenderer>().sprite = BlankSprite;
+            BloodDecalPrefab = decal.AddComponent<BloodDecal>();
+            BloodImpactPrefab = Go("BloodImpact", holder.transform).AddComponent<ParticleSystem>();
 
             SegmentPrefab = Rect("Segment", holder.transform).gameObject.AddComponent<DamageBreakdownSegment>();
             Set(SegmentPrefab, "rectTransform", SegmentPrefab.transform);

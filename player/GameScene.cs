@@ -33,6 +33,7 @@ namespace Player
             coinPool.goldCoinPrefab = GameAssets.GoldCoinPrefab;
             coinPool.initialPoolSize = 20;
             managers.AddComponent<CameraController>();
+            Blood(managers);
 
             var gameManager = Add<GameManager>("GameManager");
             gameManager.defenderManager = defenderManager;
@@ -70,6 +71,16 @@ namespace Player
             var intro = Add<IntroManager>("Intro");
             gameManager.introManager = intro;
             Dialog();
+        }
+
+        private static void Blood(GameObject managers)
+        {
+            managers.AddComponent<BloodDecalPool>().decalPrefab = GameAssets.BloodDecalPrefab;
+            var decals = managers.AddComponent<BloodDecalSpawner>();
+            decals.decalPrefab = GameAssets.BloodDecalPrefab;
+            decals.bloodSprites = new[] { GameAssets.BlankSprite };
+            managers.AddComponent<BloodImpactPool>().bloodImpactPrefab = GameAssets.BloodImpactPrefab;
+            managers.AddComponent<BloodImpactSpawner>().bloodImpactPrefab = GameAssets.BloodImpactPrefab;
         }
 
         private static Tower Tower(Transform parent)

@@ -1,0 +1,178 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class RunTests
+    {
+        [Fact]
+        public void FreshProfileBeginsLevelA1WithTheHud()
+        {
+            using GameRun run = Fresh();
+            Assert.Equal("A1", LevelManager.Instance.CurrentLevel.levelId);
+            Assert.True(GameManager.Instance.HasActiveRun);
+            string hud = run.Screen();
+            Assert.Contains("Gold \"20\"", hud);
+            Assert.Contains("Tower HP \"1/1\"", hud);
+            Assert.Contains("Troops \"0\"", hud);
+            Assert.Contains("Kills \"0\"", hud);
+        }
+
+        [Fact]
+        public void TroopKeyAndButtonSummonWhileGoldLasts()
+        {
+            using GameRun run = Fresh();
+            run.Do("key Q");
+            string hud = run.Screen();
+            Assert.Contains("Gold \"10\"", hud);
+            Assert.Contains("Troops \"1\"", hud);
+            Assert.Contains("Cost \"12\"", hud);
+            Assert.Contains("Scout(Clone)", hud);
+            run.Do("click Troop 1", "key Q");
+            Assert.Contains("Troop 1 [button, not interactable]", run.Screen());
+            Assert.Single(DefenderManager.Instance.allDefenders);
+        }
+
+        [Fact]
+        public void EnemyWavesFromTheLevelPoolFightTheTroops()
+        {
+            using GameRun run = Fresh();
+            run.Do("key Q");
+            Defender scout = DefenderManager.Instance.allDefenders[0];
+            WaitUntil(run, () => GameManager.Instance.kills > 0, 30);
+            Assert.Contains($"Kills \"{GameManager.Instance.kills}\"", run.Screen());
+            Assert.All(EnemyManager.Instance.allEnemies, enemy => Assert.True(enemy.IsAlive()));
+            Assert.All(EnemyManager.Instance.allEnemies, enemy =>
+                Assert.Contains(LevelManager.Instance.CurrentLevel.enemyPool, entry => entry.enemyType.Id == enemy.Id));
+            Assert.True(scout == null || scout.currentHits > 0);
+        }
+
+        [Fact]
+        public void PointingAtCoinsCollectsThemAtTheirResearchedValue()
+        {
+            using GameRun run = Saved(data => data.research.SetLevel(Research.MoreGold, 1));
+            run.Do("point 30 30", "key Q");
+            WaitUntil(run, () => GameManager.Instance.kills > 0, 30);
+            var coins = GoldCoinPool.Instance.GetActiveCoins();
+            Assert.Equal(6, coins.Sum(coin => coin.value));
+            int gold = Gold();
+            foreach (GoldCoin coin in coins) run.Do($"point {coin.transform.position.x} {coin.transform.position.y}", "wait 0.5");
+            Assert.Equal(gold + 12, Gold());
+            Assert.Empty(GoldCoinPool.Instance.GetActiveCoins());
+        }
+
+        [Fact]
+        public void TowerFallEndsTheRunWithBreakdownXpAndSave()
+        {
+            using GameRun run = Saved(data => data.research.SetLevel(Research.UnlockTowerShot, 1));
+            run.Do("key Q");
+            WaitUntil(run, () => GameManager.Instance.isGameOver, 60);
+            run.Do("wait 1");
+            string screen = run.Screen();
+
+            Assert.Contains("Tower HP \"0/1\"", screen);
+            Assert.Contains($"Kills \"{GameManager.Instance.kills}\"", screen.Substring(screen.IndexOf("Game Over")));
+            Assert.Contains("Name \"unit.scout\"", screen);
+            Assert.Contains("Name \"Arrow Tower\"", screen);
+            Assert.Contains("Scout Level Row", screen);
+            SaveData saved = SaveSystem.GetSaveData("profile1");
+            int xp = saved.research.GetCurrency(CurrencyType.XP);
+            Assert.True(xp > 0);
+            Assert.Contains($"+{xp} game.xp", screen);
+            Assert.Equal(Damage(DefenderType.Scout), saved.defenderProgress.Get(DefenderType.Scout).xp);
+        }
+
+        [Fact]
+        public void EndCurrentRunEndsItTheSameWay()
+        {
+            using GameRun run = Saved(data => { });
+            run.Do("key Q", "key Escape", "wait 1", "click End Current Run", "wait 1");
+            Assert.False(GameManager.Instance.HasActiveRun);
+            string screen = run.Screen();
+            Assert.Contains("Game Over", screen);
+            Assert.Contains("Scout Level Row", screen);
+        }
+
+        [Fact]
+        public void IdleModeSummonsWhileAffordableAtCostsRisingByAFifth()
+        {
+            using GameRun run = Saved(data => data.research.SetLevel(Research.StartingGold, 5));
+            run.Do("click Idle Mode", "wait 0.1");
+            string hud = run.Screen();
+            Assert.Contains("Troops \"4\"", hud);
+            Assert.Contains("Gold \"18\"", hud);
+            Assert.Contains("Cost \"19\"", hud);
+        }
+
+        [Fact]
+        public void WavesSpendCreditsWithinTheWaveAndLevelBudgets()
+        {
+            using GameRun run = Fresh();
+            LevelManager.Instance.CurrentLevel.maxCredits = 13f;
+            run.Do("wait 3.4");
+            Assert.Empty(EnemyManager.Instance.allEnemies);
+            run.Do("wait 0.4");
+            Assert.Single(EnemyManager.Instance.allEnemies);
+            run.Do("wait 6");
+            Assert.Equal(2, EnemyManager.Instance.allEnemies.Count);
+            Assert.True(EnemyManager.Instance.IsLevelCreditBudgetExhausted());
+        }
+
+        [Fact]
+        public void XpIsTheDamageLessAPooledSeventhSharedByTheArmy()
+        {
+            using GameRun run = Saved(data =>
+            {
+                data.research.SetLevel(Research.UnlockArcher, 1);
+                data.research.SetLevel(Research.UnitSlot, 1);
+                data.research.SetLevel(Research.StartingGold, 1);
+                data.armyData.units.AddRange(new[] { DefenderType.Scout, DefenderType.Archer });
+            });
+            run.Do("key Q", "key W");
+            WaitUntil(run, () => GameManager.Instance.isGameOver, 60);
+            long scout = Damage(DefenderType.Scout), archer = Damage(DefenderType.Archer);
+            long pool = scout * 3 / 20 + archer * 3 / 20;
+            Assert.Equal(archer - archer * 3 / 20 + pool / 2 + pool % 2, Gained(DefenderType.Archer));
+            Assert.Equal(scout - scout * 3 / 20 + pool / 2, Gained(DefenderType.Scout));
+        }
+
+        // A fresh profile in slot 1, its four intro lines clicked through (a click shows a line whole, the next ends it).
+        private static GameRun Fresh()
+        {
+            var run = new GameRun();
+            run.Do("click Slot 1/Load", "wait 0.2");
+            for (int i = 0; i < 8; i++) run.Do("click Dialog");
+            return run;
+        }
+
+        // Slot 1 with a profile saved by the game's SaveSystem (a used save: no intro), once the tower has risen.
+        private static GameRun Saved(Action<SaveData> setup)
+        {
+            var run = new GameRun();
+            var data = new SaveData();
+            setup(data);
+            SaveSystem.TrySetActiveProfile("profile1", out _);
+            SaveSystem.Save(data);
+            run.Do("click Slot 1/Load", "wait 1");
+            return run;
+        }
+
+        private static void WaitUntil(GameRun run, Func<bool> condition, float seconds)
+        {
+            for (float waited = 0f; !condition(); waited += 0.25f)
+            {
+                Assert.True(waited < seconds, "timed out");
+                run.Do("wait 0.25");
+            }
+        }
+
+        private static int Gold() => int.Parse(GameManager.Instance.goldText.text);
+
+        private static long Damage(DefenderType type) =>
+            GameManager.Instance.DamageBreakdown.Single(r => r.Dealer.TryGetDefenderType(out DefenderType t) && t == type).Damage;
+
+        private static long Gained(DefenderType type) =>
+            GameManager.Instance.LatestDefenderXpGains.Single(g => g.DefenderType == type).GainedXp;
+    }
+}
