@@ -12,11 +12,7 @@ namespace Game.Tests
             using GameRun run = Fresh();
             Assert.Equal("A1", LevelManager.Instance.CurrentLevel.levelId);
             Assert.True(GameManager.Instance.HasActiveRun);
-            string hud = run.Screen();
-            Assert.Contains("Gold \"20\"", hud);
-            Assert.Contains("Tower HP \"1/1\"", hud);
-            Assert.Contains("Troops \"0\"", hud);
-            Assert.Contains("Kills \"0\"", hud);
+            Shows(run, "Gold \"20\"", "Tower HP \"1/1\"", "Troops \"0\"", "Kills \"0\"");
         }
 
         [Fact]
@@ -24,11 +20,7 @@ namespace Game.Tests
         {
             using GameRun run = Fresh();
             run.Do("key Q");
-            string hud = run.Screen();
-            Assert.Contains("Gold \"10\"", hud);
-            Assert.Contains("Troops \"1\"", hud);
-            Assert.Contains("Cost \"12\"", hud);
-            Assert.Contains("Scout(Clone)", hud);
+            Shows(run, "Gold \"10\"", "Troops \"1\"", "Cost \"12\"", "Scout(Clone)");
             run.Do("click Troop 1", "key Q");
             Assert.Contains("Troop 1 [button, not interactable]", run.Screen());
             Assert.Single(DefenderManager.Instance.allDefenders);
@@ -69,17 +61,11 @@ namespace Game.Tests
             run.Do("key Q");
             WaitUntil(run, () => GameManager.Instance.isGameOver, 60);
             run.Do("wait 1");
-            string screen = run.Screen();
-
-            Assert.Contains("Tower HP \"0/1\"", screen);
-            Assert.Contains($"Kills \"{GameManager.Instance.kills}\"", screen.Substring(screen.IndexOf("Game Over")));
-            Assert.Contains("Name \"unit.scout\"", screen);
-            Assert.Contains("Name \"Arrow Tower\"", screen);
-            Assert.Contains("Scout Level Row", screen);
             SaveData saved = SaveSystem.GetSaveData("profile1");
             int xp = saved.research.GetCurrency(CurrencyType.XP);
             Assert.True(xp > 0);
-            Assert.Contains($"+{xp} game.xp", screen);
+            Shows(run, "Tower HP \"0/1\"", "Game Over", $"Kills \"{GameManager.Instance.kills}\"", $"Earned \"+{xp} game.xp",
+                "Name \"unit.scout\"", "Name \"Arrow Tower\"", "Scout Level Row");
             Assert.Equal(Damage(DefenderType.Scout), saved.defenderProgress.Get(DefenderType.Scout).xp);
         }
 
@@ -89,9 +75,7 @@ namespace Game.Tests
             using GameRun run = Saved(data => { });
             run.Do("key Q", "key Escape", "wait 1", "click End Current Run", "wait 1");
             Assert.False(GameManager.Instance.HasActiveRun);
-            string screen = run.Screen();
-            Assert.Contains("Game Over", screen);
-            Assert.Contains("Scout Level Row", screen);
+            Shows(run, "Game Over", "Scout Level Row");
         }
 
         [Fact]
@@ -99,10 +83,7 @@ namespace Game.Tests
         {
             using GameRun run = Saved(data => data.research.SetLevel(Research.StartingGold, 5));
             run.Do("click Idle Mode", "wait 0.1");
-            string hud = run.Screen();
-            Assert.Contains("Troops \"4\"", hud);
-            Assert.Contains("Gold \"18\"", hud);
-            Assert.Contains("Cost \"19\"", hud);
+            Shows(run, "Troops \"4\"", "Gold \"18\"", "Cost \"19\"");
         }
 
         [Fact]
@@ -120,7 +101,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void XpIsTheDamageLessAPooledSeventhSharedByTheArmy()
+        public void EachTroopKeepsItsDamageAsXpLessAFifteenPercentPoolSharedByTheArmy()
         {
             using GameRun run = Saved(data =>
             {
@@ -165,6 +146,12 @@ namespace Game.Tests
                 Assert.True(waited < seconds, "timed out");
                 run.Do("wait 0.25");
             }
+        }
+
+        private static void Shows(GameRun run, params string[] texts)
+        {
+            string screen = run.Screen();
+            Assert.All(texts, text => Assert.Contains(text, screen));
         }
 
         private static int Gold() => int.Parse(GameManager.Instance.goldText.text);
