@@ -37,7 +37,7 @@ namespace Player
             BlankSprite = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 32f);
             BlankSprite.name = "Blank";
 
-            AddEnemy(EnemyId.NormalGoblin, "Goblin", hits: 300, damage: 60, speed: 1.2f, cost: 5, value: 5);
+            AddEnemy(EnemyId.NormalGoblin, "Goblin", hits: 300, damage: 30, speed: 1.2f, cost: 5, value: 5);
             AddEnemy(EnemyId.ArcherGoblin, "Goblin Archer", hits: 200, damage: 50, speed: 1.1f, cost: 8, value: 6, ranged: true);
 
             AddDefender(DefenderType.Scout, "Scout", hits: 300, damage: 60, speed: 2.2f, cost: 10);

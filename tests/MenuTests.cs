@@ -43,7 +43,7 @@ namespace Game.Tests
             Assert.False(SaveSystem.HasSaveData("profile3"));
             string menu = run.Screen();
             Assert.DoesNotContain("Delete", menu);
-            Assert.DoesNotContain("menu.continue", menu);
+            Assert.DoesNotContain("Continue", menu);
         }
 
         [Fact]

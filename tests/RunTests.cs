@@ -64,8 +64,8 @@ namespace Game.Tests
             SaveData saved = SaveSystem.GetSaveData("profile1");
             int xp = saved.research.GetCurrency(CurrencyType.XP);
             Assert.True(xp > 0);
-            Shows(run, "Tower HP \"0/1\"", "Game Over", $"Kills \"{GameManager.Instance.kills}\"", $"Earned \"+{xp} game.xp",
-                "Name \"unit.scout\"", "Name \"Arrow Tower\"", "Scout Level Row");
+            Shows(run, "Tower HP \"0/1\"", "Game Over", $"Kills \"{GameManager.Instance.kills}\"", $"Earned \"+{xp} XP",
+                "Name \"Scout\"", "Name \"Arrow Tower\"", "Scout Level Row");
             Assert.Equal(Damage(DefenderType.Scout), saved.defenderProgress.Get(DefenderType.Scout).xp);
         }
 
