@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -52,7 +53,7 @@ namespace UnityEngine.StandIn
         {
             var line = new StringBuilder();
             TMP_Text label = go.GetComponent<TMP_Text>();
-            if (label != null && label.enabled && !string.IsNullOrEmpty(label.text)) line.Append($" \"{label.text}\"");
+            if (label != null && label.enabled && !string.IsNullOrEmpty(label.text)) line.Append($" \"{Displayed(label)}\"");
             Selectable selectable = go.GetComponent<Selectable>();
             if (selectable != null && selectable.enabled)
             {
@@ -72,6 +73,15 @@ namespace UnityEngine.StandIn
                 line.Append(string.Format(CultureInfo.InvariantCulture, " [world {0:0.##},{1:0.##}]", p.x, p.y));
             }
             return line.Length > 0 ? line.ToString() : null;
+        }
+
+        /// <summary>The text as TMP shows it: rich-text tags applied (allcaps, uppercase) and removed.</summary>
+        private static string Displayed(TMP_Text label)
+        {
+            if (!label.richText) return label.text;
+            string text = Regex.Replace(label.text, "<(allcaps|uppercase)>(.*?)(</\\1>|$)", m => m.Groups[2].Value.ToUpperInvariant(),
+                RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            return Regex.Replace(text, "</?[a-zA-Z#][^<>]*>", string.Empty);
         }
 
         /// <summary>A click on the IMGUI button or toggle drawn with that label this frame.</summary>
