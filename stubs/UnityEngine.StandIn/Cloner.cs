@@ -188,7 +188,7 @@ namespace UnityEngine.StandIn
 
         private static bool IsSerialized(FieldInfo field)
         {
-            if (field.IsStatic || field.IsLiteral || field.IsNotSerialized) return false;
+            if (field.IsStatic || field.IsLiteral || field.IsDefined(typeof(NonSerializedAttribute), false)) return false;
             bool standIn = field.DeclaringType.Assembly == StandInAssembly;
             if (field.IsInitOnly && !standIn) return false;
             if (!standIn && !field.IsPublic && field.GetCustomAttribute<SerializeField>() == null && field.GetCustomAttribute<SerializeReference>() == null) return false;
