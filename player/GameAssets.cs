@@ -24,6 +24,8 @@ namespace Player
         public static DamageBreakdownSegment SegmentPrefab { get; private set; }
         public static DamageBreakdownRow BreakdownRowPrefab { get; private set; }
         public static UnitLevelRow UnitLevelRowPrefab { get; private set; }
+        public static readonly Dictionary<LevelBiome, Sprite> BiomeSprites = new Dictionary<LevelBiome, Sprite>();
+        public static CompendiumCell CompendiumCellPrefab { get; private set; }
 
         /// <summary>Makes the assets unless they exist (a Runtime.Reset destroys them).</summary>
         public static void Ensure()
@@ -95,6 +97,29 @@ namespace Player
             Level a1 = AddLevel("A1", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             Level a2 = AddLevel("A2", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             a1.unlocksWhenCompleted.Add(a2);
+            MenuAssets();
+        }
+
+        // The menus' assets: a sprite per biome (the map's info panel and popup), the compendium's cell, and each enemy
+        // description's name key (the compendium reads its description under the name key + ".description").
+        private static void MenuAssets()
+        {
+            BiomeSprites.Clear();
+            foreach (LevelBiome biome in System.Enum.GetValues(typeof(LevelBiome)))
+            {
+                BiomeSprites[biome] = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 32f);
+                BiomeSprites[biome].name = biome.ToString();
+            }
+            foreach (EnemyType type in EnemyTypes.Values)
+            {
+                type.description.localizedName = Localized("enemy." + type.description.enemyId.ToString().ToLowerInvariant());
+            }
+
+            UnityEngine.UI.Button cell = Button("Cell", holder.transform);
+            CompendiumCellPrefab = cell.gameObject.AddComponent<CompendiumCell>();
+            Set(CompendiumCellPrefab, "button", cell);
+            Set(CompendiumCellPrefab, "enemyImage", Image("Enemy", cell.transform));
+            Set(CompendiumCellPrefab, "alertIndicator", GameMenus.Alert(cell.transform));
         }
 
         private static Level AddLevel(string id, LevelMode mode, LevelBiome biome, params EnemyId[] enemies)

@@ -71,6 +71,7 @@ namespace Player
             var intro = Add<IntroManager>("Intro");
             gameManager.introManager = intro;
             Dialog();
+            GameMenus.Build(fader, hud.transform);
         }
 
         private static void Blood(GameObject managers)
