@@ -1,31 +1,26 @@
-using System.IO;
+using System;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Game.Tests
 {
     public class GameMenuTests
     {
-        private const string Tower = "{\"research\":0,\"level\":1}";
-
-        /// <summary>Writes profile 1's save and loads it: the research levels given (the Tower research makes the game wait
-        /// in the skill tree menu), A1 completed or not (A2 unlocked), the viewed stories and the enemy kills.</summary>
-        public static GameRun Load(string research = Tower, bool a1Completed = true, string stories = "", string enemies = "")
+        /// <summary>Profile 1 with the Tower research (the game then waits in the skill tree menu) and A1 completed with A2
+        /// unlocked, unless told otherwise.</summary>
+        public static GameRun Load(bool a1Completed = true, Action<SaveData> setup = null) => RunTests.Saved(data =>
         {
-            var run = new GameRun();
-            string a1 = a1Completed ? "true" : "false";
-            Directory.CreateDirectory(Path.Combine(run.DataPath, "Saves"));
-            File.WriteAllText(Path.Combine(run.DataPath, "Saves", "profile1.sav"),
-                $"{{\"research\":{{\"isNewData\":false,\"researchLevels\":[{research}]}},"
-                + $"\"progress\":{{\"selectedLevelId\":\"A1\",\"levels\":[{{\"levelId\":\"A1\",\"unlocked\":true,\"completed\":{a1}}},"
-                + $"{{\"levelId\":\"A2\",\"unlocked\":{a1}}}]}},"
-                + $"\"storyData\":{{\"viewedStories\":[{stories}]}},\"enemyProgress\":{{\"enemies\":[{enemies}]}}}}");
-            run.Do("click Slot 1/Load", "wait 2");
-            return run;
-        }
-
-        public static SaveData Saved(GameRun run)
-            => JsonUtility.FromJson<SaveData>(File.ReadAllText(Path.Combine(run.DataPath, "Saves", "profile1.sav")));
+            data.research.SetLevel(Research.Tower, 1);
+            data.progress.SetUnlocked("A1");
+            data.progress.SelectedLevelId = "A1";
+            if (a1Completed)
+            {
+                data.progress.SetCompleted("A1");
+                data.progress.SetUnlocked("A2");
+            }
+            setup?.Invoke(data);
+        });
 
         [Fact]
         public void MenuButtonsShowTheirMenusAndOnlyAvailableOnesShow()
@@ -102,7 +97,7 @@ namespace Game.Tests
             using GameRun run = Load();
             run.Do("click Map", "wait 1", "rclick A1");
             Assert.DoesNotContain("Flag", run.Screen());
-            Assert.False(Saved(run).progress.IsCompleted("A1"));
+            Assert.False(SaveSystem.GetSaveData("profile1").progress.IsCompleted("A1"));
         }
 
         [Fact]
@@ -118,7 +113,7 @@ namespace Game.Tests
             Assert.DoesNotContain("A lost journal!", run.Screen());
             Assert.DoesNotContain("Journal Story", run.Screen());
             Assert.Equal(StoryState.Resolved, StoryManager.Instance.GetState(StoryId.Journal));
-            Assert.True(Saved(run).storyData.IsCompleted(StoryId.Journal));
+            Assert.True(SaveSystem.GetSaveData("profile1").storyData.IsCompleted(StoryId.Journal));
         }
     }
 }

@@ -9,8 +9,12 @@ namespace Game.Tests
         // The Journal story viewed (the journal menu opens), the goblin archer killed three times, its alert not yet seen.
         private static GameRun OpenJournal(bool acknowledged = false)
         {
-            GameRun run = GameMenuTests.Load(stories: "2",
-                enemies: $"{{\"enemyId\":2,\"eliminations\":3,\"compendiumAlertAcknowledged\":{acknowledged.ToString().ToLowerInvariant()}}}");
+            GameRun run = GameMenuTests.Load(setup: data =>
+            {
+                data.storyData.MarkViewed(StoryId.Journal);
+                for (int i = 0; i < 3; i++) data.enemyProgress.RecordElimination(EnemyId.ArcherGoblin);
+                if (acknowledged) data.enemyProgress.AcknowledgeCompendiumAlert(EnemyId.ArcherGoblin);
+            });
             run.Do("click Journal", "wait 1");
             return run;
         }
@@ -48,7 +52,7 @@ namespace Game.Tests
                 run.Do("hover Cell(Clone)");
                 Assert.DoesNotContain("Alert", run.Screen());
                 Application.Quit();
-                Assert.True(GameMenuTests.Saved(run).enemyProgress.IsCompendiumAlertAcknowledged(EnemyId.ArcherGoblin));
+                Assert.True(SaveSystem.GetSaveData("profile1").enemyProgress.IsCompendiumAlertAcknowledged(EnemyId.ArcherGoblin));
             }
 
             using GameRun again = OpenJournal(acknowledged: true);

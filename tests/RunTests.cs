@@ -128,7 +128,7 @@ namespace Game.Tests
         }
 
         // Slot 1 with a profile saved by the game's SaveSystem (a used save: no intro), once the tower has risen.
-        private static GameRun Saved(Action<SaveData> setup)
+        internal static GameRun Saved(Action<SaveData> setup)
         {
             var run = new GameRun();
             var data = new SaveData();
