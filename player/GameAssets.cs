@@ -98,6 +98,7 @@ namespace Player
             Level a2 = AddLevel("A2", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             a1.unlocksWhenCompleted.Add(a2);
             MenuAssets();
+            SkillTreeAssets();
         }
 
         // The menus' assets: a sprite per biome (the map's info panel and popup), the compendium's cell, and each enemy
@@ -209,6 +210,54 @@ namespace Player
                 : LocalizationHelper.UnitNamePrefix + type.ToString().ToLowerInvariant());
             Set(definition, "startingTroopCost", cost);
             DefenderDefinitions[type] = definition;
+        }
+    
+        // ----- the skill tree: its data file, a node and a connection line -----
+
+        public static TextAsset SkillTreeCsv { get; private set; }
+        public static SkillNodeIcon NodeIconPrefab { get; private set; }
+        public static SkillTreeLine LinePrefab { get; private set; }
+        public static SkillTreeCurrencyRow CostRowPrefab { get; private set; }
+
+        private static void SkillTreeAssets()
+        {
+            SkillTreeCsv = new TextAsset(System.IO.File.ReadAllText(DataFile("SkillTree.csv")));
+
+            GameObject node = Go("Node", holder.transform);
+            NodeIconPrefab = node.AddComponent<SkillNodeIcon>();
+            NodeIconPrefab.outlineSprite = node.AddComponent<SpriteRenderer>();
+            NodeIconPrefab.outlineSprite.sprite = BlankSprite;
+            Set(NodeIconPrefab, "iconSprite", Go("Icon", node.transform).AddComponent<SpriteRenderer>());
+            node.AddComponent<CircleCollider2D>().radius = 0.5f;
+
+            LinePrefab = Go("Line", holder.transform).AddComponent<SkillTreeLine>();
+            Set(LinePrefab, "backgroundLine", Vine("Background", LinePrefab.transform));
+            Set(LinePrefab, "mainLine", Vine("Main", LinePrefab.transform));
+
+            CostRowPrefab = Rect("Cost", holder.transform).gameObject.AddComponent<SkillTreeCurrencyRow>();
+            Set(CostRowPrefab, "text", Text("Text", CostRowPrefab.transform));
+        }
+
+        private static VineLineRenderer Vine(string name, Transform parent)
+        {
+            GameObject go = Go(name, parent);
+            var vine = go.AddComponent<VineLineRenderer>();
+            Set(vine, "lineRenderer", go.AddComponent<LineRenderer>());
+            return vine;
+        }
+
+        /// <summary>A file of src/Data/, found above the program's folder or the current folder.</summary>
+        private static string DataFile(string name)
+        {
+            foreach (string start in new[] { System.AppContext.BaseDirectory, System.IO.Directory.GetCurrentDirectory() })
+            {
+                for (var directory = new System.IO.DirectoryInfo(start); directory != null; directory = directory.Parent)
+                {
+                    string candidate = System.IO.Path.Combine(directory.FullName, "src", "Data", name);
+                    if (System.IO.File.Exists(candidate)) return candidate;
+                }
+            }
+            throw new System.IO.FileNotFoundException("src/Data/" + name);
         }
     }
 }

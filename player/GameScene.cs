@@ -66,6 +66,7 @@ namespace Player
             Set(fader, "fadeImage", fader.gameObject.AddComponent<Image>());
             fader.mainGameCamera = camera.gameObject;
             gameManager.screenFader = fader;
+            SkillTree(fader, gameManager);
             gameManager.settingsUI = Settings();
             gameManager.gameOverUI = GameOver();
             var intro = Add<IntroManager>("Intro");
@@ -197,6 +198,70 @@ namespace Player
             Set(menu, "dialogRectTransform", (RectTransform)text.transform);
             Set(menu, "startHidden", true);
             canvas.gameObject.AddComponent<DialogManager>();
+        }
+    
+        // ----- the skill tree: shown through the fader's skill tree camera, with its camera, the tree and its menu -----
+
+        private static void SkillTree(ScreenFader fader, GameManager gameManager)
+        {
+            gameManager.gameObject.AddComponent<SkillDescriptionManager>();
+            GameObject root = Go("Skill Tree");
+            root.SetActive(false);
+            fader.skillTreeCamera = root;
+
+            GameObject cameraObject = Go("Skill Tree Camera", new Vector3(0f, 0f, -10f), root.transform);
+            cameraObject.tag = "MainCamera";
+            cameraObject.AddComponent<Camera>();
+            var treeCamera = cameraObject.AddComponent<SkillTreeCamera>();
+            treeCamera.edgePanMargin = 0f;
+            treeCamera.cursorNudgeStrength = 0f;
+
+            var tree = Go("Tree", root.transform).AddComponent<DynamicSkillTree>();
+            tree.nodeIconPrefab = GameAssets.NodeIconPrefab;
+            tree.linePrefab = GameAssets.LinePrefab;
+            var loader = tree.gameObject.AddComponent<LocalSkillTreeLoader>();
+            loader.csvFile = GameAssets.SkillTreeCsv;
+            loader.skillTree = tree;
+            loader.defaultIcon = GameAssets.BlankSprite;
+
+            SkillTreeMenu(Canvas("Skill Tree Menu", 2, root.transform).transform);
+        }
+
+        private static void SkillTreeMenu(Transform panel)
+        {
+            var currencies = Rect("Currencies", panel).gameObject.AddComponent<CurrencyPanel>();
+            var rows = new System.Collections.Generic.List<CurrencyRow>();
+            foreach (CurrencyType type in System.Enum.GetValues(typeof(CurrencyType)))
+            {
+                if (type == CurrencyType.Locked) continue;
+                var row = Rect(type.ToString(), currencies.transform).gameObject.AddComponent<CurrencyRow>();
+                Set(row, "currencyType", type);
+                Set(row, "initiallyVisible", type == CurrencyType.XP);
+                Set(row, "currencyNameText", Text("Name", row.transform));
+                Set(row, "amountText", Text("Amount", row.transform));
+                rows.Add(row);
+            }
+            Set(currencies, "rows", rows.ToArray());
+
+            var popup = Rect("Skill Popup", panel).gameObject.AddComponent<SkillTreeNodePopup>();
+            popup.gameObject.AddComponent<CanvasGroup>();
+            RectTransform box = Rect("Popup", popup.transform);
+            Set(popup, "root", box);
+            Set(popup, "titleText", Text("Title", box));
+            Set(popup, "descriptionText", Text("Description", box));
+            Set(popup, "levelText", Text("Level", box));
+            Set(popup, "statusText", Text("Status", box));
+            var costs = Rect("Costs", box).gameObject.AddComponent<SkillTreeCurrencyPanel>();
+            Set(costs, "rowPrefab", GameAssets.CostRowPrefab);
+            Set(popup, "currencyPanel", costs);
+
+            var skillTreeUI = panel.gameObject.AddComponent<SkillTreeUI>();
+            skillTreeUI.continueButton = Button("Continue", panel, string.Empty);
+            Set(skillTreeUI, "continueButtonText", skillTreeUI.continueButton.GetComponentInChildren<TextMeshProUGUI>(true));
+
+            var unlocked = Rect("Unit Unlocked", panel).gameObject.AddComponent<PresentImagePopup>();
+            Set(unlocked, "image", Image("Icon", unlocked.transform));
+            Set(unlocked, "nameText", Text("Name", unlocked.transform));
         }
     }
 }
