@@ -242,7 +242,9 @@ namespace Player
         {
             GameObject go = Go(name, parent);
             var vine = go.AddComponent<VineLineRenderer>();
-            Set(vine, "lineRenderer", go.AddComponent<LineRenderer>());
+            var line = go.AddComponent<LineRenderer>();
+            line.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
+            Set(vine, "lineRenderer", line);
             return vine;
         }
 
