@@ -99,6 +99,7 @@ namespace Player
             a1.unlocksWhenCompleted.Add(a2);
             MenuAssets();
             SkillTreeAssets();
+            ArmyAssets();
         }
 
         // The menus' assets: a sprite per biome (the map's info panel and popup), the compendium's cell, and each enemy
@@ -260,6 +261,92 @@ namespace Player
                 }
             }
             throw new System.IO.FileNotFoundException("src/Data/" + name);
+        }
+    
+        // ----- the army: spells and auras to choose, the composer's slots, unit tooltips and skill point rows -----
+
+        public static readonly List<SpellDefinition> SpellDefinitions = new List<SpellDefinition>();
+        public static readonly List<AuraDefinition> AuraDefinitions = new List<AuraDefinition>();
+        public static ArmyComposerDragSlot DragSlotPrefab { get; private set; }
+        public static ArmyComposerDropoffSpot DropoffSpotPrefab { get; private set; }
+        public static StatRow StatRowPrefab { get; private set; }
+        public static UnitSPRow SPRowPrefab { get; private set; }
+
+        private static void ArmyAssets()
+        {
+            SpellDefinitions.Clear();
+            AuraDefinitions.Clear();
+            AddSpell<ArrowRainSpell>(SpellType.ArrowSpell, "Arrow Rain", "spell.arrow");
+            AddSpell<PoisonSpell>(SpellType.PoisonSpell, "Poison Cloud", "spell.poison");
+            AddSpell<FireSpell>(SpellType.FireSpell, "Fire Storm", "spell.fire");
+            foreach (AuraType type in new[] { AuraType.Strength, AuraType.Heal, AuraType.Full })
+            {
+                var aura = ScriptableObject.CreateInstance<AuraDefinition>();
+                aura.name = type + " Aura";
+                aura.auraType = type;
+                aura.icon = BlankSprite;
+                aura.localizedName = Localized("aura." + type.ToString().ToLowerInvariant());
+                AuraDefinitions.Add(aura);
+            }
+            AuraObject("Banner Aura", AuraType.Banner, DefenderPrefabs[DefenderType.Banner].transform);
+
+            DragSlotPrefab = Slot<ArmyComposerDragSlot>("Drag Slot");
+            DropoffSpotPrefab = Slot<ArmyComposerDropoffSpot>("Dropoff Spot");
+            Set(DropoffSpotPrefab, "lockedImage", Image("Locked", DropoffSpotPrefab.transform));
+
+            StatRowPrefab = Rect("Stat", holder.transform).gameObject.AddComponent<StatRow>();
+            Set(StatRowPrefab, "statNameText", Text("Name", StatRowPrefab.transform));
+            Set(StatRowPrefab, "amountText", Text("Amount", StatRowPrefab.transform));
+
+            SPRowPrefab = Rect("SP Row", holder.transform).gameObject.AddComponent<UnitSPRow>();
+            SPRowPrefab.gameObject.AddComponent<UnityEngine.UI.Image>();
+            Set(SPRowPrefab, "unitNameText", Text("Name", SPRowPrefab.transform));
+            Set(SPRowPrefab, "amountText", Text("Amount", SPRowPrefab.transform));
+            var change = Rect("Research Change", SPRowPrefab.transform).gameObject.AddComponent<UnitSPRowInfoHover>();
+            Set(change, "statText", Text("Stat", change.transform));
+            Set(change, "changeText", Text("Change", change.transform));
+            Set(change, "canvasGroup", change.gameObject.AddComponent<CanvasGroup>());
+            Set(SPRowPrefab, "infoHover", change);
+        }
+
+        private static void AddSpell<T>(SpellType type, string name, string key) where T : CursorPlacedSpell
+        {
+            GameObject go = Go(name, holder.transform);
+            var spell = go.AddComponent<T>();
+            Set(spell, "windUpDuration", 0.5f);
+            var definition = ScriptableObject.CreateInstance<SpellDefinition>();
+            definition.name = name;
+            definition.spellType = type;
+            definition.icon = BlankSprite;
+            definition.localizedName = Localized(key);
+            definition.prefab = spell;
+            SpellDefinitions.Add(definition);
+        }
+
+        /// <summary>An aura on our side: a circle shown around its holder (the base's spell auras, the banner).</summary>
+        public static Aura AuraObject(string name, AuraType type, Transform parent)
+        {
+            GameObject go = Go(name, parent);
+            go.AddComponent<SpriteRenderer>().sprite = BlankSprite;
+            var aura = go.AddComponent<Aura>();
+            Set(aura, "auraType", type);
+            Set(aura, "targetFaction", UnitFaction.Defender);
+            Set(aura, "baseDetectionRange", 6f);
+            return aura;
+        }
+
+        /// <summary>A composer slot: its background takes the pointer, the item shows the option's icon, an alert marks new ones.</summary>
+        private static T Slot<T>(string name) where T : ArmyComposerOutlinedSlot
+        {
+            RectTransform rect = Rect(name, holder.transform);
+            rect.gameObject.AddComponent<UnityEngine.UI.Outline>();
+            var slot = rect.gameObject.AddComponent<T>();
+            Set(slot, "backgroundImage", Image("Background", rect));
+            Set(slot, "itemImage", Image("Item", rect));
+            var alert = Rect("Alert", rect).gameObject.AddComponent<AlertIndicator>();
+            Text("Text", alert.transform, "!");
+            Set(slot, "alertIndicator", alert);
+            return slot;
         }
     }
 }

@@ -66,6 +66,8 @@ namespace Player
             Set(fader, "fadeImage", fader.gameObject.AddComponent<Image>());
             fader.mainGameCamera = camera.gameObject;
             gameManager.screenFader = fader;
+            Army(gameManager, hud.transform);
+            Spells(gameManager, hud.transform);
             SkillTree(fader, gameManager);
             gameManager.settingsUI = Settings();
             gameManager.gameOverUI = GameOver();
@@ -225,6 +227,9 @@ namespace Player
             loader.defaultIcon = GameAssets.BlankSprite;
 
             SkillTreeMenu(Canvas("Skill Tree Menu", 2, root.transform).transform);
+            GameObject army = Canvas("Army Menu", 2).gameObject;
+            army.SetActive(false);
+            ArmyMenu(army.transform, gameManager.armyComposer);
         }
 
         private static void SkillTreeMenu(Transform panel)
@@ -259,9 +264,114 @@ namespace Player
             skillTreeUI.continueButton = Button("Continue", panel, string.Empty);
             Set(skillTreeUI, "continueButtonText", skillTreeUI.continueButton.GetComponentInChildren<TextMeshProUGUI>(true));
 
+            var points = Rect("Skill Points", panel).gameObject.AddComponent<UnitSPPanel>();
+            Set(points, "rowPrefab", GameAssets.SPRowPrefab);
+            Set(points, "unitInfoPanel", UnitInfo(panel));
+
             var unlocked = Rect("Unit Unlocked", panel).gameObject.AddComponent<PresentImagePopup>();
             Set(unlocked, "image", Image("Icon", unlocked.transform));
             Set(unlocked, "nameText", Text("Name", unlocked.transform));
         }
+    
+        // ----- the army: the composer's spells and auras, knight logic, the HUD's unit counts and the composer menu -----
+
+        private static void Army(GameManager gameManager, Transform hud)
+        {
+            ArmyComposer composer = gameManager.armyComposer;
+            ((System.Collections.Generic.List<SpellDefinition>)Get(composer, "spellDefinitions")).AddRange(GameAssets.SpellDefinitions);
+            ((System.Collections.Generic.List<AuraDefinition>)Get(composer, "auraDefinitions")).AddRange(GameAssets.AuraDefinitions);
+            gameManager.gameObject.AddComponent<UnitLogicManager>();
+
+            Button armyButton = Button("Army", hud, "Army");
+            armyButton.gameObject.AddComponent<CanvasGroup>();
+            var alert = Rect("Alert", armyButton.transform).gameObject.AddComponent<AlertIndicator>();
+            Text("Text", alert.transform, "!");
+            Set(armyButton.gameObject.AddComponent<ArmyButton>(), "alertIndicator", alert);
+
+            var counts = Rect("Unit Counts", hud).gameObject.AddComponent<UnitCountPanel>();
+            RectTransform row = Rect("Unit Count", counts.transform);
+            object countRow = Get(counts, "knightRow");
+            Set(countRow, "icon", Image("Icon", row));
+            Set(countRow, "countText", Text("Count", row));
+        }
+
+        private static void ArmyMenu(Transform panel, ArmyComposer composer)
+        {
+            var menu = panel.gameObject.AddComponent<ArmyComposerMenu>();
+            Set(menu, "armyComposer", composer);
+            var dragGrids = (ArmyComposerDragGrid[])Get(menu, "dragGrids");
+            var dropoffGrids = (ArmyComposerDropoffGrid[])Get(menu, "dropoffGrids");
+            ArmyComposerOptionType[] types = { ArmyComposerOptionType.Unit, ArmyComposerOptionType.SpecialUnit, ArmyComposerOptionType.Spell, ArmyComposerOptionType.Aura };
+            for (int i = 0; i < types.Length; i++)
+            {
+                dragGrids[i] = Rect(types[i] + " Options", panel).gameObject.AddComponent<ArmyComposerDragGrid>();
+                Set(dragGrids[i], "optionType", types[i]);
+                Set(dragGrids[i], "dragSlotPrefab", GameAssets.DragSlotPrefab);
+                dropoffGrids[i] = Rect(types[i] + " Slots", panel).gameObject.AddComponent<ArmyComposerDropoffGrid>();
+                Set(dropoffGrids[i], "optionType", types[i]);
+                Set(dropoffGrids[i], "dropoffSpotPrefab", GameAssets.DropoffSpotPrefab);
+            }
+            Toggle("Knight Logic", panel).gameObject.AddComponent<KnightLogicToggle>();
+            Set(menu, "unitInfoPanel", UnitInfo(panel));
+        }
+
+        /// <summary>The unit tooltip: name, level, XP and the stats research and level give.</summary>
+        private static UnitInfoPanel UnitInfo(Transform parent)
+        {
+            RectTransform rect = Rect("Unit Info", parent);
+            var info = rect.gameObject.AddComponent<UnitInfoPanel>();
+            Set(info, "canvasGroup", rect.gameObject.AddComponent<CanvasGroup>());
+            Set(info, "unitNameText", Text("Name", rect));
+            Set(info, "levelText", Text("Level", rect));
+            Set(info, "levelProgressSlider", Rect("XP", rect).gameObject.AddComponent<Slider>());
+            var stats = Rect("Stats", rect).gameObject.AddComponent<StatPanel>();
+            Set(stats, "statRowPrefab", GameAssets.StatRowPrefab);
+            Set(info, "statPanel", stats);
+            return info;
+        }
+    
+        // ----- spells: the spell bar, the base's spell auras and the orbital laser that follows the cursor -----
+
+        private static void Spells(GameManager gameManager, Transform hud)
+        {
+            var bar = Rect("Spell Bar", hud).gameObject.AddComponent<SpellBarUI>();
+            for (int i = 1; i <= ArmyComposer.MaxSpellSlots; i++)
+            {
+                RectTransform indicator = Rect($"Spell {i}", bar.transform);
+                Set(indicator.gameObject.AddComponent<SpellIndicatorUI>(), "iconImage", Image("Icon", indicator));
+                Text("Key", indicator, i.ToString());
+                SpellCooldown(indicator);
+            }
+
+            gameManager.strengthSpellAura = GameAssets.AuraObject("Strength Aura", AuraType.Strength, gameManager.baseObject.transform);
+            gameManager.healSpellAura = GameAssets.AuraObject("Heal Aura", AuraType.Heal, gameManager.baseObject.transform);
+            gameManager.strengthSpellAura.gameObject.SetActive(false);
+            gameManager.healSpellAura.gameObject.SetActive(false);
+
+            GameObject laserObject = Go("Orbital Laser");
+            laserObject.AddComponent<MouseFollower>();
+            var laser = laserObject.AddComponent<OrbitalLaser>();
+            laser.laserBeam = Particles("Beam", laserObject.transform);
+            laser.cooldownFinishedEffect = Particles("Ready", laserObject.transform);
+            laser.grownDuringCooldownEffect = Particles("Charging", laserObject.transform);
+            laser.showWhenReadyEffect1 = Particles("Ready Glow 1", laserObject.transform);
+            laser.showWhenReadyEffect2 = Particles("Ready Glow 2", laserObject.transform);
+            laser.fireTrailEffect = Particles("Fire Trail", laserObject.transform);
+            RectTransform laserIndicator = Rect("Orbital Laser", bar.transform);
+            Text("Key", laserIndicator, "RMB");
+            Set(laser, "spellCooldown", SpellCooldown(laserIndicator));
+            gameManager.orbitalLaser = laser;
+        }
+
+        private static SpellCooldown SpellCooldown(Transform indicator)
+        {
+            RectTransform rect = Rect("Cooldown", indicator);
+            rect.gameObject.AddComponent<CanvasGroup>();
+            var cooldown = rect.gameObject.AddComponent<SpellCooldown>();
+            Set(cooldown, "radialLoadingBar1", Image("Fill", rect));
+            return cooldown;
+        }
+
+        private static ParticleSystem Particles(string name, Transform parent) => Go(name, parent).AddComponent<ParticleSystem>();
     }
 }
