@@ -1,0 +1,126 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class SpellTests
+    {
+        /// <summary>A run with the three spells in slots 1-3, their cooldowns just over and the first goblins near the tower.</summary>
+        private static GameRun SpellBattle()
+        {
+            var run = new GameRun();
+            Profile.Load(run, data =>
+            {
+                data.research.SetLevel(Research.SpellSlot, 2);
+                data.armyData.spells.AddRange(new[] { SpellType.ArrowSpell, SpellType.PoisonSpell, SpellType.FireSpell });
+            }, Research.ArrowSpell, Research.PoisonSpell, Research.FireSpell);
+            run.Do("click Continue", "wait 2", "click Dialog", "wait 10");
+            return run;
+        }
+
+        internal static Enemy[] EnemiesFrom(Vector3 point) =>
+            UnityEngine.Object.FindObjectsByType<Enemy>(FindObjectsSortMode.None).OrderBy(e => Vector2.Distance(e.transform.position, point)).ToArray();
+
+        internal static string PointAt(Component unit) => FormattableString.Invariant($"point {unit.transform.position.x} {unit.transform.position.y}");
+
+        private static long DamageBy(SpellType spell) => GameManager.Instance.DamageBreakdown
+            .Where(result => result.Dealer.TryGetSpellType(out SpellType type) && type == spell).Sum(result => result.Damage);
+
+        [Fact]
+        public void EachSpellStrikesTheEnemiesAtTheCursorAfterItsWindUp()
+        {
+            using GameRun run = SpellBattle();
+            Enemy[] enemies = EnemiesFrom(Vector3.zero);
+            Enemy near = enemies[0], far = enemies[^1];
+
+            run.Do(PointAt(near), "key Alpha3", "wait 0.3");
+            Assert.Equal(0, DamageBy(SpellType.FireSpell));
+            run.Do("wait 0.5");
+            Assert.True(near.currentHits > 0);
+
+            run.Do(PointAt(far), "key Alpha2", "wait 0.7");
+            Assert.True(far.MovementSpeed < far.speed);
+            run.Do("wait 4");
+            Assert.True(far.currentHits > 0);
+
+            run.Do(PointAt(EnemiesFrom(Vector3.zero).First(e => e.IsAlive())), "key Alpha1", "wait 1");
+            Assert.True(DamageBy(SpellType.ArrowSpell) > 0);
+        }
+
+        [Fact]
+        public void ASpellLeavesEnemiesOutsideItsRadiusAloneAndCannotBeRecastDuringItsCooldown()
+        {
+            using GameRun run = SpellBattle();
+            Enemy target = EnemiesFrom(Vector3.zero)[0];
+            Enemy outside = EnemiesFrom(target.transform.position).First(e => Vector2.Distance(e.transform.position, target.transform.position) > 6f);
+
+            run.Do(PointAt(target), "key Alpha1", "wait 1");
+            Assert.True(target.currentHits > 0);
+            Assert.Equal(0, outside.currentHits);
+
+            run.Do(PointAt(outside), "key Alpha1", "wait 1");
+            Assert.Equal(0, outside.currentHits);
+        }
+
+        [Fact]
+        public void TheOrbitalLaserBurnsTheEnemiesUnderTheCursorThenReloads()
+        {
+            using var run = new GameRun();
+            Profile.Load(run, Research.AstralBeam);
+            run.Do("click Continue", "wait 12");
+            Enemy target = EnemiesFrom(Vector3.zero)[0];
+
+            run.Do(PointAt(target), "wait 0.5", "key Mouse1", "wait 1.5");
+            Assert.False(target.IsAlive());
+
+            run.Do("wait 2");
+            Enemy other = EnemiesFrom(target.transform.position).Last();
+            run.Do(PointAt(other), "wait 0.5", "key Mouse1", "wait 2");
+            Assert.Equal(0, other.currentHits);
+        }
+
+        /// <summary>A scout summoned near the tower while the spell aura research is owned (the composer picks that aura).</summary>
+        private static (GameRun, Defender) ScoutInAura(Research aura)
+        {
+            var run = new GameRun();
+            Profile.Load(run, aura);
+            run.Do("click Continue", "wait 8", "click \"Troop 1\"");
+            return (run, UnityEngine.Object.FindObjectsByType<Defender>(FindObjectsSortMode.None).Single());
+        }
+
+        private static void WaitUntil(GameRun run, Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++) run.Do("wait 0.05");
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void TheStrengthAuraRaisesDamageAndAttackSpeed()
+        {
+            (GameRun run, Defender scout) = ScoutInAura(Research.StrengthAura);
+            using (run)
+            {
+                int hit = Mathf.RoundToInt(scout.damage * 1.4f);
+                Func<long> dealt = () => GameManager.Instance.DamageBreakdown.Sum(result => result.Damage);
+                WaitUntil(run, () => dealt() > 0);
+                Assert.Equal(hit, dealt());
+                run.Do("wait 0.9");
+                Assert.True(dealt() >= 3 * hit);
+            }
+        }
+
+        [Fact]
+        public void TheHealAuraHealsDefendersOverTime()
+        {
+            (GameRun run, Defender scout) = ScoutInAura(Research.HealAura);
+            using (run)
+            {
+                WaitUntil(run, () => scout.currentHits > 0);
+                run.Do("wait 0.6");
+                Assert.Equal(0, scout.currentHits);
+            }
+        }
+    }
+}
