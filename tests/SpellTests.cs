@@ -10,8 +10,7 @@ namespace Game.Tests
         /// <summary>A run with the three spells in slots 1-3, their cooldowns just over and the first goblins near the tower.</summary>
         private static GameRun SpellBattle()
         {
-            var run = new GameRun();
-            Profile.Load(run, data =>
+            GameRun run = Profile.Load(data =>
             {
                 data.research.SetLevel(Research.SpellSlot, 2);
                 data.armyData.spells.AddRange(new[] { SpellType.ArrowSpell, SpellType.PoisonSpell, SpellType.FireSpell });
@@ -67,8 +66,7 @@ namespace Game.Tests
         [Fact]
         public void TheOrbitalLaserBurnsTheEnemiesUnderTheCursorThenReloads()
         {
-            using var run = new GameRun();
-            Profile.Load(run, Research.AstralBeam);
+            using GameRun run = Profile.Load(Research.AstralBeam);
             run.Do("click Continue", "wait 12");
             Enemy target = EnemiesFrom(Vector3.zero)[0];
 
@@ -84,8 +82,7 @@ namespace Game.Tests
         /// <summary>A scout summoned near the tower while the spell aura research is owned (the composer picks that aura).</summary>
         private static (GameRun, Defender) ScoutInAura(Research aura)
         {
-            var run = new GameRun();
-            Profile.Load(run, aura);
+            GameRun run = Profile.Load(aura);
             run.Do("click Continue", "wait 8", "click \"Troop 1\"");
             return (run, UnityEngine.Object.FindObjectsByType<Defender>(FindObjectsSortMode.None).Single());
         }
