@@ -343,9 +343,7 @@ namespace Player
             var slot = rect.gameObject.AddComponent<T>();
             Set(slot, "backgroundImage", Image("Background", rect));
             Set(slot, "itemImage", Image("Item", rect));
-            var alert = Rect("Alert", rect).gameObject.AddComponent<AlertIndicator>();
-            Text("Text", alert.transform, "!");
-            Set(slot, "alertIndicator", alert);
+            Set(slot, "alertIndicator", GameMenus.Alert(rect));
             return slot;
         }
     }

@@ -66,15 +66,15 @@ namespace Player
             Set(fader, "fadeImage", fader.gameObject.AddComponent<Image>());
             fader.mainGameCamera = camera.gameObject;
             gameManager.screenFader = fader;
-            Army(gameManager, hud.transform);
-            Spells(gameManager, hud.transform);
-            SkillTree(fader, gameManager);
             gameManager.settingsUI = Settings();
             gameManager.gameOverUI = GameOver();
             var intro = Add<IntroManager>("Intro");
             gameManager.introManager = intro;
             Dialog();
             GameMenus.Build(fader, hud.transform);
+            SkillTree(fader, gameManager);
+            Army(gameManager, hud.transform);
+            Spells(gameManager, hud.transform);
         }
 
         private static void Blood(GameObject managers)
@@ -202,23 +202,18 @@ namespace Player
             canvas.gameObject.AddComponent<DialogManager>();
         }
     
-        // ----- the skill tree: shown through the fader's skill tree camera, with its camera, the tree and its menu -----
+        // ----- the skill tree: its camera (the fader's skill tree camera), the tree shown with the menu, the menu's content -----
 
         private static void SkillTree(ScreenFader fader, GameManager gameManager)
         {
             gameManager.gameObject.AddComponent<SkillDescriptionManager>();
-            GameObject root = Go("Skill Tree");
-            root.SetActive(false);
-            fader.skillTreeCamera = root;
-
-            GameObject cameraObject = Go("Skill Tree Camera", new Vector3(0f, 0f, -10f), root.transform);
-            cameraObject.tag = "MainCamera";
-            cameraObject.AddComponent<Camera>();
-            var treeCamera = cameraObject.AddComponent<SkillTreeCamera>();
+            fader.skillTreeCamera.tag = "MainCamera";
+            var treeCamera = fader.skillTreeCamera.AddComponent<SkillTreeCamera>();
             treeCamera.edgePanMargin = 0f;
             treeCamera.cursorNudgeStrength = 0f;
 
-            var tree = Go("Tree", root.transform).AddComponent<DynamicSkillTree>();
+            var tree = Add<DynamicSkillTree>("Skill Tree");
+            tree.gameObject.SetActive(false);
             tree.nodeIconPrefab = GameAssets.NodeIconPrefab;
             tree.linePrefab = GameAssets.LinePrefab;
             var loader = tree.gameObject.AddComponent<LocalSkillTreeLoader>();
@@ -226,11 +221,14 @@ namespace Player
             loader.skillTree = tree;
             loader.defaultIcon = GameAssets.BlankSprite;
 
-            SkillTreeMenu(Canvas("Skill Tree Menu", 2, root.transform).transform);
-            GameObject army = Canvas("Army Menu", 2).gameObject;
-            army.SetActive(false);
-            ArmyMenu(army.transform, gameManager.armyComposer);
+            GameMenuUI.Menu menu = Menu(GameMenuUI.MenuType.Skilltree);
+            menu.gameObjects.Add(tree.gameObject);
+            SkillTreeMenu(menu.canvasGroups[0].transform);
         }
+
+        /// <summary>The GameMenuUI entry of that menu, whose panel a builder fills.</summary>
+        private static GameMenuUI.Menu Menu(GameMenuUI.MenuType type) =>
+            ((System.Collections.Generic.List<GameMenuUI.Menu>)Get(Object.FindFirstObjectByType<GameMenuUI>(), "menus")).Find(menu => menu.type == type);
 
         private static void SkillTreeMenu(Transform panel)
         {
@@ -273,7 +271,7 @@ namespace Player
             Set(unlocked, "nameText", Text("Name", unlocked.transform));
         }
     
-        // ----- the army: the composer's spells and auras, knight logic, the HUD's unit counts and the composer menu -----
+        // ----- the army: the composer's spells and auras, knight logic, the HUD's unit counts and the army menu's content -----
 
         private static void Army(GameManager gameManager, Transform hud)
         {
@@ -282,17 +280,12 @@ namespace Player
             ((System.Collections.Generic.List<AuraDefinition>)Get(composer, "auraDefinitions")).AddRange(GameAssets.AuraDefinitions);
             gameManager.gameObject.AddComponent<UnitLogicManager>();
 
-            Button armyButton = Button("Army", hud, "Army");
-            armyButton.gameObject.AddComponent<CanvasGroup>();
-            var alert = Rect("Alert", armyButton.transform).gameObject.AddComponent<AlertIndicator>();
-            Text("Text", alert.transform, "!");
-            Set(armyButton.gameObject.AddComponent<ArmyButton>(), "alertIndicator", alert);
-
             var counts = Rect("Unit Counts", hud).gameObject.AddComponent<UnitCountPanel>();
             RectTransform row = Rect("Unit Count", counts.transform);
             object countRow = Get(counts, "knightRow");
             Set(countRow, "icon", Image("Icon", row));
             Set(countRow, "countText", Text("Count", row));
+            ArmyMenu(Menu(GameMenuUI.MenuType.Army).canvasGroups[0].transform, composer);
         }
 
         private static void ArmyMenu(Transform panel, ArmyComposer composer)
