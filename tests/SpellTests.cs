@@ -52,8 +52,8 @@ namespace Game.Tests
         public void ASpellLeavesEnemiesOutsideItsRadiusAloneAndCannotBeRecastDuringItsCooldown()
         {
             using GameRun run = SpellBattle();
-            Enemy target = EnemiesFrom(Vector3.zero)[0];
-            Enemy outside = EnemiesFrom(target.transform.position).First(e => Vector2.Distance(e.transform.position, target.transform.position) > 6f);
+            Enemy target = EnemiesFrom(Vector3.zero)[^1], outside = EnemiesFrom(Vector3.zero)[0];
+            Assert.True(Vector2.Distance(target.transform.position, outside.transform.position) > 6f);
 
             run.Do(PointAt(target), "key Alpha1", "wait 1");
             Assert.True(target.currentHits > 0);
