@@ -139,7 +139,7 @@ namespace Game.Tests
             return run;
         }
 
-        private static void WaitUntil(GameRun run, Func<bool> condition, float seconds)
+        internal static void WaitUntil(GameRun run, Func<bool> condition, float seconds)
         {
             for (float waited = 0f; !condition(); waited += 0.25f)
             {

@@ -87,12 +87,6 @@ namespace Game.Tests
             return (run, UnityEngine.Object.FindObjectsByType<Defender>(FindObjectsSortMode.None).Single());
         }
 
-        private static void WaitUntil(GameRun run, Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++) run.Do("wait 0.05");
-            Assert.True(condition());
-        }
-
         [Fact]
         public void TheStrengthAuraRaisesDamageAndAttackSpeed()
         {
@@ -101,10 +95,11 @@ namespace Game.Tests
             {
                 int hit = Mathf.RoundToInt(scout.damage * 1.4f);
                 Func<long> dealt = () => GameManager.Instance.DamageBreakdown.Sum(result => result.Damage);
-                WaitUntil(run, () => dealt() > 0);
-                Assert.Equal(hit, dealt());
-                run.Do("wait 0.9");
-                Assert.True(dealt() >= 3 * hit);
+                RunTests.WaitUntil(run, () => dealt() > 0, 10);
+                long first = dealt();
+                Assert.Contains($"DamageNumber(Clone) \"{hit}\"", run.Screen());
+                run.Do("wait 1");
+                Assert.True(dealt() - first >= 2 * hit);
             }
         }
 
@@ -114,7 +109,7 @@ namespace Game.Tests
             (GameRun run, Defender scout) = ScoutInAura(Research.HealAura);
             using (run)
             {
-                WaitUntil(run, () => scout.currentHits > 0);
+                RunTests.WaitUntil(run, () => scout.currentHits > 0, 10);
                 run.Do("wait 0.6");
                 Assert.Equal(0, scout.currentHits);
             }

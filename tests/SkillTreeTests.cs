@@ -1,0 +1,83 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class SkillTreeTests
+    {
+        private static GameRun WithXp(int xp, params Research[] owned) => Profile.Load(data => data.research.AddCurrency(CurrencyType.XP, xp), owned);
+
+        private static SkillNode Node(string id) => DynamicSkillTree.Instance.GetNodeDict()[id];
+
+        private static int Xp() => GameManager.Instance.research.GetCurrency(CurrencyType.XP);
+
+        [Fact]
+        public void AfterARunTheTreeUnlocksWhatTheTowerReachesAndANodeShowsItsPopup()
+        {
+            using GameRun run = WithXp(100);
+            run.Do("click Continue", "wait 1", "key Escape", "wait 1", "click End Current Run", "wait 3", "click Continue", "wait 1");
+            Assert.Contains("Skill Tree Menu", run.Screen());
+            Assert.All(Node("Tower").connectedNodes, node => Assert.True(node.isUnlocked));
+            Assert.False(Node("ArcherDamage").isUnlocked);
+
+            run.Do("hover Node_UnlockArcher", "wait 0.5");
+            Assert.Contains("Title \"Archer\"\n        Description \"New unit: Archer. Shoots enemies from afar.\"\n        Level \"Lvl 0\"", run.Screen());
+            Assert.Contains($"Text \"XP {Xp()} / 30\"", run.Screen());
+        }
+
+        [Fact]
+        public void BuyingSpendsTheCostRaisesTheLevelDoublesTheNextCostAndIsSaved()
+        {
+            using GameRun run = WithXp(50);
+            run.Do("wait 2", "click Node_StartingGold", "hover Node_StartingGold", "wait 0.5");
+            Assert.Equal(20, Xp());
+            Assert.Equal(1, GameManager.Instance.research.GetLevel(Research.StartingGold));
+            Assert.Contains("Level \"Lvl 1\"", run.Screen());
+            Assert.Contains("Text \"XP 20 / 60\"", run.Screen());
+            Assert.Equal(1, SaveSystem.GetSaveData("profile1").research.GetLevel(Research.StartingGold));
+
+            run.Do("click Node_StartingGold", "click Node_UnlockMage");
+            Assert.Equal(20, Xp());
+            Assert.Equal(1, GameManager.Instance.research.GetLevel(Research.StartingGold));
+            Assert.False(GameManager.Instance.research.GetBool(Research.UnlockMage));
+        }
+
+        [Fact]
+        public void RefundingReturnsTheLastLevelsCostAndRefundsNodesThatLoseTheirPathToTheTower()
+        {
+            using GameRun run = Profile.Load(data => data.research.SetLevel(Research.StartingGold, 2),
+                Research.UnlockArcher, Research.UnlockRanger, Research.UnlockKnight);
+            run.Do("rclick Node_UnlockArcher", "rclick Node_StartingGold", "rclick Node_Tower");
+            Assert.Equal(30 + 80 + 60, Xp());
+            ResearchData saved = SaveSystem.GetSaveData("profile1").research;
+            Assert.Equal(new[] { 0, 0, 1, 1, 1 }, new[] { Research.UnlockArcher, Research.UnlockRanger, Research.UnlockKnight, Research.StartingGold, Research.Tower }
+                .Select(research => saved.GetLevel(research)));
+        }
+
+        [Fact]
+        public void ATowerResearchBoughtRaisesItsLayerWhichFiresInTheNextRun()
+        {
+            using GameRun run = WithXp(90);
+            run.Do("wait 2", "click Node_TowerHealth", "wait 2", "click Node_UnlockTowerShot", "click Continue", "wait 1");
+            TowerLayer arrows = GameManager.Instance.tower.layers.Single(layer => layer.id == "arrows");
+            Assert.True(arrows.activeLayer);
+            RunTests.WaitUntil(run, () => GameManager.Instance.DamageBreakdown.Any(result => result.Dealer.TryGetTowerLayerType(out TowerLayerType type) && type == TowerLayerType.Arrow), 30);
+        }
+
+        [Fact]
+        public void ADamageResearchBoughtRaisesTheUnitsTooltipDamageAndItsDamageInTheFight()
+        {
+            using GameRun run = Profile.Load(data =>
+            {
+                data.research.AddCurrency(SkillPointTypeHelper.ToCurrencyType(SkillPointType.Knight), 1);
+                data.armyData.units.Add(DefenderType.Knight);
+            }, Research.UnlockKnight);
+            run.Do("wait 3", "click Node_KnightDamage", "click Army", "wait 1", "hover \"Drag Slot - Knight\"");
+            Assert.Contains("Name \"Damage\"\n          Amount \"222\"", run.Screen());
+
+            run.Do("hover", "click Skill Tree", "wait 1", "click Continue", "wait 1", "key Q");
+            Assert.Equal(222, DefenderManager.Instance.allDefenders.Single().damage);
+        }
+    }
+}
