@@ -79,5 +79,26 @@ namespace Game.Tests
             run.Do("hover", "click Skill Tree", "wait 1", "click Continue", "wait 1", "key Q");
             Assert.Equal(222, DefenderManager.Instance.allDefenders.Single().damage);
         }
+
+        [Fact]
+        public void ContinueOpensTheArmyWithNewsTheMapOnACompletedLevelElseTheBattle()
+        {
+            using (GameRun run = GameMenuTests.Load())
+            {
+                Assert.Contains("Continue [button]\n      Text \"Explore\"", run.Screen());
+                run.Do("click Continue", "wait 1");
+                Assert.Contains("Map Menu", run.Screen());
+            }
+            using (GameRun run = WithXp(30, Research.UnlockArcher))
+            {
+                run.Do("wait 2", "click Node_UnlockKnight", "wait 0.5");
+                Assert.Contains("Continue [button]\n      Text \"Army\"", run.Screen());
+                run.Do("click Continue", "wait 1", "click Dialog", "click Dialog", "hover \"Drag Slot - Knight\"", "hover", "click Skill Tree", "wait 1");
+                Assert.Contains("Continue [button]\n      Text \"Battle\"", run.Screen());
+                run.Do("click Continue", "wait 1");
+                Assert.Equal("A1", LevelManager.Instance.CurrentLevel.levelId);
+                Assert.True(GameManager.Instance.HasActiveRun);
+            }
+        }
     }
 }
