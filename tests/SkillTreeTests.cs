@@ -58,10 +58,12 @@ namespace Game.Tests
         [Fact]
         public void ATowerResearchBoughtRaisesItsLayerWhichFiresInTheNextRun()
         {
-            using GameRun run = WithXp(90);
+            using GameRun run = WithXp(90, Research.TowerShotDamage, Research.TowerShotSpeed);
             run.Do("wait 2", "click Node_TowerHealth", "wait 2", "click Node_UnlockTowerShot", "click Continue", "wait 1");
             TowerLayer arrows = GameManager.Instance.tower.layers.Single(layer => layer.id == "arrows");
             Assert.True(arrows.activeLayer);
+            Assert.Equal(100 + 300, arrows.damage);
+            Assert.Equal(1f / 1.5f, arrows.attackCooldown, 4);
             RunTests.WaitUntil(run, () => GameManager.Instance.DamageBreakdown.Any(result => result.Dealer.TryGetTowerLayerType(out TowerLayerType type) && type == TowerLayerType.Arrow), 30);
         }
 
@@ -77,7 +79,31 @@ namespace Game.Tests
             Assert.Contains("Name \"Damage\"\n          Amount \"222\"", run.Screen());
 
             run.Do("hover", "click Skill Tree", "wait 1", "click Continue", "wait 1", "key Q");
-            Assert.Equal(222, DefenderManager.Instance.allDefenders.Single().damage);
+            Defender knight = DefenderManager.Instance.allDefenders.Single();
+            Assert.Equal(222, knight.damage);
+            Assert.Equal(1.6f * 0.7f, knight.speed, 4);
+        }
+
+        [Fact]
+        public void FireExplosionAndTrapResearchScaleByLevel()
+        {
+            using var run = new GameRun();
+            var research = new ResearchData();
+            foreach (Research owned in new[] { Research.FireDamage, Research.FireDuration, Research.MageExplosionSize, Research.PopcornDamage,
+                         Research.SpikeTrapDamage, Research.SpikeTrapExtraUse })
+            {
+                research.SetLevel(owned, 2);
+            }
+            Assert.Equal(300, FireResearchApplicator.ResolveDamage(100, 1f, research, true));
+            Assert.Equal(100, FireResearchApplicator.ResolveDamage(100, 1f, research, false));
+            Assert.Equal(7f, FireResearchApplicator.ResolveDuration(3f, research, true));
+            Assert.Equal(2.6f, ExplosionResearchApplicator.ResolveFireballRange(2f, research, true), 4);
+            Assert.Equal(200, ExplosionResearchApplicator.ResolvePopcornDamage(100, 1f, research));
+
+            var trap = new GameObject("Spike Trap").AddComponent<Trap>();
+            TrapResearchApplicator.Apply(trap, research);
+            Assert.Equal(100 + 200, trap.AttackSource.Damage);
+            Assert.Equal(3, trap.MaxUses);
         }
 
         [Fact]

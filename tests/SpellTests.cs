@@ -14,7 +14,7 @@ namespace Game.Tests
             {
                 data.research.SetLevel(Research.SpellSlot, 2);
                 data.armyData.spells.AddRange(new[] { SpellType.ArrowSpell, SpellType.PoisonSpell, SpellType.FireSpell });
-            }, Research.ArrowSpell, Research.PoisonSpell, Research.FireSpell);
+            }, Research.ArrowSpell, Research.PoisonSpell, Research.FireSpell, Research.FireSpellStrength);
             run.Do("click Continue", "wait 2", "click Dialog", "wait 10");
             return run;
         }
@@ -36,8 +36,8 @@ namespace Game.Tests
 
             run.Do(PointAt(near), "key Alpha3", "wait 0.3");
             Assert.Equal(0, DamageBy(SpellType.FireSpell));
-            run.Do("wait 0.5");
-            Assert.True(near.currentHits > 0);
+            run.Do("wait 0.3");
+            Assert.Equal(Mathf.RoundToInt(75 * 1.5f), near.currentHits);
 
             run.Do(PointAt(far), "key Alpha2", "wait 0.7");
             Assert.True(far.MovementSpeed < far.speed);
@@ -79,8 +79,8 @@ namespace Game.Tests
             Assert.Equal(0, other.currentHits);
         }
 
-        /// <summary>A scout summoned near the tower while the spell aura research is owned (the composer picks that aura).</summary>
-        private static (GameRun, Defender) ScoutInAura(Research aura)
+        /// <summary>A scout summoned near the tower while that aura's research is owned (the composer picks that aura).</summary>
+        private static (GameRun, Defender) ScoutInAura(params Research[] aura)
         {
             GameRun run = Profile.Load(aura);
             run.Do("click Continue", "wait 8", "click \"Troop 1\"");
@@ -90,16 +90,15 @@ namespace Game.Tests
         [Fact]
         public void TheStrengthAuraRaisesDamageAndAttackSpeed()
         {
-            (GameRun run, Defender scout) = ScoutInAura(Research.StrengthAura);
+            (GameRun run, Defender scout) = ScoutInAura(Research.StrengthAura, Research.AuraAttackDamage);
             using (run)
             {
-                int hit = Mathf.RoundToInt(scout.damage * 1.4f);
+                int hit = Mathf.RoundToInt(scout.damage * 1.4f * 2f);
                 Func<long> dealt = () => GameManager.Instance.DamageBreakdown.Sum(result => result.Damage);
                 RunTests.WaitUntil(run, () => dealt() > 0, 10);
                 long first = dealt();
                 Assert.Contains($"DamageNumber(Clone) \"{hit}\"", run.Screen());
-                run.Do("wait 1");
-                Assert.True(dealt() - first >= 2 * hit);
+                RunTests.WaitUntil(run, () => dealt() > first, 0.5f);
             }
         }
 
