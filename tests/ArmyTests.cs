@@ -1,4 +1,5 @@
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -13,21 +14,30 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AUnitGoesIntoASlotByDragOrByClickAndLeadsTheNextRun()
+        public void OptionsGoIntoSlotsByDragOrByClickAndLeadTheNextRun()
         {
             using GameRun run = InArmyMenu(data =>
             {
                 data.research.SetLevel(Research.UnitSlot, 1);
                 data.armyData.units.Add(DefenderType.Scout);
-            }, Research.UnlockArcher, Research.UnlockKnight);
+            }, Research.UnlockArcher, Research.UnlockKnight, Research.ArrowSpell, Research.PoisonSpell, Research.UnlockTank, Research.HealAura);
             run.Do("drag \"Drag Slot - Archer\" \"Unit Dropoff Spot 2\"", "click \"Drag Slot - Knight\"", "click \"Unit Dropoff Spot 1\"",
-                "drag \"Drag Slot - Scout\" \"Unit Dropoff Spot 3\"", "hover \"Unit Dropoff Spot 1\"", "wait 0.5");
+                "drag \"Drag Slot - Scout\" \"Unit Dropoff Spot 3\"", "drag \"Drag Slot - Poison Cloud\" \"Spell Dropoff Spot 1\"",
+                "drag \"Drag Slot - Tank\" \"SpecialUnit Dropoff Spot 1\"", "click \"Drag Slot - Healing Aura\"", "click \"Aura Dropoff Spot 1\"",
+                "hover \"Unit Dropoff Spot 1\"", "wait 0.5");
             Assert.Contains("Unit Info\n      Name \"Knight\"", run.Screen());
-            Assert.Equal(new[] { DefenderType.Knight, DefenderType.Archer }, SaveSystem.GetSaveData("profile1").armyData.units);
+            ArmyData saved = SaveSystem.GetSaveData("profile1").armyData;
+            Assert.Equal(new[] { DefenderType.Knight, DefenderType.Archer }, saved.units);
+            Assert.Equal(new[] { SpellType.PoisonSpell }, saved.spells);
+            Assert.Equal(new[] { DefenderType.Tank }, saved.specialUnits);
+            Assert.Equal(AuraType.Heal, saved.aura);
 
             run.Do("hover", "click Skill Tree", "wait 1", "click Continue", "wait 1");
             Assert.Contains("Troop 1 [button]\n      Name \"KNIGHT\"", run.Screen());
             Assert.Contains("Troop 2 [button]\n      Name \"ARCHER\"", run.Screen());
+            Assert.Contains("Tank(Clone)", run.Screen());
+            Assert.Equal(SpellType.PoisonSpell, Object.FindObjectsByType<SpellIndicatorUI>(FindObjectsSortMode.None).Single(indicator => indicator.Definition != null).SpellType);
+            Assert.True(GameManager.Instance.healSpellAura.gameObject.activeSelf);
         }
 
         [Theory]
@@ -54,6 +64,7 @@ namespace Game.Tests
             using GameRun run = Profile.Load(data => data.research.AddCurrency(CurrencyType.XP, 80), Research.UnlockArcher);
             run.Do("wait 2", "click Node_UnlockKnight", "wait 1.5", "click Node_UnitSlot", "wait 0.5");
             Assert.Contains("Army Button [button]\n    Text \"Army\"\n    Alert \"!\"", run.Screen());
+            Assert.Contains("Unit Unlocked\n      Name \"Knight\"", run.Screen());
 
             run.Do("click Army", "wait 1", "click Dialog", "click Dialog");
             string screen = run.Screen();
