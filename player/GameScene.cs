@@ -332,8 +332,7 @@ namespace Player
             {
                 RectTransform indicator = Rect($"Spell {i}", bar.transform);
                 Set(indicator.gameObject.AddComponent<SpellIndicatorUI>(), "iconImage", Image("Icon", indicator));
-                Text("Key", indicator, i.ToString());
-                SpellCooldown(indicator);
+                SpellCooldown(indicator, i.ToString());
             }
 
             gameManager.strengthSpellAura = GameAssets.AuraObject("Strength Aura", AuraType.Strength, gameManager.baseObject.transform);
@@ -350,18 +349,18 @@ namespace Player
             laser.showWhenReadyEffect1 = Particles("Ready Glow 1", laserObject.transform);
             laser.showWhenReadyEffect2 = Particles("Ready Glow 2", laserObject.transform);
             laser.fireTrailEffect = Particles("Fire Trail", laserObject.transform);
-            RectTransform laserIndicator = Rect("Orbital Laser", bar.transform);
-            Text("Key", laserIndicator, "RMB");
-            Set(laser, "spellCooldown", SpellCooldown(laserIndicator));
+            Set(laser, "spellCooldown", SpellCooldown(Rect("Orbital Laser", hud), "RMB"));
             gameManager.orbitalLaser = laser;
         }
 
-        private static SpellCooldown SpellCooldown(Transform indicator)
+        /// <summary>A slot's cooldown circle with its key, both hidden while the slot holds nothing.</summary>
+        private static SpellCooldown SpellCooldown(Transform indicator, string key)
         {
             RectTransform rect = Rect("Cooldown", indicator);
             rect.gameObject.AddComponent<CanvasGroup>();
             var cooldown = rect.gameObject.AddComponent<SpellCooldown>();
             Set(cooldown, "radialLoadingBar1", Image("Fill", rect));
+            Text("Key", rect, key);
             return cooldown;
         }
 
