@@ -87,6 +87,20 @@ namespace Player
             Level a1 = AddLevel("A1", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             Level a2 = AddLevel("A2", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             a1.unlocksWhenCompleted.Add(a2);
+            AddInputIcons();
+        }
+
+        /// <summary>The input prompts' catalog, loaded by InputIconCatalog.Default from Resources: keyboard keys show their names.</summary>
+        private static void AddInputIcons()
+        {
+            var keyboard = ScriptableObject.CreateInstance<InputIconSet>();
+            ((List<InputIconSet.ControlPresentation>)Get(keyboard, "controls")).Add(new InputIconSet.ControlPresentation
+            {
+                controlPath = "<Keyboard>/space",
+                localizedName = Localized("input.key.space"),
+                fallbackText = "Space"
+            });
+            Runtime.RegisterResource("InputIconCatalog", Set(ScriptableObject.CreateInstance<InputIconCatalog>(), "keyboardMouse", keyboard));
         }
 
         private static Level AddLevel(string id, LevelMode mode, LevelBiome biome, params EnemyId[] enemies)

@@ -66,10 +66,14 @@ namespace Player
             fader.mainGameCamera = camera.gameObject;
             gameManager.screenFader = fader;
             gameManager.settingsUI = Settings();
+            SettingsMenu.Tabs(gameManager.settingsUI);
+            SettingsMenu.InputPrompts(gameManager.spawnUnitButtons);
+            camera.gameObject.AddComponent<SettingCamera>();
             gameManager.gameOverUI = GameOver();
             var intro = Add<IntroManager>("Intro");
             gameManager.introManager = intro;
             Dialog();
+            DebugTools();
         }
 
         private static Tower Tower(Transform parent)
@@ -138,6 +142,19 @@ namespace Player
             settings.mainMenuButton = Button("Main Menu", panel, "Main menu");
             settings.exitGameButton = Button("Exit Game", panel, "Exit");
             return settings;
+        }
+
+        /// <summary>The development build's tools (they turn themselves off otherwise): the console's spawn lists and the performance test's prefabs.</summary>
+        private static void DebugTools()
+        {
+            var console = Add<DebugConsole>("DebugConsole");
+            ((System.Collections.Generic.List<EnemyType>)Get(console, "consoleEnemies")).AddRange(GameAssets.EnemyTypes.Values);
+            ((System.Collections.Generic.List<Defender>)Get(console, "consoleDefenders")).AddRange(GameAssets.DefenderPrefabs.Values);
+            var test = Add<PerformanceTest>("PerformanceTest");
+            test.knightPrefab = GameAssets.DefenderPrefabs[DefenderType.Knight];
+            test.archerPrefab = GameAssets.DefenderPrefabs[DefenderType.Archer];
+            test.enemyPrefab = GameAssets.EnemyTypes[EnemyId.NormalGoblin].prefab.GetComponent<Enemy>();
+            test.enemyArcherPrefab = GameAssets.EnemyTypes[EnemyId.ArcherGoblin].prefab.GetComponent<Enemy>();
         }
 
         private static GameOverUI GameOver()

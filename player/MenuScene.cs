@@ -53,6 +53,7 @@ namespace Player
             Button sandbox = Button("Sandbox", canvas.transform, "Sandbox");
             sandbox.gameObject.AddComponent<SandboxModeButton>();
             Text("Version", canvas.transform).gameObject.AddComponent<VersionText>();
+            SettingsMenu.Menu(canvas.transform);
         }
 
         private static void SaveSlot(Transform parent, int index)

@@ -1,6 +1,8 @@
 using System;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -30,11 +32,18 @@ public sealed class LoadSaveButton : MonoBehaviour
     private void OnEnable()
     {
         button.onClick.AddListener(LoadSave);
+        LocalizationSettings.SelectedLocaleChanged += OnSelectedLocaleChanged;
     }
 
     private void OnDisable()
     {
         button.onClick.RemoveListener(LoadSave);
+        LocalizationSettings.SelectedLocaleChanged -= OnSelectedLocaleChanged;
+    }
+
+    private void OnSelectedLocaleChanged(Locale locale)
+    {
+        Refresh();
     }
 
     public void Refresh()
