@@ -18,7 +18,10 @@ namespace Game.Tests
 
         public GameRun(bool development = false, string dataPath = null)
         {
-            DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+            // One folder per test process, emptied for each fresh run: the game keeps its save folders in static fields
+            // set from the first run's path.
+            DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
+            if (dataPath == null && Directory.Exists(DataPath)) Directory.Delete(DataPath, true);
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", DataPath);
             Runtime.Reset();

@@ -9,7 +9,7 @@ namespace Game.Tests
         public void HighestPriorityTimeScaleWinsUntilItsSlowdownRunsOut()
         {
             using var run = new GameRun();
-            var time = new GameObject("Time").AddComponent<TimeManager>();
+            TimeManager time = TimeManager.Instance;
             time.SetTimeScale("pause", 0f, 10);
             time.SlowTime("slow", 0.5f, 0.25f, 20);
             run.Do("wait 0.2");
