@@ -73,7 +73,7 @@ namespace Player
             var intro = Add<IntroManager>("Intro");
             gameManager.introManager = intro;
             Dialog();
-            DebugTools();
+            DevelopmentTools.Build();
         }
 
         private static Tower Tower(Transform parent)
@@ -142,19 +142,6 @@ namespace Player
             settings.mainMenuButton = Button("Main Menu", panel, "Main menu");
             settings.exitGameButton = Button("Exit Game", panel, "Exit");
             return settings;
-        }
-
-        /// <summary>The development build's tools (they turn themselves off otherwise): the console's spawn lists and the performance test's prefabs.</summary>
-        private static void DebugTools()
-        {
-            var console = Add<DebugConsole>("DebugConsole");
-            ((System.Collections.Generic.List<EnemyType>)Get(console, "consoleEnemies")).AddRange(GameAssets.EnemyTypes.Values);
-            ((System.Collections.Generic.List<Defender>)Get(console, "consoleDefenders")).AddRange(GameAssets.DefenderPrefabs.Values);
-            var test = Add<PerformanceTest>("PerformanceTest");
-            test.knightPrefab = GameAssets.DefenderPrefabs[DefenderType.Knight];
-            test.archerPrefab = GameAssets.DefenderPrefabs[DefenderType.Archer];
-            test.enemyPrefab = GameAssets.EnemyTypes[EnemyId.NormalGoblin].prefab.GetComponent<Enemy>();
-            test.enemyArcherPrefab = GameAssets.EnemyTypes[EnemyId.ArcherGoblin].prefab.GetComponent<Enemy>();
         }
 
         private static GameOverUI GameOver()
