@@ -32,6 +32,7 @@ namespace Player
             cameraObject.tag = "MainCamera";
             var camera = cameraObject.AddComponent<Camera>();
             camera.orthographicSize = 7f;
+            cameraObject.AddComponent<SettingCamera>();
             var events = Go("EventSystem");
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();

@@ -68,7 +68,6 @@ namespace Player
             gameManager.settingsUI = Settings();
             SettingsMenu.Tabs(gameManager.settingsUI);
             SettingsMenu.InputPrompts(gameManager.spawnUnitButtons);
-            camera.gameObject.AddComponent<SettingCamera>();
             gameManager.gameOverUI = GameOver();
             var intro = Add<IntroManager>("Intro");
             gameManager.introManager = intro;
