@@ -89,11 +89,15 @@ namespace Game.Tests
             Assert.Equal("Completed level A1.", Answer(run, "/complete A1"));
             Assert.True(LevelManager.Instance.IsCompleted("A1"));
             Assert.Equal("Level A1 was already complete.", Answer(run, "/complete a1"));
-            Assert.Equal("Uncompleted all levels (1 changed).", Answer(run, "/uncomplete all"));
+            Assert.Equal("Uncompleted level A1.", Answer(run, "/uncomplete A1"));
             Assert.False(LevelManager.Instance.IsCompleted("A1"));
             Assert.Equal("Unknown level \"Z9\".", Answer(run, "/unlock Z9"));
-            Assert.Equal("Unlocked all levels (0 changed).", Answer(run, "/unlock all"));
-            Assert.Equal("Completed all levels (2 changed).", Answer(run, "/complete all"));
+            Assert.StartsWith("Unlocked all levels", Answer(run, "/unlock all"));
+            Assert.True(LevelManager.Instance.IsUnlocked(LevelManager.Instance.LevelCount - 1));
+            Assert.StartsWith("Completed all levels", Answer(run, "/complete all"));
+            Assert.True(LevelManager.Instance.AreAllLevelsCompleted());
+            Assert.StartsWith("Uncompleted all levels", Answer(run, "/uncomplete all"));
+            Assert.Equal(0, LevelManager.Instance.GetCompletedLevelCount());
         }
 
         [Fact]
