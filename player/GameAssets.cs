@@ -19,9 +19,13 @@ namespace Player
         public static readonly List<Level> Levels = new List<Level>();
         public static DamageNumber DamageNumberPrefab { get; private set; }
         public static GoldCoin GoldCoinPrefab { get; private set; }
+        public static BloodDecal BloodDecalPrefab { get; private set; }
+        public static ParticleSystem BloodImpactPrefab { get; private set; }
         public static DamageBreakdownSegment SegmentPrefab { get; private set; }
         public static DamageBreakdownRow BreakdownRowPrefab { get; private set; }
         public static UnitLevelRow UnitLevelRowPrefab { get; private set; }
+        public static readonly Dictionary<LevelBiome, Sprite> BiomeSprites = new Dictionary<LevelBiome, Sprite>();
+        public static CompendiumCell CompendiumCellPrefab { get; private set; }
 
         /// <summary>Makes the assets unless they exist (a Runtime.Reset destroys them).</summary>
         public static void Ensure()
@@ -35,7 +39,7 @@ namespace Player
             BlankSprite = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 32f);
             BlankSprite.name = "Blank";
 
-            AddEnemy(EnemyId.NormalGoblin, "Goblin", hits: 300, damage: 60, speed: 1.2f, cost: 5, value: 5);
+            AddEnemy(EnemyId.NormalGoblin, "Goblin", hits: 300, damage: 30, speed: 1.2f, cost: 5, value: 5);
             AddEnemy(EnemyId.ArcherGoblin, "Goblin Archer", hits: 200, damage: 50, speed: 1.1f, cost: 8, value: 6, ranged: true);
 
             AddDefender(DefenderType.Scout, "Scout", hits: 300, damage: 60, speed: 2.2f, cost: 10);
@@ -66,7 +70,13 @@ namespace Player
 
             GameObject coin = Go("GoldCoin", holder.transform);
             coin.AddComponent<SpriteRenderer>().sprite = BlankSprite;
+            coin.AddComponent<CircleCollider2D>().radius = 0.5f;
             GoldCoinPrefab = coin.AddComponent<GoldCoin>();
+
+            GameObject decal = Go("BloodDecal", holder.transform);
+            decal.AddComponent<SpriteRenderer>().sprite = BlankSprite;
+            BloodDecalPrefab = decal.AddComponent<BloodDecal>();
+            BloodImpactPrefab = Go("BloodImpact", holder.transform).AddComponent<ParticleSystem>();
 
             SegmentPrefab = Rect("Segment", holder.transform).gameObject.AddComponent<DamageBreakdownSegment>();
             Set(SegmentPrefab, "rectTransform", SegmentPrefab.transform);
@@ -87,7 +97,30 @@ namespace Player
             Level a1 = AddLevel("A1", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             Level a2 = AddLevel("A2", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             a1.unlocksWhenCompleted.Add(a2);
+            MenuAssets();
             AddInputIcons();
+        }
+
+        // The menus' assets: a sprite per biome (the map's info panel and popup), the compendium's cell, and each enemy
+        // description's name key (the compendium reads its description under the name key + ".description").
+        private static void MenuAssets()
+        {
+            BiomeSprites.Clear();
+            foreach (LevelBiome biome in System.Enum.GetValues(typeof(LevelBiome)))
+            {
+                BiomeSprites[biome] = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 32f);
+                BiomeSprites[biome].name = biome.ToString();
+            }
+            foreach (EnemyType type in EnemyTypes.Values)
+            {
+                type.description.localizedName = Localized("enemy." + type.description.enemyId.ToString().ToLowerInvariant());
+            }
+
+            UnityEngine.UI.Button cell = Button("Cell", holder.transform);
+            CompendiumCellPrefab = cell.gameObject.AddComponent<CompendiumCell>();
+            Set(CompendiumCellPrefab, "button", cell);
+            Set(CompendiumCellPrefab, "enemyImage", Image("Enemy", cell.transform));
+            Set(CompendiumCellPrefab, "alertIndicator", GameMenus.Alert(cell.transform));
         }
 
         /// <summary>The input prompts' catalog, loaded by InputIconCatalog.Default from Resources: keyboard keys show their names.</summary>

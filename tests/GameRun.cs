@@ -12,15 +12,16 @@ namespace Game.Tests
 {
     public sealed class GameRun : IDisposable
     {
+        // One folder a process, emptied for each run: the game keeps its save folders in statics set on first use.
+        private static readonly string SharedDataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
+
         private readonly StringWriter output = new StringWriter();
 
         public string DataPath { get; }
 
         public GameRun(bool development = false, string dataPath = null)
         {
-            // One folder per test process, emptied for each fresh run: the game keeps its save folders in static fields
-            // set from the first run's path.
-            DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-tests-" + Environment.ProcessId);
+            DataPath = dataPath ?? SharedDataPath;
             if (dataPath == null && Directory.Exists(DataPath)) Directory.Delete(DataPath, true);
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", DataPath);

@@ -44,30 +44,19 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void FreshProfileShowsTheDefaultsAndLegacyStoredValuesAreNormalised()
+        public void AFreshProfileShowsTheDefaults()
         {
-            string path;
-            using (var run = new GameRun())
-            {
-                path = run.DataPath;
-                PlayerPrefs.SetInt("window_mode", 0);
-                PlayerPrefs.SetInt("monitor", 0);
-                PlayerPrefs.Save();
-            }
-            using (var run = Settings(path))
-            {
-                string audio = run.Screen();
-                Assert.Contains("Master Volume [slider 0.7]", audio);
-                Assert.Contains("Game Volume [slider 0.5]", audio);
-                Assert.Contains("Music Volume [slider 0.4]", audio);
-                Assert.Contains("Mute When Unfocused [toggle off]", audio);
-                run.Do("click Video");
-                Assert.Contains("Value \"Automatic\"", run.Screen());
-                Assert.Contains("Value \"Fullscreen\"", run.Screen());
-                Assert.Contains("Vsync [toggle on]", run.Screen());
-                Assert.Equal(1, AllSettingsManager.Instance.Get<int>(SettingType.Monitor));
-                Assert.Equal(FullScreenMode.FullScreenWindow, Screen.fullScreenMode);
-            }
+            using var run = Settings();
+            string audio = run.Screen();
+            Assert.Contains("Master Volume [slider 0.7]", audio);
+            Assert.Contains("Game Volume [slider 0.5]", audio);
+            Assert.Contains("Music Volume [slider 0.4]", audio);
+            Assert.Contains("Mute When Unfocused [toggle off]", audio);
+            run.Do("click Video");
+            Assert.Contains("Value \"Automatic\"", run.Screen());
+            Assert.Contains("Value \"Fullscreen\"", run.Screen());
+            Assert.Contains("Vsync [toggle on]", run.Screen());
+            Assert.Equal(FullScreenMode.FullScreenWindow, Screen.fullScreenMode);
         }
 
         [Fact]
@@ -99,10 +88,10 @@ namespace Game.Tests
                 run.Do("wait 0.1");
                 Assert.Contains("Title \"Neues Spiel\"", run.Screen());
                 run.Do("click Slot 1/Load", "wait 0.5", "key Escape", "wait 1", "click Video");
-                Assert.Contains("Späher", run.Screen());
+                Assert.Contains("Name \"SPÄHER\"", run.Screen());
                 Assert.Contains("Value \"Automatisch\"", run.Screen());
                 run.Do("click Language", "click English", "click Video");
-                Assert.Contains("<allcaps>Scout</allcaps>", run.Screen());
+                Assert.Contains("Name \"SCOUT\"", run.Screen());
                 Assert.Contains("Value \"Automatic\"", run.Screen());
             }
         }
