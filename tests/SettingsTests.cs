@@ -44,6 +44,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void BloodOffStopsBloodDecals()
+        {
+            using GameRun run = RunTests.Saved(data => { });
+            run.Do("key Escape", "wait 1", "click Gameplay", "click Blood", "click Close", "wait 1", "key Q");
+            for (int i = 0; i < 40 && GameManager.Instance.DamageBreakdown.Count == 0; i++) run.Do("wait 0.5");
+            run.Do("wait 1");
+            Assert.Empty(Object.FindObjectsByType<BloodDecal>(FindObjectsSortMode.None));
+            run.Do("key Escape", "wait 1", "click Gameplay", "click Blood", "click Close", "wait 2");
+            Assert.NotEmpty(Object.FindObjectsByType<BloodDecal>(FindObjectsSortMode.None));
+        }
+
+        [Fact]
         public void AFreshProfileShowsTheDefaults()
         {
             using var run = Settings();
