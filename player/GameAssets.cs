@@ -26,6 +26,9 @@ namespace Player
         public static UnitLevelRow UnitLevelRowPrefab { get; private set; }
         public static readonly Dictionary<LevelBiome, Sprite> BiomeSprites = new Dictionary<LevelBiome, Sprite>();
         public static CompendiumCell CompendiumCellPrefab { get; private set; }
+        public static Level SandboxLevel { get; private set; }
+        public static CrownPickup CrownPrefab { get; private set; }
+        public static UnityEngine.UI.Button SandboxButtonPrefab { get; private set; }
 
         /// <summary>Makes the assets unless they exist (a Runtime.Reset destroys them).</summary>
         public static void Ensure()
@@ -98,6 +101,7 @@ namespace Player
             Level a2 = AddLevel("A2", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             a1.unlocksWhenCompleted.Add(a2);
             MenuAssets();
+            ModeLevels(a2);
         }
 
         // The menus' assets: a sprite per biome (the map's info panel and popup), the compendium's cell, and each enemy
@@ -120,6 +124,59 @@ namespace Player
             Set(CompendiumCellPrefab, "button", cell);
             Set(CompendiumCellPrefab, "enemyImage", Image("Enemy", cell.transform));
             Set(CompendiumCellPrefab, "alertIndicator", GameMenus.Alert(cell.transform));
+        }
+
+        // After A2, one level of each mode the game plays its own way, each unlocking the next: A3 Attack (the enemy
+        // base), A4 Both (king of the hill, won when its credits are spent and its enemies dead), A5 Rush with a boss,
+        // A6 Rush with a crowned boss, then the outro level G9. The sandbox level stands outside the campaign.
+        private static void ModeLevels(Level previous)
+        {
+            // Plain goblins stand in for the bosses until the unit roster's special enemies take these two places.
+            EnemyType boss = EnemyTypes[EnemyId.NormalGoblin];
+            EnemyType crownedBoss = CrownCarrier(EnemyTypes[EnemyId.NormalGoblin]);
+
+            Level attack = AddLevel("A3", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            attack.enemyBaseHealth = 20;
+            Level hill = AddLevel("A4", LevelMode.Both, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            hill.maxCredits = 60f;
+            hill.centerIdleRadiusRange = new Vector2(0.5f, 1.5f);
+            Level bossLevel = AddLevel("A5", LevelMode.Rush, LevelBiome.Swamp, EnemyId.NormalGoblin);
+            bossLevel.boss = boss;
+            bossLevel.maxCredits = 40f;
+            Level crownLevel = AddLevel("A6", LevelMode.Rush, LevelBiome.Swamp, EnemyId.NormalGoblin);
+            crownLevel.crownedBoss = crownedBoss;
+            crownLevel.maxCredits = 40f;
+            Level outro = AddLevel("G9", LevelMode.Rush, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            outro.boss = boss;
+            foreach (Level level in new[] { attack, hill, bossLevel, crownLevel, outro })
+            {
+                previous.unlocksWhenCompleted.Add(level);
+                previous = level;
+            }
+
+            SandboxLevel = AddLevel("Sandbox", LevelMode.Defend, LevelBiome.Swamp);
+            Levels.Remove(SandboxLevel);
+
+            GameObject crown = Prefab("Crown");
+            CrownPrefab = crown.AddComponent<CrownPickup>();
+            CrownPrefab.crownSpriteRenderer = crown.GetComponentInChildren<SpriteRenderer>(true);
+            CrownPrefab.clickParticles = crown.AddComponent<ParticleSystem>();
+
+            SandboxButtonPrefab = Button("Spawn", holder.transform, "");
+        }
+
+        // An enemy that carries the crown: a copy of the type's prefab that drops it.
+        private static EnemyType CrownCarrier(EnemyType type)
+        {
+            GameObject prefab = Object.Instantiate(type.prefab, holder.transform);
+            prefab.name = "Crowned " + type.name;
+            prefab.GetComponent<Enemy>().dropCurrency = CurrencyType.Crowns;
+            var carrier = ScriptableObject.CreateInstance<EnemyType>();
+            carrier.name = prefab.name;
+            carrier.description = type.description;
+            carrier.prefab = prefab;
+            carrier.cost = type.cost;
+            return carrier;
         }
 
         private static Level AddLevel(string id, LevelMode mode, LevelBiome biome, params EnemyId[] enemies)

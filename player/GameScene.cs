@@ -72,6 +72,73 @@ namespace Player
             gameManager.introManager = intro;
             Dialog();
             GameMenus.Build(fader, hud.transform);
+            Modes(gameManager, hud);
+            Sandbox(hud);
+        }
+
+        // What the level modes need: the enemy base of Attack levels, the capture of the centre (0,0) in king of the hill
+        // levels, the boss countdown, the crown a crowned boss drops, the win's fireworks.
+        private static void Modes(GameManager gameManager, Canvas hud)
+        {
+            var enemyBase = Add<Base>("Enemy Base");
+            enemyBase.faction = UnitFaction.Enemy;
+            enemyBase.gameObject.AddComponent<SpriteRenderer>().sprite = GameAssets.BlankSprite;
+            enemyBase.gameObject.AddComponent<CircleCollider2D>().radius = 1f;
+            gameManager.enemyBaseObject = enemyBase;
+
+            Slider capture = Slider("Capture", hud.transform);
+            Set(gameManager.kingOfTheHillManager, "captureSlider", capture);
+            Set(gameManager.kingOfTheHillManager, "captureText", Text("Captured", capture.transform));
+
+            gameManager.bossSpawner.secondsUntilSpawn = 60f;
+            var bossSlider = Slider("Boss", hud.transform).gameObject.AddComponent<BossSpawnSlider>();
+            Set(bossSlider, "bossSpawner", gameManager.bossSpawner);
+            Set(bossSlider, "countdownText", Text("Countdown", bossSlider.transform));
+            Set(bossSlider, "bossNameText", Text("Boss Name", bossSlider.transform));
+            Set(bossSlider, "skullIcon", Image("Skull", bossSlider.transform));
+
+            gameManager.crownPrefab = GameAssets.CrownPrefab;
+            gameManager.confettiParticles = Add<ParticleSystem>("Confetti");
+            gameManager.fireworksParticles = Add<ParticleSystem>("Fireworks");
+        }
+
+        // The sandbox: its manager (started by the menu's sandbox button) and its panel of spawn buttons and sliders.
+        private static void Sandbox(Canvas hud)
+        {
+            var manager = Add<SandboxModeManager>("SandboxModeManager");
+            Set(manager, "sandboxLevel", GameAssets.SandboxLevel);
+            Set(manager, "canvasToDisable", hud);
+
+            var ui = Add<SandboxModeUI>("SandboxModeUI");
+            Canvas canvas = Canvas("Sandbox", 8, ui.transform);
+            Set(ui, "sandboxManager", manager);
+            Set(ui, "canvasObject", canvas.gameObject);
+            Set(ui, "canvasGroup", canvas.gameObject.AddComponent<CanvasGroup>());
+            Set(ui, "enemyButtonParent", Rect("Enemies", canvas.transform));
+            Set(ui, "defenderButtonParent", Rect("Defenders", canvas.transform));
+            Set(ui, "buttonPrefab", GameAssets.SandboxButtonPrefab);
+            Set(ui, "clearAllButton", Button("Clear", canvas.transform, "Clear all"));
+            Slider speed = Slider("Game Speed", canvas.transform);
+            speed.maxValue = 4f;
+            Set(ui, "gameSpeedSlider", speed);
+            Set(ui, "difficultySlider", Slider("Difficulty", canvas.transform));
+            Slider enemies = Slider("Enemy Count", canvas.transform);
+            Set(ui, "enemyAmountSlider", enemies);
+            Set(ui, "enemyAmountText", Text("Amount", enemies.transform));
+            Slider defenders = Slider("Defender Count", canvas.transform);
+            Set(ui, "defenderAmountSlider", defenders);
+            Set(ui, "defenderAmountText", Text("Amount", defenders.transform));
+            Set(ui, "totalEnemyAmount", Text("Enemy Total", canvas.transform));
+            Set(ui, "totalDefenderAmount", Text("Defender Total", canvas.transform));
+        }
+
+        // A slider 99 units wide, centred on its parent: a drag to x picks the point (x + 49.5) / 99 along its range.
+        private static Slider Slider(string name, Transform parent)
+        {
+            RectTransform rect = Rect(name, parent);
+            rect.sizeDelta = new Vector2(99f, 20f);
+            rect.gameObject.AddComponent<Image>();
+            return rect.gameObject.AddComponent<Slider>();
         }
 
         private static void Blood(GameObject managers)

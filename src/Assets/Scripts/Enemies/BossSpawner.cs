@@ -15,6 +15,7 @@ public class BossSpawner : MonoBehaviour
     private readonly HashSet<Enemy> defeatedBosses = new HashSet<Enemy>();
     private Enemy crownedBoss;
     private float elapsedSeconds;
+    private bool defeatReported;
 
     public event Action Initialized;
 
@@ -33,6 +34,7 @@ public class BossSpawner : MonoBehaviour
     {
         elapsedSeconds = 0f;
         BossSpawned = false;
+        defeatReported = false;
         CrownedBossDefeated = false;
         crownedBoss = null;
         spawnedBosses.Clear();
@@ -43,6 +45,13 @@ public class BossSpawner : MonoBehaviour
 
     private void Update()
     {
+        // Once the last boss is down and its crown (if any) collected, the GameManager ends the level.
+        if (AllBossesDefeated && !defeatReported && !GameManager.Instance.HasActiveCrownPickup())
+        {
+            defeatReported = true;
+            GameManager.Instance.AllBossesDefeated();
+        }
+
         if (BossSpawned
             || elapsedSeconds >= secondsUntilSpawn
             || GameManager.Instance == null
