@@ -1,0 +1,145 @@
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The level modes, each reached through a save (made by the game's SaveSystem) that selects the level, loaded from
+    // the menu's first slot; the save gives 320 starting gold, and idle mode summons the troops.
+    public class ModeTests
+    {
+        private static GameRun Play(string levelId) => RunTests.Saved(save =>
+        {
+            save.progress.SetUnlocked(levelId);
+            save.progress.SelectedLevelId = levelId;
+            save.research.SetLevel(Research.StartingGold, 30);
+        });
+
+        private static ProgressData Progress => SaveSystem.GetSaveData("profile1").progress;
+
+        [Fact]
+        public void DestroyingTheEnemyBaseWinsTheAttackLevelAndUnlocksTheNext()
+        {
+            using var run = Play("A3");
+            Assert.Contains("Tower HP \"20/20\"", run.Screen());
+            run.Do("click Idle Mode", "wait 15");
+            Assert.Contains("Tower HP \"0/20\"", run.Screen());
+            run.Do("click End Run", "wait 3");
+            Assert.Contains("Victory!", run.Screen());
+            Assert.True(Progress.IsCompleted("A3"));
+            Assert.True(Progress.IsUnlocked("A4"));
+            Assert.False(Progress.IsUnlocked("A5"));
+            Assert.Equal(125f, Progress.DynamicDifficulty);
+        }
+
+        [Fact]
+        public void HoldingTheHillUntilItsCreditsAreSpentWinsIt()
+        {
+            using var run = Play("A4");
+            run.Do("wait 2", "click Dialog", "click Idle Mode", "wait 30");
+            Assert.Contains("Captured \"0%\"", run.Screen());
+            run.Do("wait 20");
+            Assert.Contains("Victory!", run.Screen());
+            Assert.True(Progress.IsCompleted("A4"));
+        }
+
+        [Fact]
+        public void LosingTheHillCompletesNothingAndTheLaterWinCountsBothAttempts()
+        {
+            string dataPath;
+            using (var run = Play("A4"))
+            {
+                run.Do("wait 2", "click Dialog", "wait 15");
+                Assert.Matches("Captured \"[1-9][0-9]%\"", run.Screen());
+                Assert.DoesNotContain("Defeat", run.Screen());
+                run.Do("wait 20");
+                Assert.Contains("Defeat", run.Screen());
+                dataPath = run.DataPath;
+            }
+            Assert.False(Progress.IsCompleted("A4"));
+            Assert.Equal(100f, Progress.DynamicDifficulty);
+
+            using (var run = new GameRun(dataPath: dataPath))
+            {
+                run.Do("click Slot 1/Load", "wait 1", "click Idle Mode", "wait 50");
+                Assert.Contains("Victory!", run.Screen());
+            }
+            Assert.Equal(2, Progress.GetAttemptCount("A4"));
+            Assert.Equal(112.5f, Progress.DynamicDifficulty);
+            Assert.True(Progress.TryGetLockedDifficulty("A4", out float locked) && locked == 100f);
+        }
+
+        [Fact]
+        public void BossLevelCountsDownToItsBossAndEndsAfterItsDefeat()
+        {
+            using var run = Play("A5");
+            run.Do("click Idle Mode", "wait 30");
+            Assert.Matches("Boss \\[slider 0.52\\]\\s+Countdown \"28.98\"", run.Screen());
+            run.Do("wait 39");
+            Assert.Matches("End Run \\[button\\][\\s\\S]+Boss Name \"Goblin\"", run.Screen());
+            Assert.DoesNotContain("Victory!", run.Screen());
+            run.Do("wait 10");
+            Assert.Contains("Victory!", run.Screen());
+            Assert.True(Progress.IsCompleted("A5"));
+        }
+
+        [Fact]
+        public void ThreeClicksOnTheCrownedBossCrownCompleteTheLevelAndEarnACrown()
+        {
+            using var run = Play("A6");
+            run.Do("click Idle Mode", "wait 70", "click Crown(Clone)", "click Crown(Clone)");
+            Assert.DoesNotContain("End Run", run.Screen());
+            run.Do("click Crown(Clone)", "wait 1");
+            Assert.Contains("End Run [button]", run.Screen());
+            Assert.True(Progress.IsCompleted("A6"));
+            run.Do("wait 10");
+            Assert.Contains("+1 Crowns", run.Screen());
+            Assert.Equal(1, SaveSystem.GetSaveData("profile1").research.GetCurrency(CurrencyType.Crowns));
+        }
+
+        [Fact]
+        public void SandboxOpensWithoutSavesOrWaves()
+        {
+            using var run = new GameRun();
+            run.Do("click Sandbox", "wait 10");
+            Assert.Contains("Enemy Total \"0\"", run.Screen());
+            Assert.False(Directory.Exists(Path.Combine(run.DataPath, "Saves")));
+        }
+
+        [Fact]
+        public void SandboxPanelSpawnsTheCountedUnitsAndF8TogglesIt()
+        {
+            using var run = new GameRun();
+            run.Do("click Sandbox", "wait 1", "key F8", "wait 1");
+            Assert.DoesNotContain("Enemy Total", run.Screen());
+            run.Do("key F8", "wait 1", "drag \"Enemy Count\" -45.5,0", "click Enemies/Spawn(Clone)", "click Defenders/Spawn(Clone)");
+            Assert.Contains("Enemy Total \"5\"", run.Screen());
+            Assert.Contains("Defender Total \"1\"", run.Screen());
+        }
+
+        [Fact]
+        public void SandboxHidesUnitsThePlayerHasNotUnlocked()
+        {
+            using var run = new GameRun();
+            var player = new PlayerData();
+            player.RecordUnlockedUnit(DefenderType.Knight, 1);
+            PlayerSaveSystem.Save(player);
+            run.Do("click Sandbox", "wait 1");
+            Assert.Matches("\\[button\\]\\s+Text \"Knight\"", run.Screen());
+            Assert.Matches("\\[button, not interactable\\]\\s+Text \"\\?\\?\\?\"", run.Screen());
+            Assert.DoesNotContain("Text \"Mage\"", run.Screen());
+        }
+
+        [Fact]
+        public void SandboxSlidersSetSpeedAndStrengthAndClearRemovesAll()
+        {
+            using var run = new GameRun();
+            run.Do("click Sandbox", "wait 1", "drag \"Game Speed\" 0,0", "drag Difficulty 49.5,0", "click Enemies/Spawn(Clone)", "click Defenders/Spawn(Clone)");
+            Assert.Equal(2f, Time.timeScale);
+            Assert.Equal(30000, UnityEngine.Object.FindFirstObjectByType<Enemy>().maxHits);
+            run.Do("click Clear", "wait 0.5");
+            Assert.Contains("Enemy Total \"0\"", run.Screen());
+            Assert.Contains("Defender Total \"0\"", run.Screen());
+        }
+    }
+}
