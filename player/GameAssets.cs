@@ -127,8 +127,10 @@ namespace Player
         }
 
         // After A2, one level of each mode the game plays its own way, each unlocking the next: A3 Attack (the enemy
-        // base), A4 Both (king of the hill, won when its credits are spent and its enemies dead), A5 Rush with a boss,
-        // A6 Rush with a crowned boss, then the outro level G9. The sandbox level stands outside the campaign.
+        // base), A4 Both (king of the hill, won when its credits are spent and its enemies dead), A5 Attack with a boss,
+        // A6 Attack with a crowned boss (their bases hold out long: the bosses decide them), then the outro level G9. The sandbox level stands outside the campaign.
+        private const int BossLevelBaseHealth = 1000;
+
         private static void ModeLevels(Level previous)
         {
             // Plain goblins stand in for the bosses until the unit roster's special enemies take these two places.
@@ -140,14 +142,17 @@ namespace Player
             Level hill = AddLevel("A4", LevelMode.Both, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             hill.maxCredits = 60f;
             hill.centerIdleRadiusRange = new Vector2(0.5f, 1.5f);
-            Level bossLevel = AddLevel("A5", LevelMode.Rush, LevelBiome.Swamp, EnemyId.NormalGoblin);
+            Level bossLevel = AddLevel("A5", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin);
             bossLevel.boss = boss;
+            bossLevel.enemyBaseHealth = BossLevelBaseHealth;
             bossLevel.maxCredits = 40f;
-            Level crownLevel = AddLevel("A6", LevelMode.Rush, LevelBiome.Swamp, EnemyId.NormalGoblin);
+            Level crownLevel = AddLevel("A6", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin);
             crownLevel.crownedBoss = crownedBoss;
+            crownLevel.enemyBaseHealth = BossLevelBaseHealth;
             crownLevel.maxCredits = 40f;
-            Level outro = AddLevel("G9", LevelMode.Rush, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            Level outro = AddLevel("G9", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             outro.boss = boss;
+            outro.enemyBaseHealth = BossLevelBaseHealth;
             foreach (Level level in new[] { attack, hill, bossLevel, crownLevel, outro })
             {
                 previous.unlocksWhenCompleted.Add(level);

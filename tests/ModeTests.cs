@@ -75,7 +75,7 @@ namespace Game.Tests
             using var run = Play("A5");
             run.Do("click Idle Mode", "wait 30");
             Assert.Matches("Boss \\[slider 0.52\\]\\s+Countdown \"28.98\"", run.Screen());
-            run.Do("wait 39");
+            run.Do("wait 31");
             Assert.Matches("End Run \\[button\\][\\s\\S]+Boss Name \"Goblin\"", run.Screen());
             Assert.DoesNotContain("Victory!", run.Screen());
             run.Do("wait 10");

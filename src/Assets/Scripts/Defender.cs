@@ -789,7 +789,7 @@ public class Defender : FactionUnit
     {
         enemyBase = null;
 
-        if (GameManager.Instance == null || GameManager.Instance.GetCurrentLevelMode() != LevelMode.Attack)
+        if (GameManager.Instance == null || GameManager.Instance.GetCurrentLevelMode() != LevelMode.Rush)
             return false;
 
         if (!GameManager.Instance.TryGetBaseTarget(Faction, out Damagable baseTarget)

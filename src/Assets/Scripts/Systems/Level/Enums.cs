@@ -27,10 +27,11 @@ public enum LevelScore {
 }
 public enum LevelMode {
     Defend = 0,
+    // The enemy has a base for the defenders to take (GameManager calls it Attack, Defender's targeting Rush).
     Attack = 1,
+    Rush = Attack,
     Both = 2,
-    Rush = 3,
-    Protect = 4,
+    Protect = 3,
 }
 public enum LevelBiome {
     Swamp = 0,
