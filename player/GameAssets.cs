@@ -288,7 +288,7 @@ namespace Player
             Set(definition, "startingTroopCost", cost);
             DefenderDefinitions[type] = definition;
         }
-    
+
         // ----- the skill tree: its data file, a node and a connection line -----
 
         public static TextAsset SkillTreeCsv { get; private set; }
@@ -338,7 +338,7 @@ namespace Player
             }
             throw new System.IO.FileNotFoundException("src/Data/" + name);
         }
-    
+
         // ----- the army: spells and auras to choose, the composer's slots, unit tooltips and skill point rows -----
 
         public static readonly List<SpellDefinition> SpellDefinitions = new List<SpellDefinition>();

@@ -271,7 +271,7 @@ namespace Player
             Set(menu, "startHidden", true);
             canvas.gameObject.AddComponent<DialogManager>();
         }
-    
+
         // ----- the skill tree: its camera (the fader's skill tree camera), the tree shown with the menu, the menu's content -----
 
         private static void SkillTree(ScreenFader fader, GameManager gameManager)
@@ -340,7 +340,7 @@ namespace Player
             Set(unlocked, "image", Image("Icon", unlocked.transform));
             Set(unlocked, "nameText", Text("Name", unlocked.transform));
         }
-    
+
         // ----- the army: the composer's spells and auras, knight logic, the HUD's unit counts and the army menu's content -----
 
         private static void Army(GameManager gameManager, Transform hud)
@@ -392,7 +392,7 @@ namespace Player
             Set(info, "statPanel", stats);
             return info;
         }
-    
+
         // ----- spells: the spell bar, the base's spell auras and the orbital laser that follows the cursor -----
 
         private static void Spells(GameManager gameManager, Transform hud)
