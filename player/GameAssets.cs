@@ -29,6 +29,7 @@ namespace Player
         public static Level SandboxLevel { get; private set; }
         public static CrownPickup CrownPrefab { get; private set; }
         public static UnityEngine.UI.Button SandboxButtonPrefab { get; private set; }
+        public static GameObject RingCrownPrefab { get; private set; }
 
         /// <summary>Makes the assets unless they exist (a Runtime.Reset destroys them).</summary>
         public static void Ensure()
@@ -103,6 +104,14 @@ namespace Player
             MenuAssets();
             ModeLevels(a2);
             AddInputIcons();
+            OutroAssets();
+        }
+
+        // The crown the outro's ring is made of: a sprite.
+        private static void OutroAssets()
+        {
+            RingCrownPrefab = Go("Ring Crown", holder.transform);
+            RingCrownPrefab.AddComponent<SpriteRenderer>().sprite = BlankSprite;
         }
 
         // The menus' assets: a sprite per biome (the map's info panel and popup), the compendium's cell, and each enemy

@@ -77,6 +77,7 @@ namespace Player
             Modes(gameManager, hud);
             Sandbox(hud);
             DevelopmentTools.Build();
+            GameOutro.Build(gameManager);
         }
 
         // What the level modes need: the enemy base of Attack levels, the capture of the centre (0,0) in king of the hill

@@ -8,7 +8,7 @@ namespace Game.Tests
     // the menu's first slot; the save gives 320 starting gold, and idle mode summons the troops.
     public class ModeTests
     {
-        private static GameRun Play(string levelId) => RunTests.Saved(save =>
+        internal static GameRun Play(string levelId) => RunTests.Saved(save =>
         {
             save.progress.SetUnlocked(levelId);
             save.progress.SelectedLevelId = levelId;
