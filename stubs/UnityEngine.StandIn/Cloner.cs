@@ -112,6 +112,8 @@ namespace UnityEngine.StandIn
 
         private static object Copy(object value, Type declared, Dictionary<Object, Object> map)
         {
+            // A copied event is never null and keeps none of the runtime listeners.
+            if (typeof(UnityEventBase).IsAssignableFrom(declared)) return Activator.CreateInstance(value?.GetType() ?? declared, true);
             if (value == null) return null;
             if (value is Object o)
             {
@@ -120,7 +122,7 @@ namespace UnityEngine.StandIn
             }
             Type type = value.GetType();
             if (type.IsPrimitive || type.IsEnum || value is string || value is decimal) return value;
-            if (value is Delegate || value is UnityEventBase) return NotCopied;
+            if (value is Delegate) return NotCopied;
             if (type.IsArray)
             {
                 var array = (Array)value;

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Resources: Load returns what the player registered under a path (StandIn.Runtime.RegisterResource);
-// FindObjectsOfTypeAll lists every live object of a type, prefabs and assets included.
+// FindObjectsOfTypeAll lists every live object of a type, prefabs and assets included; EntityIdToObject finds a live object by id.
 using System;
 using System.Collections.Generic;
 using UnityEngine.StandIn;
@@ -19,6 +19,8 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Runtime.FindAllObjects<T>().ToArray();
+
+        public static Object EntityIdToObject(EntityId entityId) => Runtime.FindAllObjects<Object>().Find(o => o.GetEntityId() == entityId);
 
         public static AsyncOperation UnloadUnusedAssets()
         {
