@@ -203,7 +203,7 @@ public class ExplosionManager : MonoBehaviour
     IEnumerator TriggerDelayedFireballExplosion(Vector3 impactPosition, int directHitDamage, Vector2 fallbackHitDirection, float delay, AttackInformation attackInformation, bool fromCascade = false)
     {
         yield return new WaitForSeconds(delay);
-        TriggerFireballExplosion(null, impactPosition, directHitDamage, fallbackHitDirection, attackInformation, fromCascade); // Pass null primaryTarget
+        TriggerFireballExplosion(null, UnitFaction.Enemy, impactPosition, directHitDamage, fallbackHitDirection, attackInformation, fromCascade, false); // Pass null primaryTarget
     }
 
     static bool IsMageAttack(AttackInformation attackInformation)
