@@ -163,6 +163,7 @@ public abstract class Unit : MonoBehaviour, Damagable
     private float activePoisonMaxHealthDamagePerTick = 0.01f;
     private int activePoisonDamageCapPerTick = int.MaxValue;
     private Coroutine poisonTickCoroutine;
+    private bool applyingPoisonTick;
 
     private Coroutine knockbackCoroutine;
     private Coroutine damageFlashCoroutine;
@@ -968,7 +969,9 @@ public abstract class Unit : MonoBehaviour, Damagable
                 false,
                 activePoisonAttackInformation.DamageDealer,
                 activePoisonAttackInformation.SourceEntityId);
+            applyingPoisonTick = true;
             TakeDamage(poisonDamage, Vector2.zero, AttackType.Normal, 0.2f, poisonInfo);
+            applyingPoisonTick = false;
         }
         activePoisonAttackInformation = null;
         poisonTickCoroutine = null;
@@ -978,7 +981,7 @@ public abstract class Unit : MonoBehaviour, Damagable
         float maxHealthDamagePerTick = 0.01f,
         int damageCapPerTick = int.MaxValue)
     {
-        if (!IsAlive() || !AttackHasDamageType(attackInformation, DamageType.Poison))
+        if (!IsAlive() || applyingPoisonTick || !AttackHasDamageType(attackInformation, DamageType.Poison))
             return false;
 
         activePoisonAttackInformation = attackInformation;
