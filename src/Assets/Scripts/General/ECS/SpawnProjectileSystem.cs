@@ -418,15 +418,22 @@ public partial class SpawnProjectileSystem : SystemBase
     private static bool TryGetTargetDamagable(ProjectileData data, out Damagable target)
     {
         target = null;
-        return EntityGameObjectMapper.TryGetGameObject(data.targetGameObjectInstanceID, out GameObject targetObject)
-            && targetObject != null
+        GameObject targetObject = FindTarget(data.targetGameObjectInstanceID);
+        return targetObject != null
             && targetObject.TryGetComponent(out target)
             && target.IsAlive();
     }
 
+    // Units, bases and traps register with the mapper; any other target (a cursed king's hand) is found by its id.
+    private static GameObject FindTarget(EntityId id)
+    {
+        return EntityGameObjectMapper.TryGetGameObject(id, out GameObject target) ? target : Resources.EntityIdToObject(id) as GameObject;
+    }
+
     private bool TryGetTargetPosition(ProjectileData data, out float3 position)
     {
-        if (EntityGameObjectMapper.TryGetGameObject(data.targetGameObjectInstanceID, out GameObject targetObject) && targetObject != null)
+        GameObject targetObject = FindTarget(data.targetGameObjectInstanceID);
+        if (targetObject != null)
         {
             position = targetObject.transform.position;
             return true;
