@@ -8,7 +8,7 @@ using static Player.Build;
 
 namespace Player
 {
-    public static class GameAssets
+    public static partial class GameAssets
     {
         private static GameObject holder;
 
@@ -43,30 +43,7 @@ namespace Player
             BlankSprite = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 32f);
             BlankSprite.name = "Blank";
 
-            AddEnemy(EnemyId.NormalGoblin, "Goblin", hits: 300, damage: 30, speed: 1.2f, cost: 5, value: 5);
-            AddEnemy(EnemyId.ArcherGoblin, "Goblin Archer", hits: 200, damage: 50, speed: 1.1f, cost: 8, value: 6, ranged: true);
-
-            AddDefender(DefenderType.Scout, "Scout", hits: 300, damage: 60, speed: 2.2f, cost: 10);
-            AddDefender(DefenderType.Knight, "Knight", hits: 600, damage: 120, speed: 1.6f, cost: 10);
-            AddDefender(DefenderType.GoldenKnight, "Golden Knight", hits: 900, damage: 180, speed: 1.6f, cost: 10);
-            AddDefender(DefenderType.ShadowKnight, "Shadow Knight", hits: 700, damage: 160, speed: 1.8f, cost: 20);
-            AddDefender(DefenderType.Paladin, "Paladin", hits: 900, damage: 140, speed: 1.4f, cost: 25);
-            AddDefender(DefenderType.Swordsman, "Swordsman", hits: 500, damage: 110, speed: 1.7f, cost: 12);
-            AddDefender(DefenderType.Pikeman, "Pikeman", hits: 500, damage: 100, speed: 1.5f, cost: 15);
-            AddDefender(DefenderType.Tank, "Tank", hits: 2500, damage: 150, speed: 1.0f, cost: 40);
-            AddDefender(DefenderType.Necrospawn, "Necrospawn", hits: 250, damage: 60, speed: 1.6f, cost: 5);
-            AddDefender(DefenderType.Archer, "Archer", hits: 300, damage: 80, speed: 1.5f, cost: 15, ranged: true);
-            AddDefender(DefenderType.FireArcher, "Fire Archer", hits: 300, damage: 80, speed: 1.5f, cost: 20, ranged: true);
-            AddDefender(DefenderType.Ranger, "Ranger", hits: 300, damage: 90, speed: 1.6f, cost: 20, ranged: true);
-            AddDefender(DefenderType.Crossbow, "Crossbowman", hits: 350, damage: 140, speed: 1.3f, cost: 25, ranged: true);
-            AddDefender(DefenderType.Mage, "Mage", hits: 250, damage: 120, speed: 1.3f, cost: 25, ranged: true);
-            AddDefender(DefenderType.Pyromancer, "Pyromancer", hits: 300, damage: 100, speed: 1.3f, cost: 30, ranged: true);
-            AddDefender(DefenderType.Healer, "Healer", hits: 300, damage: 60, speed: 1.4f, cost: 20, ranged: true);
-            AddDefender(DefenderType.Necromancer, "Necromancer", hits: 300, damage: 70, speed: 1.3f, cost: 30, ranged: true);
-            AddDefender(DefenderType.ElectroMage, "Electro Mage", hits: 300, damage: 90, speed: 1.3f, cost: 30, ranged: true);
-            AddDefender(DefenderType.Ballista, "Ballista", hits: 800, damage: 250, speed: 0.8f, cost: 40, ranged: true);
-            AddDefender(DefenderType.Trapper, "Trapper", hits: 300, damage: 60, speed: 1.5f, cost: 20, ranged: true);
-            AddDefender(DefenderType.Banner, "Banner", hits: 600, damage: 40, speed: 1.2f, cost: 30);
+            Units();
 
             GameObject number = Go("DamageNumber", holder.transform);
             DamageNumberPrefab = number.AddComponent<DamageNumber>();
@@ -233,23 +210,7 @@ namespace Player
             return go;
         }
 
-        private static void Attack(GameObject go, Unit unit, bool ranged)
-        {
-            unit.spriteRenderer = go.GetComponentInChildren<SpriteRenderer>(true);
-            if (!ranged)
-            {
-                go.AddComponent<MeleeUnitAttack>();
-                return;
-            }
-            unit.attackRange = 5f;
-            unit.maxAttackDistance = 6f;
-            var spawner = go.AddComponent<ProjectileSpawner>();
-            var attack = go.AddComponent<ProjectileUnitAttack>();
-            attack.projectileSpawner = spawner;
-            attack.maxRange = 5f;
-        }
-
-        private static void AddEnemy(EnemyId id, string name, int hits, int damage, float speed, int cost, int value, bool ranged = false)
+        private static Enemy AddEnemy(EnemyId id, string name, int hits, int damage, float speed, int cost, int value)
         {
             GameObject go = Prefab(name);
             var enemy = go.AddComponent<Enemy>();
@@ -257,7 +218,7 @@ namespace Player
             enemy.damage = damage;
             enemy.speed = speed;
             enemy.baseValue = value;
-            Attack(go, enemy, ranged);
+            enemy.spriteRenderer = go.GetComponentInChildren<SpriteRenderer>(true);
 
             var description = ScriptableObject.CreateInstance<EnemyDescription>();
             description.name = name;
@@ -271,9 +232,10 @@ namespace Player
             type.prefab = go;
             type.cost = cost;
             EnemyTypes[id] = type;
+            return enemy;
         }
 
-        private static void AddDefender(DefenderType type, string name, int hits, int damage, float speed, int cost, bool ranged = false)
+        private static Defender AddDefender(DefenderType type, string name, int hits, int damage, float speed, int cost)
         {
             GameObject go = Prefab(name);
             var defender = go.AddComponent<Defender>();
@@ -281,7 +243,7 @@ namespace Player
             defender.maxHits = hits;
             defender.damage = damage;
             defender.speed = speed;
-            Attack(go, defender, ranged);
+            defender.spriteRenderer = go.GetComponentInChildren<SpriteRenderer>(true);
             DefenderPrefabs[type] = defender;
 
             var definition = ScriptableObject.CreateInstance<DefenderDefinition>();
@@ -294,6 +256,7 @@ namespace Player
                 : LocalizationHelper.UnitNamePrefix + type.ToString().ToLowerInvariant());
             Set(definition, "startingTroopCost", cost);
             DefenderDefinitions[type] = definition;
+            return defender;
         }
     }
 }

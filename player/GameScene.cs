@@ -28,6 +28,7 @@ namespace Player
             }
             managers.AddComponent<ExplosionManager>();
             managers.AddComponent<FlameManager>();
+            UnitEffects(managers);
             Set(managers.AddComponent<DamageNumberSpawner>(), "damageNumberPrefab", GameAssets.DamageNumberPrefab);
             var coinPool = managers.AddComponent<GoldCoinPool>();
             coinPool.goldCoinPrefab = GameAssets.GoldCoinPrefab;
@@ -153,6 +154,15 @@ namespace Player
             decals.bloodSprites = new[] { GameAssets.BlankSprite };
             managers.AddComponent<BloodImpactPool>().bloodImpactPrefab = GameAssets.BloodImpactPrefab;
             managers.AddComponent<BloodImpactSpawner>().bloodImpactPrefab = GameAssets.BloodImpactPrefab;
+        }
+
+        /// <summary>The prefabs the unit managers set off: explosions, the flame trap and the corpse.</summary>
+        private static void UnitEffects(GameObject managers)
+        {
+            var explosions = managers.GetComponent<ExplosionManager>();
+            explosions.fireballExplosionPrefab = explosions.popcornExplosionPrefab = explosions.teslaTrapExplosionPrefab = GameAssets.ExplosionPrefab;
+            Set(managers.GetComponent<FlameManager>(), "flameTrapPrefab", GameAssets.FlameTrapPrefab);
+            managers.GetComponent<DefenderManager>().necroCorpsePrefab = GameAssets.CorpsePrefab;
         }
 
         private static Tower Tower(Transform parent)
