@@ -54,7 +54,7 @@ namespace Game.Tests
             Assert.Equal("Spawned 3 x Goblin Archer.", Answer(run, "/spawn Goblin Archer 3"));
             Assert.Equal(defenders + 2, DefenderManager.Instance.allDefenders.Count);
             Assert.Equal(3, EnemyManager.Instance.allEnemies.Count);
-            Assert.Equal("\"Dragon\" is not in Console Enemies or Console Defenders.", Answer(run, "/spawn Dragon"));
+            Assert.Equal("\"Unicorn\" is not in Console Enemies or Console Defenders.", Answer(run, "/spawn Unicorn"));
             Assert.Equal("Spawn count must be a positive integer.", Answer(run, "/spawn Knight 0"));
         }
 

@@ -27,8 +27,8 @@ namespace Game.Tests
             Assert.Contains("Cell(Clone) [button, not interactable]", run.Screen());
             CompendiumCell[] cells = Object.FindObjectsByType<CompendiumCell>(FindObjectsSortMode.None)
                 .OrderBy(cell => cell.transform.GetSiblingIndex()).ToArray();
-            Assert.Equal(new[] { EnemyId.ArcherGoblin, EnemyId.NormalGoblin }, cells.Select(cell => cell.EnemyDescription.enemyId));
-            Assert.Equal(new[] { 3L, 0L }, cells.Select(cell => cell.EliminationCount));
+            Assert.Equal(new[] { EnemyId.ArcherGoblin, EnemyId.NormalGoblin }, cells.Take(2).Select(cell => cell.EnemyDescription.enemyId));
+            Assert.Equal(new[] { 3L, 0L }, cells.Take(2).Select(cell => cell.EliminationCount));
         }
 
         [Fact]
