@@ -68,7 +68,7 @@ namespace Player
             Shooter(AddDefender(DefenderType.Healer, "Healer", hits: 300, damage: 60, speed: 1.4f, cost: 20)).mainDamageType = DamageType.Healing;
 
             Defender necromancer = AddDefender(DefenderType.Necromancer, "Necromancer", hits: 300, damage: 70, speed: 1.3f, cost: 30);
-            var summon = Ranged<SummonUnitsAttack>(necromancer, 5f);
+            var summon = necromancer.gameObject.AddComponent<SummonUnitsAttack>();
             summon.maxRange = 0f;
             summon.requiresTarget = false;
             summon.cooldown = 5f;

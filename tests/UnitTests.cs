@@ -190,7 +190,7 @@ namespace Game.Tests
             using GameRun run = Field.Start();
             Field.Spawn(DefenderType.Necromancer, 0f, 0.5f);
             Field.Spawn(DefenderType.Tank, 0f, 1.5f);
-            for (int i = 0; i < 4; i++) Field.Spawn(EnemyId.NormalGoblin, i - 1.5f, 3.5f);
+            for (int i = 0; i < 4; i++) Field.Spawn(EnemyId.NormalGoblin, i - 1.5f, 3.5f).necroCorpseChance = 1f;
             bool corpse = false;
             for (int i = 0; i < 100 && DefenderManager.Instance.GetAliveCount(DefenderType.Necrospawn) < 2; i++)
             {
