@@ -139,7 +139,7 @@ namespace Player
             Melee(crownCarrier);
             crownCarrier.dropCurrency = CurrencyType.Crowns;
 
-            Enemy chief = AddEnemy(EnemyId.GoblinChief, "Goblin Chief", hits: 6000, damage: 200, speed: 1f, cost: 80, value: 40);
+            Enemy chief = AddEnemy(EnemyId.GoblinChief, "Goblin Chief", hits: 2500, damage: 90, speed: 1f, cost: 80, value: 40);
             Melee(chief);
             var stomp = chief.gameObject.AddComponent<JumpStompAttack>();
             stomp.priority = 1;

@@ -133,9 +133,8 @@ namespace Player
 
         private static void ModeLevels(Level previous)
         {
-            // Plain goblins stand in for the bosses until the unit roster's special enemies take these two places.
-            EnemyType boss = EnemyTypes[EnemyId.NormalGoblin];
-            EnemyType crownedBoss = CrownCarrier(EnemyTypes[EnemyId.NormalGoblin]);
+            EnemyType boss = EnemyTypes[EnemyId.GoblinChief];
+            EnemyType crownedBoss = EnemyTypes[EnemyId.CrownCarrier];
 
             Level attack = AddLevel("A3", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             attack.enemyBaseHealth = 20;
@@ -168,20 +167,6 @@ namespace Player
             CrownPrefab.clickParticles = crown.AddComponent<ParticleSystem>();
 
             SandboxButtonPrefab = Button("Spawn", holder.transform, "");
-        }
-
-        // An enemy that carries the crown: a copy of the type's prefab that drops it.
-        private static EnemyType CrownCarrier(EnemyType type)
-        {
-            GameObject prefab = Object.Instantiate(type.prefab, holder.transform);
-            prefab.name = "Crowned " + type.name;
-            prefab.GetComponent<Enemy>().dropCurrency = CurrencyType.Crowns;
-            var carrier = ScriptableObject.CreateInstance<EnemyType>();
-            carrier.name = prefab.name;
-            carrier.description = type.description;
-            carrier.prefab = prefab;
-            carrier.cost = type.cost;
-            return carrier;
         }
 
         private static Level AddLevel(string id, LevelMode mode, LevelBiome biome, params EnemyId[] enemies)

@@ -75,8 +75,8 @@ namespace Game.Tests
             using var run = Play("A5");
             run.Do("click Idle Mode", "wait 30");
             Assert.Matches("Boss \\[slider 0.52\\]\\s+Countdown \"28.98\"", run.Screen());
-            run.Do("wait 31");
-            Assert.Matches("End Run \\[button\\][\\s\\S]+Boss Name \"Goblin\"", run.Screen());
+            run.Do("wait 40");
+            Assert.Matches("End Run \\[button\\][\\s\\S]+Boss Name \"Goblin Chief\"", run.Screen());
             Assert.DoesNotContain("Victory!", run.Screen());
             run.Do("wait 10");
             Assert.Contains("Victory!", run.Screen());
@@ -87,7 +87,7 @@ namespace Game.Tests
         public void ThreeClicksOnTheCrownedBossCrownCompleteTheLevelAndEarnACrown()
         {
             using var run = Play("A6");
-            run.Do("click Idle Mode", "wait 70", "click Crown(Clone)", "click Crown(Clone)");
+            run.Do("click Idle Mode", "wait 85", "click Crown(Clone)", "click Crown(Clone)");
             Assert.DoesNotContain("End Run", run.Screen());
             run.Do("click Crown(Clone)", "wait 1");
             Assert.Contains("End Run [button]", run.Screen());

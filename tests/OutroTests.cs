@@ -12,7 +12,7 @@ namespace Game.Tests
         private static GameRun WinOutroLevel()
         {
             GameRun run = ModeTests.Play("G9");
-            run.Do("click Idle Mode", "wait 77");
+            run.Do("click Idle Mode", "wait 85");
             return run;
         }
 
