@@ -28,6 +28,7 @@ namespace Player
             }
             managers.AddComponent<ExplosionManager>();
             managers.AddComponent<FlameManager>();
+            UnitEffects(managers);
             Set(managers.AddComponent<DamageNumberSpawner>(), "damageNumberPrefab", GameAssets.DamageNumberPrefab);
             var coinPool = managers.AddComponent<GoldCoinPool>();
             coinPool.goldCoinPrefab = GameAssets.GoldCoinPrefab;
@@ -156,6 +157,15 @@ namespace Player
             decals.bloodSprites = new[] { GameAssets.BlankSprite };
             managers.AddComponent<BloodImpactPool>().bloodImpactPrefab = GameAssets.BloodImpactPrefab;
             managers.AddComponent<BloodImpactSpawner>().bloodImpactPrefab = GameAssets.BloodImpactPrefab;
+        }
+
+        /// <summary>The prefabs the unit managers set off: explosions, the flame trap and the corpse.</summary>
+        private static void UnitEffects(GameObject managers)
+        {
+            var explosions = managers.GetComponent<ExplosionManager>();
+            explosions.fireballExplosionPrefab = explosions.popcornExplosionPrefab = explosions.teslaTrapExplosionPrefab = GameAssets.ExplosionPrefab;
+            Set(managers.GetComponent<FlameManager>(), "flameTrapPrefab", GameAssets.FlameTrapPrefab);
+            managers.GetComponent<DefenderManager>().necroCorpsePrefab = GameAssets.CorpsePrefab;
         }
 
         private static Tower Tower(Transform parent)
@@ -406,8 +416,8 @@ namespace Player
                 SpellCooldown(indicator, i.ToString());
             }
 
-            gameManager.strengthSpellAura = GameAssets.AuraObject("Strength Aura", AuraType.Strength, gameManager.baseObject.transform);
-            gameManager.healSpellAura = GameAssets.AuraObject("Heal Aura", AuraType.Heal, gameManager.baseObject.transform);
+            gameManager.strengthSpellAura = AuraObject("Strength Aura", AuraType.Strength, gameManager.baseObject.transform);
+            gameManager.healSpellAura = AuraObject("Heal Aura", AuraType.Heal, gameManager.baseObject.transform);
             gameManager.strengthSpellAura.gameObject.SetActive(false);
             gameManager.healSpellAura.gameObject.SetActive(false);
 
@@ -422,6 +432,15 @@ namespace Player
             laser.fireTrailEffect = Particles("Fire Trail", laserObject.transform);
             Set(laser, "spellCooldown", SpellCooldown(Rect("Orbital Laser", hud), "RMB"));
             gameManager.orbitalLaser = laser;
+        }
+
+        /// <summary>A spell aura of our side around the base.</summary>
+        private static Aura AuraObject(string name, AuraType type, Transform parent)
+        {
+            var aura = Go(name, parent).AddComponent<Aura>();
+            Set(aura, "auraType", type);
+            Set(aura, "baseDetectionRange", 6f);
+            return aura;
         }
 
         /// <summary>A slot's cooldown circle with its key, both hidden while the slot holds nothing.</summary>

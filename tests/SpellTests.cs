@@ -44,7 +44,7 @@ namespace Game.Tests
             run.Do("wait 4");
             Assert.True(far.currentHits > 0);
 
-            run.Do(PointAt(EnemiesFrom(Vector3.zero).First(e => e.IsAlive())), "key Alpha1", "wait 1");
+            run.Do(PointAt(EnemiesFrom(Vector3.zero).First(e => e.IsAlive() && e.currentHits == 0)), "key Alpha1", "wait 1");
             Assert.True(DamageBy(SpellType.ArrowSpell) > 0);
         }
 
@@ -64,14 +64,15 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheOrbitalLaserBurnsTheEnemiesUnderTheCursorThenReloads()
+        public void TheOrbitalLaserBurnsTheEnemiesUnderTheCursorLeavingFlamesThenReloads()
         {
-            using GameRun run = Profile.Load(Research.AstralBeam);
+            using GameRun run = Profile.Load(Research.AstralBeam, Research.BeamTrail);
             run.Do("click Continue", "wait 12");
             Enemy target = EnemiesFrom(Vector3.zero)[0];
 
             run.Do(PointAt(target), "wait 0.5", "key Mouse1", "wait 1.5");
             Assert.False(target.IsAlive());
+            Assert.Contains("Astral Beam Flame Trap [world", run.Screen());
 
             run.Do("wait 2");
             Enemy other = EnemiesFrom(target.transform.position).Last();
