@@ -114,5 +114,18 @@ namespace Game.Tests
                 Assert.Equal(0, scout.currentHits);
             }
         }
+
+        [Fact]
+        public void AUnitsSpellAttackCastsItsSpellOnceOnItsTarget()
+        {
+            using GameRun run = Field.Start();
+            Defender scout = Field.Spawn(DefenderType.Scout, 0f, 0f);
+            Field.Spawn(EnemyId.GoblinShaman, 4f, 0f);
+            RunTests.WaitUntil(run, () => UnityEngine.Object.FindObjectsByType<PoisonSpell>(FindObjectsSortMode.None).Length > 0, 10);
+            PoisonSpell cloud = UnityEngine.Object.FindObjectsByType<PoisonSpell>(FindObjectsSortMode.None).Single();
+            Assert.True(Vector2.Distance(cloud.transform.position, scout.transform.position) < 1f);
+            RunTests.WaitUntil(run, () => scout.MovementSpeed < scout.speed, 2);
+            RunTests.WaitUntil(run, () => cloud == null, 6);
+        }
     }
 }
