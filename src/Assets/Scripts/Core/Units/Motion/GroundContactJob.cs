@@ -57,22 +57,11 @@ public struct GroundContactJob : IJobParallelFor
 
                     float distance = math.sqrt(distanceSq);
                     float share = unit.inverseMass / (unit.inverseMass + neighbor.inverseMass);
-                    correction += Direction(offset, distance, index, other) * (contactDistance - distance) * share;
+                    correction += SharedGroundSeparationJob.Direction(offset, distance, index, other) * (contactDistance - distance) * share;
                 } while (Grid.TryGetNextValue(out other, ref iterator));
             }
         }
 
         Results[index] = correction;
-    }
-
-    // Units on the same spot are pushed apart along x, in opposite directions.
-    private static float2 Direction(float2 offset, float distance, int index, int other)
-    {
-        if (distance > 0.0001f)
-        {
-            return offset / distance;
-        }
-
-        return new float2(index < other ? -1f : 1f, 0f);
     }
 }

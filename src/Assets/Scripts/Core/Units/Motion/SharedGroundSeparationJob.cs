@@ -62,7 +62,7 @@ public struct SharedGroundSeparationJob : IJobParallelFor
     }
 
     // Units on the same spot are pushed apart along x, in opposite directions.
-    private static float2 Direction(float2 offset, float distance, int index, int other)
+    internal static float2 Direction(float2 offset, float distance, int index, int other)
     {
         if (distance > 0.0001f)
         {
