@@ -72,18 +72,6 @@ namespace Unity.Collections
             }
         }
 
-        public void CopyFrom(T[] array)
-        {
-            if (array.Length != m_Length) throw new ArgumentException("The arrays differ in length.");
-            Array.Copy(array, 0, m_Array, m_Offset, m_Length);
-        }
-
-        public void CopyFrom(NativeArray<T> array)
-        {
-            if (array.m_Length != m_Length) throw new ArgumentException("The arrays differ in length.");
-            Array.Copy(array.m_Array, array.m_Offset, m_Array, m_Offset, m_Length);
-        }
-
         public T[] ToArray()
         {
             var result = new T[m_Length];

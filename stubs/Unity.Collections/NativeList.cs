@@ -26,8 +26,6 @@ namespace Unity.Collections
 
         public int Length => m_Data.length;
 
-        public int Capacity => m_Data.items.Length;
-
         public T this[int index]
         {
             get
@@ -42,24 +40,10 @@ namespace Unity.Collections
             }
         }
 
-        public void Add(in T value)
-        {
-            Reserve(m_Data.length + 1);
-            m_Data.items[m_Data.length++] = value;
-        }
-
         public void Clear()
         {
             Array.Clear(m_Data.items, 0, m_Data.length);
             m_Data.length = 0;
-        }
-
-        public void RemoveAtSwapBack(int index)
-        {
-            CheckIndex(index);
-            int last = --m_Data.length;
-            m_Data.items[index] = m_Data.items[last];
-            m_Data.items[last] = default;
         }
 
         /// <summary>Sets the length; new elements are left as they are (cleared here).</summary>
@@ -69,9 +53,6 @@ namespace Unity.Collections
             if (length < m_Data.length) Array.Clear(m_Data.items, length, m_Data.length - length);
             m_Data.length = length;
         }
-
-        /// <summary>The elements as a NativeArray that views this list's storage.</summary>
-        public NativeArray<T> AsArray() => new NativeArray<T>(m_Data.items, 0, m_Data.length);
 
         public void Dispose()
         {

@@ -17,26 +17,16 @@ namespace Unity.Collections
         private sealed class Data
         {
             public readonly Dictionary<TKey, List<TValue>> buckets = new Dictionary<TKey, List<TValue>>();
-            public int count;
-            public int capacity;
         }
 
         private Data m_Data;
 
         public NativeParallelMultiHashMap(int capacity, Allocator allocator)
         {
-            m_Data = new Data { capacity = capacity };
+            m_Data = new Data();
         }
 
         public bool IsCreated => m_Data != null;
-
-        public int Capacity
-        {
-            get => m_Data.capacity;
-            set => m_Data.capacity = Math.Max(value, m_Data.count);
-        }
-
-        public int Count() => m_Data.count;
 
         public void Add(TKey key, TValue item)
         {
@@ -46,14 +36,13 @@ namespace Unity.Collections
                 m_Data.buckets.Add(key, values);
             }
             values.Add(item);
-            if (++m_Data.count > m_Data.capacity) m_Data.capacity = m_Data.count;
         }
 
         /// <summary>Removes each occurrence of the value under the key.</summary>
         public void Remove(TKey key, TValue value)
         {
             if (!m_Data.buckets.TryGetValue(key, out List<TValue> values)) return;
-            m_Data.count -= values.RemoveAll(v => EqualityComparer<TValue>.Default.Equals(v, value));
+            values.RemoveAll(v => EqualityComparer<TValue>.Default.Equals(v, value));
             if (values.Count == 0) m_Data.buckets.Remove(key);
         }
 
@@ -85,7 +74,6 @@ namespace Unity.Collections
         public void Clear()
         {
             m_Data.buckets.Clear();
-            m_Data.count = 0;
         }
 
         public void Dispose()

@@ -41,8 +41,6 @@ namespace Unity.Entities
 
         public void AddComponent<T>(Entity entity, in T component) where T : struct, IComponentData => m_Manager.AddComponentData(entity, component);
 
-        public void AddComponent<T>(Entity entity) where T : struct => m_Manager.AddComponent<T>(entity);
-
         public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : struct, IBufferElementData => m_Manager.AddBuffer<T>(entity);
     }
 

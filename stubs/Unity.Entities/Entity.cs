@@ -1,4 +1,4 @@
-// Stand-in for Unity.Entities' basic types: Entity (index and version), the component marker interfaces, the Prefab tag, ComponentType and EntityArchetype.
+// Stand-in for Unity.Entities' basic types: Entity (index and version), the component marker interfaces, the Prefab tag and ComponentType.
 using System;
 
 namespace Unity.Entities
@@ -35,31 +35,13 @@ namespace Unity.Entities
 
     public struct ComponentType
     {
-        public enum AccessMode
-        {
-            ReadWrite,
-            ReadOnly,
-            Exclude
-        }
-
         internal Type m_Type;
-        public AccessMode AccessModeType;
 
-        public static ComponentType ReadWrite<T>() => new ComponentType { m_Type = typeof(T) };
         public static ComponentType ReadOnly<T>() => ReadOnly(typeof(T));
-        public static ComponentType ReadOnly(Type type) => new ComponentType { m_Type = type, AccessModeType = AccessMode.ReadOnly };
-        public static ComponentType Exclude<T>() => new ComponentType { m_Type = typeof(T), AccessModeType = AccessMode.Exclude };
+        public static ComponentType ReadOnly(Type type) => new ComponentType { m_Type = type };
 
         public static implicit operator ComponentType(Type type) => new ComponentType { m_Type = type };
 
         public override string ToString() => m_Type.Name;
-    }
-
-    /// <summary>A set of component types entities can be created with.</summary>
-    public struct EntityArchetype
-    {
-        internal Archetype m_Archetype;
-
-        public bool Valid => m_Archetype != null;
     }
 }

@@ -37,13 +37,6 @@ namespace Unity.Entities
             return placeholder;
         }
 
-        public Entity CreateEntity(EntityArchetype archetype)
-        {
-            Entity placeholder = NextPlaceholder();
-            Record(p => p.created[placeholder.Index] = p.manager.CreateEntity(archetype));
-            return placeholder;
-        }
-
         public Entity Instantiate(Entity e)
         {
             Entity placeholder = NextPlaceholder();
@@ -51,15 +44,8 @@ namespace Unity.Entities
             return placeholder;
         }
 
-        public void DestroyEntity(Entity e) => Record(p => p.manager.DestroyEntity(p.Resolve(e)));
-
         public void AddComponent<T>(Entity e, T component) where T : struct, IComponentData =>
             Record(p => p.manager.AddComponentData(p.Resolve(e), component));
-
-        public void AddComponent<T>(Entity e) where T : struct => Record(p => p.manager.AddComponent<T>(p.Resolve(e)));
-
-        public void SetComponent<T>(Entity e, T component) where T : struct, IComponentData =>
-            Record(p => p.manager.SetComponentData(p.Resolve(e), component));
 
         public void RemoveComponent<T>(Entity e) where T : struct => Record(p => p.manager.RemoveComponent<T>(p.Resolve(e)));
 
@@ -95,18 +81,6 @@ namespace Unity.Entities
             {
                 m_Buffer = buffer;
             }
-
-            public Entity CreateEntity(int sortKey) => m_Buffer.CreateEntity();
-
-            public Entity Instantiate(int sortKey, Entity e) => m_Buffer.Instantiate(e);
-
-            public void DestroyEntity(int sortKey, Entity e) => m_Buffer.DestroyEntity(e);
-
-            public void AddComponent<T>(int sortKey, Entity e, T component) where T : struct, IComponentData => m_Buffer.AddComponent(e, component);
-
-            public void AddComponent<T>(int sortKey, Entity e) where T : struct => m_Buffer.AddComponent<T>(e);
-
-            public void SetComponent<T>(int sortKey, Entity e, T component) where T : struct, IComponentData => m_Buffer.SetComponent(e, component);
 
             public void RemoveComponent<T>(int sortKey, Entity e) where T : struct => m_Buffer.RemoveComponent<T>(e);
         }

@@ -15,12 +15,7 @@ namespace Unity.Entities
             m_Store = store;
         }
 
-        public EntityArchetype CreateArchetype(params ComponentType[] types) =>
-            new EntityArchetype { m_Archetype = m_Store.GetArchetype(types.Select(t => t.m_Type)) };
-
         public Entity CreateEntity(params ComponentType[] types) => m_Store.Create(m_Store.GetArchetype(types.Select(t => t.m_Type)));
-
-        public Entity CreateEntity(EntityArchetype archetype) => m_Store.Create(archetype.m_Archetype);
 
         /// <summary>A copy of the entity with all its components (a prefab's copy loses the Prefab tag).</summary>
         public Entity Instantiate(Entity srcEntity) => m_Store.Instantiate(srcEntity);
@@ -48,8 +43,6 @@ namespace Unity.Entities
         public bool HasComponent<T>(Entity entity) => m_Store.Has(entity, typeof(T));
 
         public bool AddComponent<T>(Entity entity) => m_Store.Add(entity, typeof(T));
-
-        public bool AddComponent(Entity entity, ComponentType componentType) => m_Store.Add(entity, componentType.m_Type);
 
         /// <summary>Adds the component if missing and sets its value.</summary>
         public bool AddComponentData<T>(Entity entity, T componentData) where T : struct, IComponentData

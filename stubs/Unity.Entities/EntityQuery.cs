@@ -1,4 +1,4 @@
-// Stand-in for Unity.Entities.EntityQuery and chunk iteration: a query matches the archetypes that have all its components and none it excludes (prefabs skipped unless asked for); each archetype is one chunk.
+// Stand-in for Unity.Entities.EntityQuery and chunk iteration: a query matches the archetypes that have all its components (prefabs skipped unless asked for); each archetype is one chunk.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,14 +12,12 @@ namespace Unity.Entities
     {
         private readonly EntityStore m_Store;
         private readonly Type[] m_All;
-        private readonly Type[] m_None;
         private readonly bool m_IncludePrefab;
 
         internal EntityQuery(EntityStore store, ComponentType[] types)
         {
             m_Store = store;
-            m_All = types.Where(t => t.AccessModeType != ComponentType.AccessMode.Exclude).Select(t => t.m_Type).ToArray();
-            m_None = types.Where(t => t.AccessModeType == ComponentType.AccessMode.Exclude).Select(t => t.m_Type).ToArray();
+            m_All = types.Select(t => t.m_Type).ToArray();
             m_IncludePrefab = m_All.Contains(typeof(Prefab));
         }
 
@@ -30,7 +28,7 @@ namespace Unity.Entities
             foreach (Archetype archetype in m_Store.archetypes)
             {
                 if (archetype.count == 0 || (!m_IncludePrefab && archetype.typeSet.Contains(typeof(Prefab)))) continue;
-                if (m_All.All(archetype.typeSet.Contains) && !m_None.Any(archetype.typeSet.Contains)) chunks.Add(archetype);
+                if (m_All.All(archetype.typeSet.Contains)) chunks.Add(archetype);
             }
             return chunks;
         }
@@ -49,16 +47,6 @@ namespace Unity.Entities
             return new NativeArray<Entity>(entities.ToArray(), allocator);
         }
 
-        public NativeArray<T> ToComponentDataArray<T>(Allocator allocator) where T : struct, IComponentData
-        {
-            var values = new List<T>();
-            foreach (Archetype chunk in Chunks())
-            {
-                values.AddRange(((T[])chunk.columns[typeof(T)]).Take(chunk.count));
-            }
-            return new NativeArray<T>(values.ToArray(), allocator);
-        }
-
         /// <summary>For each chunk, the index its first entity has in ToEntityArray.</summary>
         public NativeArray<int> CalculateBaseEntityIndexArray(Allocator allocator)
         {
@@ -71,39 +59,6 @@ namespace Unity.Entities
             return new NativeArray<int>(indices, allocator);
         }
 
-        public Entity GetSingletonEntity()
-        {
-            using (NativeArray<Entity> entities = ToEntityArray(Allocator.Temp))
-            {
-                if (entities.Length != 1)
-                {
-                    throw new InvalidOperationException($"GetSingleton() requires that exactly one entity exists that matches this query, but there are {entities.Length}.");
-                }
-                return entities[0];
-            }
-        }
-
-        public bool TryGetSingletonEntity<T>(out Entity value)
-        {
-            bool single = CalculateEntityCount() == 1;
-            value = single ? GetSingletonEntity() : Entity.Null;
-            return single;
-        }
-
-        public T GetSingleton<T>() where T : struct, IComponentData => new EntityManager(m_Store).GetComponentData<T>(GetSingletonEntity());
-
-        public bool TryGetSingleton<T>(out T value) where T : struct, IComponentData
-        {
-            bool single = CalculateEntityCount() == 1;
-            value = single ? GetSingleton<T>() : default;
-            return single;
-        }
-
-        public void SetSingleton<T>(T value) where T : struct, IComponentData => new EntityManager(m_Store).SetComponentData(GetSingletonEntity(), value);
-
-        public DynamicBuffer<T> GetSingletonBuffer<T>(bool isReadOnly = false) where T : struct, IBufferElementData =>
-            new EntityManager(m_Store).GetBuffer<T>(GetSingletonEntity());
-
         public void Dispose()
         {
         }
@@ -112,24 +67,10 @@ namespace Unity.Entities
     /// <summary>Names a component type for chunk reads (GetNativeArray).</summary>
     public struct ComponentTypeHandle<T> where T : struct
     {
-        public void Update(SystemBase system)
-        {
-        }
-
-        public void Update(ref SystemState state)
-        {
-        }
     }
 
     public struct EntityTypeHandle
     {
-        public void Update(SystemBase system)
-        {
-        }
-
-        public void Update(ref SystemState state)
-        {
-        }
     }
 
     /// <summary>A block of entities of one archetype; its arrays view the stored components, so writes stick.</summary>
@@ -159,12 +100,6 @@ namespace Unity.Entities
     public static class JobChunkExtensions
     {
         public static JobHandle Schedule<T>(this T jobData, EntityQuery query, JobHandle dependsOn = default) where T : struct, IJobChunk
-        {
-            Run(jobData, query);
-            return default;
-        }
-
-        public static JobHandle ScheduleParallel<T>(this T jobData, EntityQuery query, JobHandle dependsOn = default) where T : struct, IJobChunk
         {
             Run(jobData, query);
             return default;

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Entities' managed systems: SystemBase (created once in a world, updated by its group each frame when its queries allow), SystemState and the ordering attributes.
+// Stand-in for Unity.Entities' managed systems: SystemBase (created once in a world, updated by its group each frame when its queries allow), the system groups and the attributes that place them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,30 +17,7 @@ namespace Unity.Entities
         }
 
         public Type GroupType { get; }
-        public bool OrderFirst { get; set; }
         public bool OrderLast { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, AllowMultiple = true)]
-    public sealed class UpdateBeforeAttribute : Attribute
-    {
-        public UpdateBeforeAttribute(Type systemType)
-        {
-            SystemType = systemType;
-        }
-
-        public Type SystemType { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, AllowMultiple = true)]
-    public sealed class UpdateAfterAttribute : Attribute
-    {
-        public UpdateAfterAttribute(Type systemType)
-        {
-            SystemType = systemType;
-        }
-
-        public Type SystemType { get; }
     }
 
     /// <summary>The system runs only while one of its GetEntityQuery queries matches an entity.</summary>
@@ -58,24 +35,17 @@ namespace Unity.Entities
     public abstract class SystemBase
     {
         private readonly List<EntityQuery> m_Queries = new List<EntityQuery>();
-        private readonly List<EntityQuery> m_Required = new List<EntityQuery>();
-        private SystemState m_State;
 
         public World World { get; private set; }
 
         public EntityManager EntityManager => World.EntityManager;
 
-        public bool Enabled { get; set; } = true;
-
         /// <summary>The system's job dependency; jobs run inline here, so it is always complete.</summary>
         protected internal JobHandle Dependency { get; set; }
-
-        public ref SystemState CheckedStateRef => ref m_State;
 
         internal void Create(World world)
         {
             World = world;
-            m_State = new SystemState(this);
             OnCreate();
         }
 
@@ -91,10 +61,9 @@ namespace Unity.Entities
         {
         }
 
-        /// <summary>Runs OnUpdate if the system is enabled, its RequireForUpdate queries all match and (with [RequireMatchingQueriesForUpdate]) one of its queries does.</summary>
+        /// <summary>Runs OnUpdate unless the system has [RequireMatchingQueriesForUpdate] and none of its queries matches.</summary>
         public void Update()
         {
-            if (!Enabled || m_Required.Any(q => q.IsEmpty)) return;
             if (m_Queries.Count > 0 && m_Queries.All(q => q.IsEmpty) &&
                 GetType().GetCustomAttribute<RequireMatchingQueriesForUpdateAttribute>() != null) return;
             OnUpdate();
@@ -107,35 +76,12 @@ namespace Unity.Entities
             return query;
         }
 
-        public void RequireForUpdate(EntityQuery query) => m_Required.Add(query);
-
-        public void RequireForUpdate<T>() => m_Required.Add(EntityManager.CreateEntityQuery(typeof(T)));
-
         public ComponentTypeHandle<T> GetComponentTypeHandle<T>(bool isReadOnly = false) where T : struct, IComponentData => default;
 
         public EntityTypeHandle GetEntityTypeHandle() => default;
     }
 
-    /// <summary>A system's state as the unmanaged API sees it.</summary>
-    public struct SystemState
-    {
-        private readonly SystemBase m_System;
-
-        internal SystemState(SystemBase system)
-        {
-            m_System = system;
-        }
-
-        public EntityManager EntityManager => m_System.EntityManager;
-
-        public JobHandle Dependency
-        {
-            get => m_System.Dependency;
-            set => m_System.Dependency = value;
-        }
-    }
-
-    /// <summary>A system that updates its member systems in order: OrderFirst ones, then the rest sorted by UpdateBefore/UpdateAfter, then OrderLast ones.</summary>
+    /// <summary>A system that updates its member systems in order of their type names, OrderLast ones last.</summary>
     public abstract class ComponentSystemGroup : SystemBase
     {
         private readonly List<SystemBase> m_Systems = new List<SystemBase>();
@@ -146,9 +92,8 @@ namespace Unity.Entities
         {
             var members = m_Systems.OrderBy(s => s.GetType().FullName, StringComparer.Ordinal).ToList();
             m_Systems.Clear();
-            m_Systems.AddRange(Sort(members.Where(s => Placement(s)?.OrderFirst == true).ToList()));
-            m_Systems.AddRange(Sort(members.Where(s => Placement(s)?.OrderFirst != true && Placement(s)?.OrderLast != true).ToList()));
-            m_Systems.AddRange(Sort(members.Where(s => Placement(s)?.OrderFirst != true && Placement(s)?.OrderLast == true).ToList()));
+            m_Systems.AddRange(members.Where(s => Placement(s)?.OrderLast != true));
+            m_Systems.AddRange(members.Where(s => Placement(s)?.OrderLast == true));
         }
 
         protected override void OnUpdate()
@@ -167,33 +112,6 @@ namespace Unity.Entities
         }
 
         private static UpdateInGroupAttribute Placement(SystemBase system) => system.GetType().GetCustomAttribute<UpdateInGroupAttribute>();
-
-        /// <summary>Orders the systems so each runs after those it must follow, keeping the given order otherwise.</summary>
-        private static List<SystemBase> Sort(List<SystemBase> systems)
-        {
-            var after = systems.ToDictionary(s => s, s => new HashSet<SystemBase>());
-            foreach (SystemBase system in systems)
-            {
-                Type type = system.GetType();
-                foreach (UpdateBeforeAttribute before in type.GetCustomAttributes<UpdateBeforeAttribute>())
-                {
-                    foreach (SystemBase other in systems.Where(o => o.GetType() == before.SystemType)) after[other].Add(system);
-                }
-                foreach (UpdateAfterAttribute later in type.GetCustomAttributes<UpdateAfterAttribute>())
-                {
-                    foreach (SystemBase other in systems.Where(o => o.GetType() == later.SystemType)) after[system].Add(other);
-                }
-            }
-            var sorted = new List<SystemBase>();
-            var pending = new List<SystemBase>(systems);
-            while (pending.Count > 0)
-            {
-                SystemBase next = pending.FirstOrDefault(s => after[s].All(sorted.Contains)) ?? pending[0];
-                sorted.Add(next);
-                pending.Remove(next);
-            }
-            return sorted;
-        }
     }
 
     public class SimulationSystemGroup : ComponentSystemGroup
@@ -248,11 +166,6 @@ namespace Unity.Entities
             }
             m_Pending.Clear();
         }
-    }
-
-    [UpdateInGroup(typeof(SimulationSystemGroup), OrderFirst = true)]
-    public class BeginSimulationEntityCommandBufferSystem : EntityCommandBufferSystem
-    {
     }
 
     [UpdateInGroup(typeof(SimulationSystemGroup), OrderLast = true)]

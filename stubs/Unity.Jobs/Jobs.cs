@@ -16,10 +16,6 @@ namespace Unity.Jobs
         public bool IsCompleted => true;
 
         public void Complete() { }
-
-        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) => default;
-
-        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) => default;
     }
 
     public static class IJobExtensions

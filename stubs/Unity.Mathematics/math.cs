@@ -7,8 +7,6 @@ namespace Unity.Mathematics
     public static class math
     {
         public const float PI = 3.14159265358979323846f;
-        public const float EPSILON = 1.1920928955078125e-7f;
-        private const float FLT_MIN_NORMAL = 1.175494351e-38f;
 
         public static int abs(int x) => Math.Abs(x);
         public static float abs(float x) => Math.Abs(x);
@@ -50,7 +48,6 @@ namespace Unity.Mathematics
         public static float sin(float x) => MathF.Sin(x);
         public static float cos(float x) => MathF.Cos(x);
         public static float atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float radians(float x) => x * (PI / 180f);
 
         public static float dot(float2 x, float2 y) => x.x * y.x + x.y * y.y;
         public static float dot(float3 x, float3 y) => x.x * y.x + x.y * y.y + x.z * y.z;
@@ -64,36 +61,5 @@ namespace Unity.Mathematics
         public static float distancesq(float3 x, float3 y) => lengthsq(y - x);
         public static float distance(float2 x, float2 y) => length(y - x);
         public static float distance(float3 x, float3 y) => length(y - x);
-
-        public static float2 normalize(float2 x) => x / length(x);
-        public static float3 normalize(float3 x) => x / length(x);
-        public static float2 normalizesafe(float2 x, float2 defaultvalue = default)
-        {
-            float len = dot(x, x);
-            return len > FLT_MIN_NORMAL ? x / MathF.Sqrt(len) : defaultvalue;
-        }
-        public static float3 normalizesafe(float3 x, float3 defaultvalue = default)
-        {
-            float len = dot(x, x);
-            return len > FLT_MIN_NORMAL ? x / MathF.Sqrt(len) : defaultvalue;
-        }
-
-        public static quaternion mul(quaternion a, quaternion b)
-        {
-            float4 p = a.value, q = b.value;
-            return new quaternion(
-                p.w * q.x + p.x * q.w + p.y * q.z - p.z * q.y,
-                p.w * q.y + p.y * q.w + p.z * q.x - p.x * q.z,
-                p.w * q.z + p.z * q.w + p.x * q.y - p.y * q.x,
-                p.w * q.w - p.x * q.x - p.y * q.y - p.z * q.z);
-        }
-
-        /// <summary>The vector v rotated by q.</summary>
-        public static float3 rotate(quaternion q, float3 v)
-        {
-            float3 u = new float3(q.value.x, q.value.y, q.value.z);
-            float3 t = 2f * cross(u, v);
-            return v + q.value.w * t + cross(u, t);
-        }
     }
 }

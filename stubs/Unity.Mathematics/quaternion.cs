@@ -25,11 +25,6 @@ namespace Unity.Mathematics
 
         public static quaternion RotateZ(float angle) => AxisAngle(new float3(0f, 0f, 1f), angle);
 
-        /// <summary>Euler angles in radians, applied z, then x, then y (Unity's default order).</summary>
-        public static quaternion Euler(float x, float y, float z) => math.mul(
-            AxisAngle(new float3(0f, 1f, 0f), y),
-            math.mul(AxisAngle(new float3(1f, 0f, 0f), x), RotateZ(z)));
-
         public static implicit operator quaternion(Quaternion q) => new quaternion(q.x, q.y, q.z, q.w);
         public static implicit operator Quaternion(quaternion q) => new Quaternion(q.value.x, q.value.y, q.value.z, q.value.w);
 

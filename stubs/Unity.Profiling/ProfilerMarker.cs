@@ -7,10 +7,6 @@ namespace Unity.Profiling
     {
         public ProfilerMarker(string name) { }
 
-        public void Begin() { }
-
-        public void End() { }
-
         public AutoScope Auto() => default;
 
         public readonly struct AutoScope : IDisposable

@@ -10,15 +10,8 @@ namespace Unity.Transforms
         public float Scale;
         public quaternion Rotation;
 
-        public static readonly LocalTransform Identity = new LocalTransform { Scale = 1f, Rotation = quaternion.identity };
-
         public static LocalTransform FromPosition(float3 position) =>
             new LocalTransform { Position = position, Scale = 1f, Rotation = quaternion.identity };
-
-        public static LocalTransform FromPosition(float x, float y, float z) => FromPosition(new float3(x, y, z));
-
-        public static LocalTransform FromPositionRotation(float3 position, quaternion rotation) =>
-            new LocalTransform { Position = position, Scale = 1f, Rotation = rotation };
 
         public static LocalTransform FromPositionRotationScale(float3 position, quaternion rotation, float scale) =>
             new LocalTransform { Position = position, Scale = scale, Rotation = rotation };
