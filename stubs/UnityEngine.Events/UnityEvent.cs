@@ -13,7 +13,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         public abstract void RemoveAllListeners();
-        public abstract int GetPersistentEventCount();
     }
 
     [Serializable]
@@ -24,7 +23,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) => m_Listeners.Add(call);
         public void RemoveListener(UnityAction call) => m_Listeners.Remove(call);
         public override void RemoveAllListeners() => m_Listeners.Clear();
-        public override int GetPersistentEventCount() => 0;
 
         public void Invoke()
         {
@@ -40,7 +38,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call) => m_Listeners.Add(call);
         public void RemoveListener(UnityAction<T0> call) => m_Listeners.Remove(call);
         public override void RemoveAllListeners() => m_Listeners.Clear();
-        public override int GetPersistentEventCount() => 0;
 
         public void Invoke(T0 arg0)
         {
@@ -56,7 +53,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0, T1> call) => m_Listeners.Add(call);
         public void RemoveListener(UnityAction<T0, T1> call) => m_Listeners.Remove(call);
         public override void RemoveAllListeners() => m_Listeners.Clear();
-        public override int GetPersistentEventCount() => 0;
 
         public void Invoke(T0 arg0, T1 arg1)
         {

@@ -43,15 +43,7 @@ namespace UnityEngine.Localization.Settings
         }
 
         /// <summary>The tables are read on first use, so initialization is always done.</summary>
-        public static AsyncOperation InitializationOperation
-        {
-            get
-            {
-                var operation = new AsyncOperation();
-                operation.Complete();
-                return operation;
-            }
-        }
+        public static AsyncOperation InitializationOperation => new AsyncOperation { isDone = true };
 
         /// <summary>Runtime.Reset: the tables are read again (the data folder may have changed) and the project locale is selected.</summary>
         private static void Reset()

@@ -1,9 +1,8 @@
-// Stand-in for Unity's coroutine scheduler and MonoBehaviour.Invoke: yields of null, WaitForSeconds(Realtime),
-// WaitUntil/WaitWhile (CustomYieldInstruction), WaitForEndOfFrame, nested routines and other coroutines.
+// Stand-in for Unity's coroutine scheduler: yields of null, WaitForSeconds(Realtime), WaitUntil/WaitWhile
+// (CustomYieldInstruction), WaitForEndOfFrame, nested routines and other coroutines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine.StandIn
 {
@@ -129,62 +128,6 @@ namespace UnityEngine.StandIn
                 return;
             }
         }
-
-        // ----- Invoke -----
-
-        private sealed class Invocation
-        {
-            public MonoBehaviour Owner;
-            public string Method;
-            public Coroutine Routine;
-        }
-
-        private static readonly List<Invocation> s_Invocations = new List<Invocation>();
-
-        internal static void Invoke(MonoBehaviour owner, string methodName, float time, float repeatRate)
-        {
-            MethodInfo method = owner.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (method == null)
-            {
-                Debug.LogError($"Trying to Invoke method: {owner.GetType().Name}.{methodName} couldn't be called.");
-                return;
-            }
-            var invocation = new Invocation { Owner = owner, Method = methodName };
-            invocation.Routine = Start(owner, InvokeRoutine(invocation, method, time, repeatRate));
-            if (invocation.Routine != null) s_Invocations.Add(invocation);
-        }
-
-        private static IEnumerator InvokeRoutine(Invocation invocation, MethodInfo method, float time, float repeatRate)
-        {
-            if (time > 0f) yield return new WaitForSeconds(time);
-            do
-            {
-                method.Invoke(invocation.Owner, null);
-                if (repeatRate < 0f) break;
-                yield return new WaitForSeconds(repeatRate);
-            }
-            while (true);
-            s_Invocations.Remove(invocation);
-        }
-
-        internal static void CancelInvoke(MonoBehaviour owner, string methodName)
-        {
-            foreach (Invocation i in s_Invocations.ToArray())
-            {
-                if (i.Owner != owner || (methodName != null && i.Method != methodName)) continue;
-                if (i.Routine != null) i.Routine.m_Done = true;
-                s_Invocations.Remove(i);
-            }
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string methodName)
-        {
-            foreach (Invocation i in s_Invocations)
-            {
-                if (i.Owner == owner && i.Method == methodName && i.Routine != null && !i.Routine.m_Done) return true;
-            }
-            return false;
-        }
     }
 }
 
@@ -260,14 +203,5 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed;
-        internal void Complete()
-        {
-            isDone = true;
-            completed?.Invoke(this);
-        }
     }
 }

@@ -12,19 +12,16 @@ namespace UnityEngine.StandIn
         private static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
         private static readonly List<KeyCode> s_PendingDown = new List<KeyCode>();
         private static readonly List<KeyCode> s_PendingUp = new List<KeyCode>();
-        private static Vector2 s_PendingScroll;
         private static string s_PendingText = string.Empty;
 
         /// <summary>The pointer in screen pixels (0,0 bottom left of the 1920x1080 screen).</summary>
         public static Vector2 PointerScreenPosition { get; set; } = new Vector2(960f, 540f);
 
-        public static Vector2 ScrollDelta { get; private set; }
+        /// <summary>The mouse wheel: no device command turns it.</summary>
+        public static Vector2 ScrollDelta => Vector2.zero;
 
         /// <summary>The characters typed this frame.</summary>
         public static string InputString { get; private set; } = string.Empty;
-
-        public static bool AnyHeld => s_Held.Count > 0;
-        public static bool AnyDown => s_Down.Count > 0;
 
         public static bool IsHeld(KeyCode key) => s_Held.Contains(key);
         public static bool WentDown(KeyCode key) => s_Down.Contains(key);
@@ -45,11 +42,6 @@ namespace UnityEngine.StandIn
             s_PendingUp.Add(key);
         }
 
-        public static void Scroll(Vector2 delta)
-        {
-            s_PendingScroll += delta;
-        }
-
         /// <summary>Characters arrive in InputString at the start of the next frame.</summary>
         public static void QueueText(string text)
         {
@@ -61,16 +53,6 @@ namespace UnityEngine.StandIn
         {
             Camera camera = Camera.main;
             PointerScreenPosition = camera != null ? (Vector2)camera.WorldToScreenPoint(world) : world;
-        }
-
-        /// <summary>The pointer's world position through the main camera.</summary>
-        public static Vector2 PointerWorldPosition
-        {
-            get
-            {
-                Camera camera = Camera.main;
-                return camera != null ? (Vector2)camera.ScreenToWorldPoint(PointerScreenPosition) : PointerScreenPosition;
-            }
         }
 
         internal static void OnBeginFrame()
@@ -87,8 +69,6 @@ namespace UnityEngine.StandIn
                 if (s_Held.Add(key)) s_Down.Add(key);
             }
             s_PendingDown.Clear();
-            ScrollDelta = s_PendingScroll;
-            s_PendingScroll = Vector2.zero;
             InputString = s_PendingText;
             s_PendingText = string.Empty;
         }
@@ -100,9 +80,7 @@ namespace UnityEngine.StandIn
             s_Up.Clear();
             s_PendingDown.Clear();
             s_PendingUp.Clear();
-            s_PendingScroll = Vector2.zero;
             s_PendingText = string.Empty;
-            ScrollDelta = Vector2.zero;
             InputString = string.Empty;
             PointerScreenPosition = new Vector2(960f, 540f);
         }

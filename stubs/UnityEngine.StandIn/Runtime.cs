@@ -22,7 +22,6 @@ namespace UnityEngine.StandIn
         private static readonly List<(Object target, float time)> s_DestroyQueue = new List<(Object, float)>();
         private static readonly Dictionary<string, Action> s_SceneBuilders = new Dictionary<string, Action>();
         private static readonly Dictionary<string, Object> s_Resources = new Dictionary<string, Object>();
-        private static readonly List<Scene> s_Scenes = new List<Scene>();
         private static List<GameObject> s_Loading;
         private static string s_PendingScene;
         private static Scene s_ActiveScene;
@@ -48,9 +47,8 @@ namespace UnityEngine.StandIn
         public static event Action BeginGUI;
         public static event Action EndGUI;
 
-        /// <summary>Runs at the start and end of each frame (the device stand-ins).</summary>
+        /// <summary>Runs at the start of each frame (the device stand-ins).</summary>
         public static event Action BeginFrame;
-        public static event Action EndFrame;
 
         /// <summary>Runs when Reset clears the world (each stand-in drops its static state).</summary>
         public static event Action Cleared;
@@ -58,10 +56,6 @@ namespace UnityEngine.StandIn
         public static Scene ActiveScene => s_ActiveScene;
 
         public static void RegisterScene(string name, Action build) => s_SceneBuilders[name] = build;
-
-        public static bool HasScene(string name) => s_SceneBuilders.ContainsKey(name);
-
-        public static IEnumerable<string> SceneNames => s_SceneBuilders.Keys;
 
         /// <summary>What Resources.Load returns for a path.</summary>
         public static void RegisterResource(string path, Object asset) => s_Resources[path] = asset;
@@ -412,12 +406,9 @@ namespace UnityEngine.StandIn
                 {
                     if (!go.m_Destroyed && go.transform.m_Parent == null && go.m_Scene.handle == old.handle) DestroyGameObject(go);
                 }
-                s_Scenes.RemoveAll(s => s.handle == old.handle);
-                SceneManager.RaiseSceneUnloaded(old);
             }
             s_DestroyQueue.RemoveAll(d => Object.IsNull(d.target));
             var scene = new Scene(s_NextSceneHandle++, name);
-            s_Scenes.Add(scene);
             s_ActiveScene = scene;
             Time.OnSceneLoaded();
             s_Loading = new List<GameObject>();
@@ -434,7 +425,6 @@ namespace UnityEngine.StandIn
                     if (!go.m_Destroyed && go.transform.m_Parent == null) Activate(go);
                 }
             }
-            SceneManager.RaiseSceneLoaded(scene, LoadSceneMode.Single);
         }
 
         // ----- the player -----
@@ -499,7 +489,6 @@ namespace UnityEngine.StandIn
             Coroutines.Tick(true);
             ProcessDestroyQueue();
             if (s_PendingScene != null) LoadSceneNow(s_PendingScene);
-            EndFrame?.Invoke();
         }
 
         /// <summary>Frames for that long (1/60 s of unscaled time each).</summary>
@@ -562,7 +551,6 @@ namespace UnityEngine.StandIn
             s_DestroyQueue.Clear();
             s_SceneBuilders.Clear();
             s_Resources.Clear();
-            s_Scenes.Clear();
             s_PendingScene = null;
             s_ActiveScene = default;
             s_Loading = null;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour: the component side of the lifecycle, coroutines and Invoke.
+// Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour: the component side of the lifecycle and coroutines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,8 +30,6 @@ namespace UnityEngine
             set => m_GameObject.tag = value;
         }
 
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
-
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public Component GetComponent(string type) => m_GameObject.GetComponent(type);
@@ -49,7 +47,6 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -76,8 +73,6 @@ namespace UnityEngine
         internal bool m_Started;
         internal bool m_OnEnableCalled;
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
 
         public Coroutine StartCoroutine(string methodName)
@@ -91,18 +86,6 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
 
         public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        public void Invoke(string methodName, float time) => Coroutines.Invoke(this, methodName, time, -1f);
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Coroutines.Invoke(this, methodName, time, repeatRate);
-
-        public void CancelInvoke() => Coroutines.CancelInvoke(this, null);
-
-        public void CancelInvoke(string methodName) => Coroutines.CancelInvoke(this, methodName);
-
-        public bool IsInvoking(string methodName) => Coroutines.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

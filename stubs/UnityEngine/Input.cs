@@ -9,19 +9,9 @@ namespace UnityEngine
 
         public static Vector2 mouseScrollDelta => Device.ScrollDelta;
 
-        public static bool anyKey => Device.AnyHeld;
-
-        public static bool anyKeyDown => Device.AnyDown;
-
-        public static string inputString => Device.InputString;
-
-        public static bool mousePresent => true;
-
         public static bool GetKey(KeyCode key) => Device.IsHeld(key);
 
         public static bool GetKeyDown(KeyCode key) => Device.WentDown(key);
-
-        public static bool GetKeyUp(KeyCode key) => Device.WentUp(key);
 
         public static bool GetMouseButton(int button) => Device.IsHeld(KeyCode.Mouse0 + button);
 

@@ -21,12 +21,5 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Runtime.FindAllObjects<T>().ToArray();
 
         public static Object EntityIdToObject(EntityId entityId) => Runtime.FindAllObjects<Object>().Find(o => o.GetEntityId() == entityId);
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var operation = new AsyncOperation();
-            operation.Complete();
-            return operation;
-        }
     }
 }
