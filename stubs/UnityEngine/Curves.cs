@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.AnimationCurve, Keyframe and Gradient: evaluated for real (Hermite curves, keyed gradients).
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -19,23 +18,10 @@ namespace UnityEngine
         }
     }
 
-    public enum WrapMode
-    {
-        Once = 1,
-        Loop = 2,
-        PingPong = 4,
-        Default = 0,
-        ClampForever = 8,
-        Clamp = 1
-    }
-
     [Serializable]
     public class AnimationCurve
     {
         [SerializeField] private Keyframe[] m_Keys;
-
-        public WrapMode preWrapMode = WrapMode.ClampForever;
-        public WrapMode postWrapMode = WrapMode.ClampForever;
 
         public AnimationCurve(params Keyframe[] keys)
         {
@@ -56,28 +42,11 @@ namespace UnityEngine
         public int length => m_Keys.Length;
         public Keyframe this[int index] => m_Keys[index];
 
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            var list = new List<Keyframe>(m_Keys) { key };
-            list.Sort((a, b) => a.time.CompareTo(b.time));
-            m_Keys = list.ToArray();
-            return list.IndexOf(key);
-        }
-
         public float Evaluate(float time)
         {
             if (m_Keys == null || m_Keys.Length == 0) return 0f;
             if (m_Keys.Length == 1) return m_Keys[0].value;
             Keyframe first = m_Keys[0], last = m_Keys[m_Keys.Length - 1];
-            float span = last.time - first.time;
-            if (span > 0f)
-            {
-                if (time > last.time && postWrapMode == WrapMode.Loop) time = first.time + Mathf.Repeat(time - first.time, span);
-                else if (time > last.time && postWrapMode == WrapMode.PingPong) time = first.time + Mathf.PingPong(time - first.time, span);
-                else if (time < first.time && preWrapMode == WrapMode.Loop) time = first.time + Mathf.Repeat(time - first.time, span);
-                else if (time < first.time && preWrapMode == WrapMode.PingPong) time = first.time + Mathf.PingPong(time - first.time, span);
-            }
             if (time <= first.time) return first.value;
             if (time >= last.time) return last.value;
             for (int i = 0; i < m_Keys.Length - 1; i++)
@@ -101,10 +70,6 @@ namespace UnityEngine
             float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
         }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
     }
 
     [Serializable]

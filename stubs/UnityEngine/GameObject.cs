@@ -39,11 +39,7 @@ namespace UnityEngine
 
         public GameObject gameObject => this;
 
-        public Scene scene => Runtime.SceneOf(this);
-
         public int layer { get; set; }
-
-        public bool isStatic { get; set; }
 
         public string tag
         {
@@ -213,20 +209,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var result = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-                foreach (Component c in t.m_GameObject.m_Components)
-                {
-                    if (c is T found && !c.m_Destroyed) result.Add(found);
-                }
-            }
-            return result.ToArray();
-        }
-
         public static GameObject Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
@@ -249,27 +231,6 @@ namespace UnityEngine
                 if (go.name == name) return go;
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in Runtime.SceneGameObjects(false))
-            {
-                if (go.CompareTag(tag)) return go;
-            }
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var result = new List<GameObject>();
-            foreach (GameObject go in Runtime.SceneGameObjects(false))
-            {
-                if (go.CompareTag(tag)) result.Add(go);
-            }
-            return result.ToArray();
         }
     }
 }

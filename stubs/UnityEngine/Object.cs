@@ -74,10 +74,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj, float t) => Runtime.Destroy(obj, t);
 
-        public static void DestroyImmediate(Object obj) => Runtime.DestroyNow(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Runtime.DestroyNow(obj);
-
         public static void DontDestroyOnLoad(Object target) => Runtime.DontDestroyOnLoad(target);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, null, null);
@@ -145,8 +141,6 @@ namespace UnityEngine
         internal EntityId(int data) { m_Data = data; }
 
         public static EntityId None => default;
-
-        public bool IsValid() => m_Data != 0;
 
         public static bool operator ==(EntityId a, EntityId b) => a.m_Data == b.m_Data;
         public static bool operator !=(EntityId a, EntityId b) => a.m_Data != b.m_Data;

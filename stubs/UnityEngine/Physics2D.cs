@@ -8,7 +8,6 @@ namespace UnityEngine
     public class Collider2D : Behaviour
     {
         public Vector2 offset { get; set; }
-        public bool isTrigger { get; set; }
 
         protected Vector2 WorldCenter => transform.TransformPoint(offset);
 
@@ -61,42 +60,20 @@ namespace UnityEngine
         }
     }
 
-    public class CapsuleCollider2D : BoxCollider2D { }
-
+    /// <summary>A query filter; the game's only one lets every collider through.</summary>
     public struct ContactFilter2D
     {
-        public bool useTriggers;
-        public bool useLayerMask;
-        public LayerMask layerMask;
-
-        public void NoFilter()
-        {
-            useTriggers = true;
-            useLayerMask = false;
-            layerMask = -1;
-        }
+        public void NoFilter() { }
     }
 
     public static class Physics2D
     {
-        public static Collider2D OverlapPoint(Vector2 point)
-        {
-            foreach (Collider2D collider in Runtime.FindObjects<Collider2D>(false))
-            {
-                if (collider.enabled && collider.OverlapPoint(point)) return collider;
-            }
-            return null;
-        }
-
         public static int OverlapPoint(Vector2 point, ContactFilter2D contactFilter, List<Collider2D> results)
         {
             results.Clear();
             foreach (Collider2D collider in Runtime.FindObjects<Collider2D>(false))
             {
-                if (!collider.enabled || !collider.OverlapPoint(point)) continue;
-                if (contactFilter.useLayerMask && (contactFilter.layerMask & (1 << collider.gameObject.layer)) == 0) continue;
-                if (!contactFilter.useTriggers && collider.isTrigger) continue;
-                results.Add(collider);
+                if (collider.enabled && collider.OverlapPoint(point)) results.Add(collider);
             }
             return results.Count;
         }

@@ -7,20 +7,12 @@ namespace UnityEngine
 
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float time { get; private set; }
-        public static double timeAsDouble => time;
         public static float unscaledTime { get; private set; }
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static float realtimeSinceStartup { get; private set; }
         public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
         public static float timeSinceLevelLoad => time - s_LevelLoadTime;
         public static int frameCount { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedTime => time;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static bool inFixedTimeStep => false;
 
         public static float timeScale
         {

@@ -6,12 +6,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World,
-        Self
-    }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform m_Parent;
@@ -20,24 +14,22 @@ namespace UnityEngine
         private Quaternion m_LocalRotation = Quaternion.identity;
         private Vector3 m_LocalScale = Vector3.one;
 
-        public bool hasChanged { get; set; }
-
         public Vector3 localPosition
         {
             get => m_LocalPosition;
-            set { m_LocalPosition = value; hasChanged = true; OnLocalPositionSet(); }
+            set { m_LocalPosition = value; OnLocalPositionSet(); }
         }
 
         public Quaternion localRotation
         {
             get => m_LocalRotation;
-            set { m_LocalRotation = value; hasChanged = true; }
+            set => m_LocalRotation = value;
         }
 
         public Vector3 localScale
         {
             get => m_LocalScale;
-            set { m_LocalScale = value; hasChanged = true; }
+            set => m_LocalScale = value;
         }
 
         internal virtual void OnLocalPositionSet() { }
@@ -56,12 +48,6 @@ namespace UnityEngine
             set => localRotation = m_Parent != null ? Quaternion.Inverse(m_Parent.rotation) * value : value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
         public Vector3 localEulerAngles
         {
             get => m_LocalRotation.eulerAngles;
@@ -70,23 +56,11 @@ namespace UnityEngine
 
         public Vector3 lossyScale => m_Parent != null ? Vector3.Scale(m_Parent.lossyScale, m_LocalScale) : m_LocalScale;
 
-        public Vector3 right
-        {
-            get => rotation * Vector3.right;
-            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
-        }
+        public Vector3 right => rotation * Vector3.right;
 
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
-        }
+        public Vector3 up => rotation * Vector3.up;
 
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
 
         public Transform parent
         {
@@ -141,12 +115,6 @@ namespace UnityEngine
 
         private static float Div(float a, float b) => Math.Abs(b) < 1E-12f ? a : a / b;
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
         {
             this.localPosition = localPosition;
@@ -167,53 +135,6 @@ namespace UnityEngine
             Vector3 unrotated = Quaternion.Inverse(m_LocalRotation) * (inParent - m_LocalPosition);
             return new Vector3(Div(unrotated.x, m_LocalScale.x), Div(unrotated.y, m_LocalScale.y), Div(unrotated.z, m_LocalScale.z));
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            Vector3 local = m_LocalRotation * Vector3.Scale(m_LocalScale, vector);
-            return m_Parent != null ? m_Parent.TransformVector(local) : local;
-        }
-
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            Vector3 inParent = m_Parent != null ? m_Parent.InverseTransformVector(vector) : vector;
-            Vector3 unrotated = Quaternion.Inverse(m_LocalRotation) * inParent;
-            return new Vector3(Div(unrotated.x, m_LocalScale.x), Div(unrotated.y, m_LocalScale.y), Div(unrotated.z, m_LocalScale.z));
-        }
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            if (relativeTo == Space.World) position += translation;
-            else position += TransformDirection(translation);
-        }
-
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-
-        public void Rotate(Vector3 axis, float angle) => localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
 
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
@@ -246,8 +167,6 @@ namespace UnityEngine
             return current;
         }
 
-        public Transform FindChild(string n) => Find(n);
-
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; t != null; t = t.m_Parent)
@@ -271,8 +190,6 @@ namespace UnityEngine
             siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public void DetachChildren()
@@ -289,14 +206,6 @@ namespace UnityEngine
         {
             Horizontal,
             Vertical
-        }
-
-        public enum Edge
-        {
-            Left,
-            Right,
-            Top,
-            Bottom
         }
 
         private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
@@ -316,16 +225,6 @@ namespace UnityEngine
             set { m_AnchoredPosition = value; SyncLocalPosition(); }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, localPosition.z);
-            set
-            {
-                m_AnchoredPosition = value;
-                SetLocalPositionSilently(new Vector3(AnchorReference().x + value.x, AnchorReference().y + value.y, value.z));
-            }
-        }
-
         /// <summary>The size of the parent's rect, or the 1920x1080 screen at the root.</summary>
         private Vector2 ParentSize() => m_Parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
 
@@ -343,7 +242,6 @@ namespace UnityEngine
         {
             Vector2 reference = AnchorReference();
             SetLocalPositionSilently(new Vector3(reference.x + m_AnchoredPosition.x, reference.y + m_AnchoredPosition.y, localPosition.z));
-            hasChanged = true;
         }
 
         internal override void OnLocalPositionSet()
@@ -394,38 +292,5 @@ namespace UnityEngine
             m_SizeDelta = delta;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            Vector2 min = m_AnchorMin, max = m_AnchorMax;
-            min[axis] = end ? 1f : 0f;
-            max[axis] = end ? 1f : 0f;
-            m_AnchorMin = min;
-            m_AnchorMax = max;
-            Vector2 delta = m_SizeDelta;
-            delta[axis] = size;
-            m_SizeDelta = delta;
-            Vector2 pos = m_AnchoredPosition;
-            pos[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            anchoredPosition = pos;
-        }
-
-        public void GetLocalCorners(Vector3[] fourCornersArray)
-        {
-            Rect r = rect;
-            fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
-            fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
-            fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
-            fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
-
-        public void GetWorldCorners(Vector3[] fourCornersArray)
-        {
-            GetLocalCorners(fourCornersArray);
-            for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
-        }
-
-        public void ForceUpdateRectTransforms() { }
     }
 }
