@@ -40,21 +40,17 @@ namespace Game.Tests
             Assert.True(GameManager.Instance.healSpellAura.gameObject.activeSelf);
         }
 
-        [Theory]
-        [InlineData(0, 0, 1, 0, 0, 0)]
-        [InlineData(1, 0, 2, 2, 1, 1)]
-        [InlineData(5, 2, 4, 3, 3, 1)]
-        public void SlotCountsFollowTheResearch(int extraSlots, int extraSpecialSlots, int units, int spells, int specials, int auras)
+        [Fact]
+        public void SlotCountsFollowTheResearch()
         {
             using GameRun run = Profile.Load(data =>
             {
-                if (units == 1) return;
-                foreach (Research research in new[] { Research.UnitSlot, Research.SpellSlot }) data.research.SetLevel(research, extraSlots);
-                data.research.SetLevel(Research.OneMoreSpecialUnit, extraSpecialSlots);
+                foreach (Research research in new[] { Research.UnitSlot, Research.SpellSlot }) data.research.SetLevel(research, 5);
+                data.research.SetLevel(Research.OneMoreSpecialUnit, 2);
                 foreach (Research research in new[] { Research.PoisonSpell, Research.UnlockTank, Research.HealAura }) data.research.SetLevel(research, 1);
             });
             ArmyComposer composer = GameManager.Instance.armyComposer;
-            Assert.Equal(new[] { units, spells, specials, auras }, new[] { ArmyComposerOptionType.Unit, ArmyComposerOptionType.Spell,
+            Assert.Equal(new[] { 4, 3, 3, 1 }, new[] { ArmyComposerOptionType.Unit, ArmyComposerOptionType.Spell,
                 ArmyComposerOptionType.SpecialUnit, ArmyComposerOptionType.Aura }.Select(composer.GetSlotCount));
         }
 

@@ -70,15 +70,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void EndCurrentRunEndsItTheSameWay()
-        {
-            using GameRun run = Saved(data => { });
-            run.Do("key Q", "key Escape", "wait 1", "click End Current Run", "wait 1");
-            Assert.False(GameManager.Instance.HasActiveRun);
-            Shows(run, "Game Over", "Scout Level Row");
-        }
-
-        [Fact]
         public void IdleModeSummonsWhileAffordableAtCostsRisingByAFifth()
         {
             using GameRun run = Saved(data => data.research.SetLevel(Research.StartingGold, 5));

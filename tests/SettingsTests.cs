@@ -72,6 +72,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AStoredLegacyWindowModeShowsAsFullscreen()
+        {
+            string path;
+            using (var run = new GameRun())
+            {
+                path = run.DataPath;
+                PlayerPrefs.SetInt("window_mode", 0);
+                PlayerPrefs.Save();
+            }
+            using (var run = Settings(path))
+            {
+                run.Do("click Video");
+                Assert.Contains("Value \"Fullscreen\"", run.Screen());
+            }
+        }
+
+        [Fact]
         public void CtrlRRestoresTheDefaultsAndLoadsTheMenu()
         {
             using var run = Settings();
@@ -118,6 +135,7 @@ namespace Game.Tests
             run.Do("key Escape", "wait 1", "click \"End Current Run\"", "wait 1");
             Assert.False(GameManager.Instance.HasActiveRun);
             Assert.Contains("Game Over", run.Screen());
+            Assert.Contains("Scout Level Row", run.Screen());
             run.Do("key Escape", "wait 1", "click \"Main Menu\"");
             Assert.Equal("MenuScene", SceneManager.GetActiveScene().name);
             Assert.Equal(1f, Time.timeScale);
