@@ -205,8 +205,8 @@ namespace Player
         private static T Ranged<T>(Unit unit, float range) where T : UnitAttackBehaviour
         {
             var attack = unit.gameObject.AddComponent<T>();
-            attack.maxRange = unit.attackRange = range;
-            unit.maxAttackDistance = range + 1f;
+            attack.maxRange = unit.maxAttackDistance = range;
+            unit.attackRange = range - 1f;
             return attack;
         }
 

@@ -61,6 +61,20 @@ namespace Game.Tests
             Assert.Contains($"Name \"{dealer}\"", run.Screen());
         }
 
+        [Theory]
+        [InlineData(DefenderType.Archer)]
+        [InlineData(DefenderType.Mage)]
+        [InlineData(DefenderType.Pyromancer)]
+        public void ARangedDefenderHitsAnEnemyStandingStillAtTheTower(DefenderType type)
+        {
+            using GameRun run = Profile.Load();
+            run.Do("click Continue", "wait 1");
+            Enemy wagon = Field.Spawn(EnemyId.GoblinWagon, 1.5f, 0f);
+            Field.Spawn(type, -5.5f, 0f);
+            run.Do("wait 5");
+            Assert.True(wagon.currentHits > 0);
+        }
+
         [Fact]
         public void TheHealerMendsAWoundedNeighbourAndTheBannerStrengthensItsOwn()
         {
