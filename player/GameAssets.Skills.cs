@@ -68,7 +68,8 @@ namespace Player
             SpellDefinitions.Clear();
             AuraDefinitions.Clear();
             AddSpell<ArrowRainSpell>(SpellType.ArrowSpell, "Arrow Rain", "spell.arrow");
-            AddSpell<PoisonSpell>(SpellType.PoisonSpell, "Poison Cloud", "spell.poison");
+            // The cloud re-poisons once a second: a poisoning restarts the unit's poison tick, whose first damage waits 0.5 s.
+            Set(AddSpell<PoisonSpell>(SpellType.PoisonSpell, "Poison Cloud", "spell.poison"), "tickInterval", 1f);
             AddSpell<FireSpell>(SpellType.FireSpell, "Fire Storm", "spell.fire");
             foreach (AuraType type in new[] { AuraType.Strength, AuraType.Heal, AuraType.Full })
             {
@@ -99,7 +100,7 @@ namespace Player
             Set(SPRowPrefab, "infoHover", change);
         }
 
-        private static void AddSpell<T>(SpellType type, string name, string key) where T : CursorPlacedSpell
+        private static T AddSpell<T>(SpellType type, string name, string key) where T : CursorPlacedSpell
         {
             GameObject go = Go(name, holder.transform);
             var spell = go.AddComponent<T>();
@@ -111,6 +112,7 @@ namespace Player
             definition.localizedName = Localized(key);
             definition.prefab = spell;
             SpellDefinitions.Add(definition);
+            return spell;
         }
 
         /// <summary>A composer slot: its background takes the pointer, the item shows the option's icon, an alert marks new ones.</summary>

@@ -41,9 +41,11 @@ namespace Game.Tests
 
             run.Do(PointAt(far), "key Alpha2", "wait 0.7");
             Assert.True(far.MovementSpeed < far.speed);
-            run.Do("wait 4");
+            run.Do("wait 1");
             Assert.True(far.currentHits > 0);
+            Assert.True(UnityEngine.Object.FindFirstObjectByType<PoisonSpell>().IsActive);
 
+            run.Do("wait 3");
             run.Do(PointAt(EnemiesFrom(Vector3.zero).First(e => e.IsAlive() && e.currentHits == 0)), "key Alpha1", "wait 1");
             Assert.True(DamageBy(SpellType.ArrowSpell) > 0);
         }
