@@ -29,12 +29,11 @@ namespace Player
             managers.AddComponent<ExplosionManager>();
             managers.AddComponent<FlameManager>();
             UnitEffects(managers);
-            Set(managers.AddComponent<DamageNumberSpawner>(), "damageNumberPrefab", GameAssets.DamageNumberPrefab);
             var coinPool = managers.AddComponent<GoldCoinPool>();
             coinPool.goldCoinPrefab = GameAssets.GoldCoinPrefab;
             coinPool.initialPoolSize = 20;
             managers.AddComponent<CameraController>();
-            Blood(managers);
+            HitEffects(managers);
 
             var gameManager = Add<GameManager>("GameManager");
             gameManager.defenderManager = defenderManager;
@@ -149,8 +148,10 @@ namespace Player
             return rect.gameObject.AddComponent<Slider>();
         }
 
-        private static void Blood(GameObject managers)
+        /// <summary>What a battle's hits leave: damage numbers and blood (the menu's battle's too).</summary>
+        public static void HitEffects(GameObject managers)
         {
+            Set(managers.AddComponent<DamageNumberSpawner>(), "damageNumberPrefab", GameAssets.DamageNumberPrefab);
             managers.AddComponent<BloodDecalPool>().decalPrefab = GameAssets.BloodDecalPrefab;
             var decals = managers.AddComponent<BloodDecalSpawner>();
             decals.decalPrefab = GameAssets.BloodDecalPrefab;

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -17,6 +18,14 @@ namespace Game.Tests
             run.Do("wait 10");
             Assert.Contains("Goblin(Clone)", run.Screen());
             Assert.False(Directory.Exists(Path.Combine(run.DataPath, "Saves")));
+        }
+
+        [Fact]
+        public void TheMenusBattleGoesOnUntilTheClownCounterReachesItsGoalAndTheGoalPoolArrives()
+        {
+            using var run = new GameRun();
+            RunTests.WaitUntil(run, () => run.Screen().Contains("Clown Counter \"50/50\""), 200);
+            RunTests.WaitUntil(run, () => Regex.IsMatch(run.Screen(), "^(Dodging|Bomb) Goblin\\(Clone\\)", RegexOptions.Multiline), 10);
         }
 
         [Fact]
