@@ -17,6 +17,7 @@ namespace Player
             test.archerPrefab = GameAssets.DefenderPrefabs[DefenderType.Archer];
             test.enemyPrefab = GameAssets.EnemyTypes[EnemyId.NormalGoblin].prefab.GetComponent<Enemy>();
             test.enemyArcherPrefab = GameAssets.EnemyTypes[EnemyId.ArcherGoblin].prefab.GetComponent<Enemy>();
+            test.enemyDragonPrefab = GameAssets.EnemyTypes[EnemyId.Dragon].prefab.GetComponent<Enemy>();
         }
     }
 }

@@ -294,17 +294,20 @@ namespace Player
             treeCamera.edgePanMargin = 0f;
             treeCamera.cursorNudgeStrength = 0f;
 
+            // The tree wakes with the scene (its Instance set) and stays empty until the menu first opens: its loader,
+            // inactive till then, fills it.
             var tree = Add<DynamicSkillTree>("Skill Tree");
-            tree.gameObject.SetActive(false);
             tree.nodeIconPrefab = GameAssets.NodeIconPrefab;
             tree.linePrefab = GameAssets.LinePrefab;
-            var loader = tree.gameObject.AddComponent<LocalSkillTreeLoader>();
+            var loader = Add<LocalSkillTreeLoader>("Loader", tree.transform);
+            loader.gameObject.SetActive(false);
             loader.csvFile = GameAssets.SkillTreeCsv;
             loader.skillTree = tree;
             loader.defaultIcon = GameAssets.BlankSprite;
 
             GameMenuUI.Menu menu = Menu(GameMenuUI.MenuType.Skilltree);
             menu.gameObjects.Add(tree.gameObject);
+            menu.gameObjects.Add(loader.gameObject);
             SkillTreeMenu(menu.canvasGroups[0].transform);
         }
 

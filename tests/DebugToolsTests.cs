@@ -85,7 +85,7 @@ namespace Game.Tests
         {
             using var run = Console();
             Assert.Equal("Usage: /freeskills <true|false>", Answer(run, "/freeskills maybe"));
-            Assert.Contains(Answer(run, "/freeskills true"), new[] { "Free skills ON.", "DynamicSkillTree instance not found." });
+            Assert.Equal("Free skills ON.", Answer(run, "/freeskills true"));
             Assert.Equal("Completed level A1.", Answer(run, "/complete A1"));
             Assert.True(LevelManager.Instance.IsCompleted("A1"));
             Assert.Equal("Level A1 was already complete.", Answer(run, "/complete a1"));
@@ -129,6 +129,8 @@ namespace Game.Tests
             Assert.Contains("Units Spawned: 30", run.Screen());
             run.Do("key Alpha3");
             Assert.Contains("Units Spawned: 0", run.Screen());
+            run.Do("key Alpha8");
+            Assert.Contains("Dragon(Clone) [world", run.Screen());
         }
 
         [Fact]
