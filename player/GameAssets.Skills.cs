@@ -1,5 +1,6 @@
-// The skill tree's and the army's assets: the skill tree CSV (read from src/Data/), a node and a connection line, the
-// spells and auras to choose and their prefabs, the composer's option and slot prefabs, stat rows and skill point rows.
+// The skill tree's and the army's assets: the skill tree CSV (read from src/Data/), a node, a connection line and an
+// indicator arrow, the spells and auras to choose and their prefabs, the composer's option and slot prefabs, stat rows
+// and skill point rows.
 using System.Collections.Generic;
 using UnityEngine;
 using static Player.Build;
@@ -12,6 +13,7 @@ namespace Player
         public static SkillNodeIcon NodeIconPrefab { get; private set; }
         public static SkillTreeLine LinePrefab { get; private set; }
         public static SkillTreeCurrencyRow CostRowPrefab { get; private set; }
+        public static RectTransform IndicatorPrefab { get; private set; }
 
         private static void SkillTreeAssets()
         {
@@ -30,6 +32,8 @@ namespace Player
 
             CostRowPrefab = Rect("Cost", holder.transform).gameObject.AddComponent<SkillTreeCurrencyRow>();
             Set(CostRowPrefab, "text", Text("Text", CostRowPrefab.transform));
+
+            IndicatorPrefab = (RectTransform)Image("Indicator", holder.transform).transform;
         }
 
         private static VineLineRenderer Vine(string name, Transform parent)

@@ -317,19 +317,31 @@ namespace Player
 
         private static void SkillTreeMenu(Transform panel)
         {
+            var tooltip = Rect("Currency Tooltip", panel).gameObject.AddComponent<CurrencyTooltip>();
+            Set(tooltip, "tooltipText", Text("Text", tooltip.transform));
+            var tooltipGroup = tooltip.gameObject.AddComponent<CanvasGroup>();
+            tooltipGroup.alpha = 0f;
+            Set(tooltip, "canvasGroup", tooltipGroup);
             var currencies = Rect("Currencies", panel).gameObject.AddComponent<CurrencyPanel>();
             var rows = new System.Collections.Generic.List<CurrencyRow>();
             foreach (CurrencyType type in System.Enum.GetValues(typeof(CurrencyType)))
             {
                 if (type == CurrencyType.Locked) continue;
-                var row = Rect(type.ToString(), currencies.transform).gameObject.AddComponent<CurrencyRow>();
+                var row = Image(type.ToString(), currencies.transform).gameObject.AddComponent<CurrencyRow>();
                 Set(row, "currencyType", type);
+                Set(row, "currencyTooltip", tooltip);
                 Set(row, "initiallyVisible", type == CurrencyType.XP);
                 Set(row, "currencyNameText", Text("Name", row.transform));
                 Set(row, "amountText", Text("Amount", row.transform));
                 rows.Add(row);
             }
             Set(currencies, "rows", rows.ToArray());
+
+            // Arrows at the screen's edge toward affordable nodes outside the tree's view.
+            RectTransform field = Rect("Indicator Field", panel);
+            field.sizeDelta = new Vector2(Screen.width, Screen.height);
+            field.position = field.sizeDelta * 0.5f;
+            Set(field.gameObject.AddComponent<SkillTreeIndicatorField>(), "indicatorPrefab", GameAssets.IndicatorPrefab);
 
             var popup = Rect("Skill Popup", panel).gameObject.AddComponent<SkillTreeNodePopup>();
             popup.gameObject.AddComponent<CanvasGroup>();

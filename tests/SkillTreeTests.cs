@@ -85,6 +85,30 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void HoveringACurrencyShowsItsTooltipUntilThePointerLeaves()
+        {
+            using GameRun run = WithXp(100);
+            const string tooltip = "Text \"XP: earned by defeating enemies. Spend it in the skill tree.\"";
+            run.Do("hover Currencies/XP");
+            Assert.Contains(tooltip, run.Screen());
+            run.Do("hover");
+            Assert.DoesNotContain(tooltip, run.Screen());
+        }
+
+        [Fact]
+        public void AnAffordableNodeOutsideTheViewGetsAnIndicatorAtTheScreensEdge()
+        {
+            using GameRun run = WithXp(500);
+            System.Func<RectTransform[]> indicators = () => Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None)
+                .Where(rect => rect.name == "Indicator (Pooled)" && rect.gameObject.activeInHierarchy).ToArray();
+            run.Do("wait 1.5");
+            Assert.Empty(indicators());
+            run.Do("key D", "wait 1.5");
+            Assert.NotEmpty(indicators());
+            Assert.All(indicators(), indicator => Assert.InRange(indicator.position.x, 0f, 50f));
+        }
+
+        [Fact]
         public void FireExplosionAndTrapResearchScaleByLevel()
         {
             using var run = new GameRun();
