@@ -429,7 +429,7 @@ namespace Player
             {
                 RectTransform indicator = Rect($"Spell {i}", bar.transform);
                 Set(indicator.gameObject.AddComponent<SpellIndicatorUI>(), "iconImage", Image("Icon", indicator));
-                SpellCooldown(indicator, i.ToString());
+                SpellCooldown(indicator, InputManager.UIInputAction.SpellSlot1 + i - 1);
             }
 
             gameManager.strengthSpellAura = AuraObject("Strength Aura", AuraType.Strength, gameManager.baseObject.transform);
@@ -446,7 +446,7 @@ namespace Player
             laser.showWhenReadyEffect1 = Particles("Ready Glow 1", laserObject.transform);
             laser.showWhenReadyEffect2 = Particles("Ready Glow 2", laserObject.transform);
             laser.fireTrailEffect = Particles("Fire Trail", laserObject.transform);
-            Set(laser, "spellCooldown", SpellCooldown(Rect("Orbital Laser", hud), "RMB"));
+            Set(laser, "spellCooldown", SpellCooldown(Rect("Orbital Laser", hud), InputManager.UIInputAction.OrbitalLaser));
             gameManager.orbitalLaser = laser;
         }
 
@@ -459,14 +459,14 @@ namespace Player
             return aura;
         }
 
-        /// <summary>A slot's cooldown circle with its key, both hidden while the slot holds nothing.</summary>
-        private static SpellCooldown SpellCooldown(Transform indicator, string key)
+        /// <summary>A slot's cooldown circle with its action's key, both hidden while the slot holds nothing.</summary>
+        private static SpellCooldown SpellCooldown(Transform indicator, InputManager.UIInputAction action)
         {
             RectTransform rect = Rect("Cooldown", indicator);
             rect.gameObject.AddComponent<CanvasGroup>();
             var cooldown = rect.gameObject.AddComponent<SpellCooldown>();
             Set(cooldown, "radialLoadingBar1", Image("Fill", rect));
-            Text("Key", rect, key);
+            SettingsMenu.InputPrompt(rect, action);
             return cooldown;
         }
 

@@ -1,6 +1,7 @@
 // The settings as the scene files hold them: the Game scene's settings panel (SettingsPopupMenu tabs with a
 // SettingComponent control per SettingType, the monitor, resolution and window-mode ValueFields, the LanguageMenu,
-// ResetComponent), the language menu and reset of the first screen, and the input prompts on the troop buttons.
+// ResetComponent), the language menu and reset of the first screen, and the input prompts (troop buttons, spell slots,
+// the laser).
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -53,12 +54,15 @@ namespace Player
         /// <summary>A DisplayInput on each troop button showing its Troop1-4 binding.</summary>
         public static void InputPrompts(SpawnUnitButton[] troopButtons)
         {
-            for (int i = 0; i < troopButtons.Length; i++)
-            {
-                Image image = Image("Input", troopButtons[i].transform);
-                Text("Key", image.transform);
-                Set(image.gameObject.AddComponent<DisplayInput>(), "inputAction", InputManager.UIInputAction.Troop1 + i);
-            }
+            for (int i = 0; i < troopButtons.Length; i++) InputPrompt(troopButtons[i].transform, InputManager.UIInputAction.Troop1 + i);
+        }
+
+        /// <summary>A DisplayInput showing that action's binding.</summary>
+        public static void InputPrompt(Transform parent, InputManager.UIInputAction action)
+        {
+            Image image = Image("Input", parent);
+            Text("Key", image.transform);
+            Set(image.gameObject.AddComponent<DisplayInput>(), "inputAction", action);
         }
 
         private static Transform Tab(List<SettingsPopupMenu.MenuEntry> entries, Transform tabs, string name)

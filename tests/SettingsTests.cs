@@ -131,17 +131,33 @@ namespace Game.Tests
             Assert.Contains("Key \"Q\"", run.Screen());
         }
 
+        /// <summary>The data folder of an earlier session that saved these keyboard binding overrides (action, control path).</summary>
+        private static string SavedBindings(params (string Action, string Control)[] bindings)
+        {
+            using var run = new GameRun();
+            foreach ((string action, string control) in bindings) PlayerPrefs.SetString($"input.binding.v1.{action}.KeyboardMouse", control);
+            PlayerPrefs.Save();
+            return run.DataPath;
+        }
+
+        [Fact]
+        public void ASpellSlotsPromptShowsItsSavedBinding()
+        {
+            using var run = new GameRun(dataPath: SavedBindings(("SpellSlot1", "<Keyboard>/space")));
+            var data = new SaveData();
+            data.research.SetLevel(Research.Tower, 1);
+            data.research.SetLevel(Research.ArrowSpell, 1);
+            data.armyData.spells.Add(SpellType.ArrowSpell);
+            SaveSystem.TrySetActiveProfile("profile1", out _);
+            SaveSystem.Save(data);
+            run.Do("click Slot 1/Load", "wait 1", "click Continue", "wait 2");
+            Assert.Contains("Spell 1\n      Cooldown\n        Input\n          Key \"Space\"", run.Screen());
+        }
+
         [Fact]
         public void SavedBindingOverridesAreRestoredShownByTheirIconSetNameAndInvalidOnesDropped()
         {
-            string path;
-            using (var run = new GameRun())
-            {
-                path = run.DataPath;
-                PlayerPrefs.SetString("input.binding.v1.Troop1.KeyboardMouse", "<Keyboard>/space");
-                PlayerPrefs.SetString("input.binding.v1.Troop2.KeyboardMouse", "<Gamepad>/buttonSouth");
-                PlayerPrefs.Save();
-            }
+            string path = SavedBindings(("Troop1", "<Keyboard>/space"), ("Troop2", "<Gamepad>/buttonSouth"));
             using (var run = new GameRun(dataPath: path))
             {
                 Assert.False(PlayerPrefs.HasKey("input.binding.v1.Troop2.KeyboardMouse"));
