@@ -60,6 +60,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ANumberAfterTheNameHoversThatOneOfTheSameNamedCells()
+        {
+            using GameRun run = GameMenuTests.Load(setup: data =>
+            {
+                data.storyData.MarkViewed(StoryId.Journal);
+                data.enemyProgress.RecordElimination(EnemyId.ArcherGoblin);
+                data.enemyProgress.RecordElimination(EnemyId.NormalGoblin);
+            });
+            run.Do("click Journal", "wait 1", "hover \"Cell(Clone)#2\"");
+            CompendiumCell[] cells = Object.FindObjectsByType<CompendiumCell>(FindObjectsSortMode.None)
+                .OrderBy(cell => cell.transform.GetSiblingIndex()).ToArray();
+            Assert.Equal(new[] { true, false }, cells.Take(2).Select(cell => cell.HasAlert));
+        }
+
+        [Fact]
         public void ThePageButtonsSwitchPages()
         {
             using GameRun run = OpenJournal();

@@ -118,6 +118,14 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ANumberAfterTheNameClicksThatOneOfTheSandboxsSameNamedButtons()
+        {
+            using var run = new GameRun();
+            run.Do("click Sandbox", "wait 1", "click \"Spawn(Clone)#2\"");
+            Assert.Equal(EnemyId.ArcherGoblin, UnityEngine.Object.FindFirstObjectByType<Enemy>().Id);
+        }
+
+        [Fact]
         public void SandboxHidesUnitsThePlayerHasNotUnlocked()
         {
             using var run = new GameRun();

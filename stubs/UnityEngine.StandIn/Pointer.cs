@@ -187,26 +187,36 @@ namespace UnityEngine.StandIn
             return true;
         }
 
-        /// <summary>The first visible object, in hierarchy order, whose name (or whose path's last segments, "A/B") matches.</summary>
+        /// <summary>
+        /// The first visible object, in hierarchy order, whose name (or whose path's last segments, "A/B") matches; with
+        /// "#N" after it, the Nth such object.
+        /// </summary>
         internal static GameObject FindVisible(string nameOrPath)
         {
+            int index = 1, hash = nameOrPath.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(nameOrPath.Substring(hash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out int n)
+                && n > 0)
+            {
+                index = n;
+                nameOrPath = nameOrPath.Substring(0, hash);
+            }
             string[] parts = nameOrPath.Split('/', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) return null;
             foreach (GameObject root in Runtime.RootGameObjects())
             {
-                GameObject found = FindVisible(root.transform, parts);
+                GameObject found = FindVisible(root.transform, parts, ref index);
                 if (found != null) return found;
             }
             return null;
         }
 
-        private static GameObject FindVisible(Transform t, string[] parts)
+        private static GameObject FindVisible(Transform t, string[] parts, ref int index)
         {
             if (HidesItself(t)) return null;
-            if (PathEndsWith(t, parts)) return t.gameObject;
+            if (PathEndsWith(t, parts) && --index == 0) return t.gameObject;
             for (int i = 0; i < t.childCount; i++)
             {
-                GameObject found = FindVisible(t.GetChild(i), parts);
+                GameObject found = FindVisible(t.GetChild(i), parts, ref index);
                 if (found != null) return found;
             }
             return null;
