@@ -1,5 +1,6 @@
-// The skill tree's and the army's assets: the skill tree CSV (read from src/Data/), a node and a connection line, the
-// spells and auras to choose and their prefabs, the composer's option and slot prefabs, stat rows and skill point rows.
+// The skill tree's and the army's assets: the skill tree CSV (read from src/Data/), a node, a connection line and an
+// indicator arrow, the spells and auras to choose and their prefabs, the composer's option and slot prefabs, stat rows
+// and skill point rows.
 using System.Collections.Generic;
 using UnityEngine;
 using static Player.Build;
@@ -12,6 +13,7 @@ namespace Player
         public static SkillNodeIcon NodeIconPrefab { get; private set; }
         public static SkillTreeLine LinePrefab { get; private set; }
         public static SkillTreeCurrencyRow CostRowPrefab { get; private set; }
+        public static RectTransform IndicatorPrefab { get; private set; }
 
         private static void SkillTreeAssets()
         {
@@ -30,6 +32,8 @@ namespace Player
 
             CostRowPrefab = Rect("Cost", holder.transform).gameObject.AddComponent<SkillTreeCurrencyRow>();
             Set(CostRowPrefab, "text", Text("Text", CostRowPrefab.transform));
+
+            IndicatorPrefab = (RectTransform)Image("Indicator", holder.transform).transform;
         }
 
         private static VineLineRenderer Vine(string name, Transform parent)
@@ -68,7 +72,8 @@ namespace Player
             SpellDefinitions.Clear();
             AuraDefinitions.Clear();
             AddSpell<ArrowRainSpell>(SpellType.ArrowSpell, "Arrow Rain", "spell.arrow");
-            AddSpell<PoisonSpell>(SpellType.PoisonSpell, "Poison Cloud", "spell.poison");
+            // The cloud re-poisons once a second: a poisoning restarts the unit's poison tick, whose first damage waits 0.5 s.
+            Set(AddSpell<PoisonSpell>(SpellType.PoisonSpell, "Poison Cloud", "spell.poison"), "tickInterval", 1f);
             AddSpell<FireSpell>(SpellType.FireSpell, "Fire Storm", "spell.fire");
             foreach (AuraType type in new[] { AuraType.Strength, AuraType.Heal, AuraType.Full })
             {
@@ -99,7 +104,7 @@ namespace Player
             Set(SPRowPrefab, "infoHover", change);
         }
 
-        private static void AddSpell<T>(SpellType type, string name, string key) where T : CursorPlacedSpell
+        private static T AddSpell<T>(SpellType type, string name, string key) where T : CursorPlacedSpell
         {
             GameObject go = Go(name, holder.transform);
             var spell = go.AddComponent<T>();
@@ -111,6 +116,7 @@ namespace Player
             definition.localizedName = Localized(key);
             definition.prefab = spell;
             SpellDefinitions.Add(definition);
+            return spell;
         }
 
         /// <summary>A composer slot: its background takes the pointer, the item shows the option's icon, an alert marks new ones.</summary>

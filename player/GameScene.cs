@@ -29,12 +29,11 @@ namespace Player
             managers.AddComponent<ExplosionManager>();
             managers.AddComponent<FlameManager>();
             UnitEffects(managers);
-            Set(managers.AddComponent<DamageNumberSpawner>(), "damageNumberPrefab", GameAssets.DamageNumberPrefab);
             var coinPool = managers.AddComponent<GoldCoinPool>();
             coinPool.goldCoinPrefab = GameAssets.GoldCoinPrefab;
             coinPool.initialPoolSize = 20;
             managers.AddComponent<CameraController>();
-            Blood(managers);
+            HitEffects(managers);
 
             var gameManager = Add<GameManager>("GameManager");
             gameManager.defenderManager = defenderManager;
@@ -149,8 +148,10 @@ namespace Player
             return rect.gameObject.AddComponent<Slider>();
         }
 
-        private static void Blood(GameObject managers)
+        /// <summary>What a battle's hits leave: damage numbers and blood (the menu's battle's too).</summary>
+        public static void HitEffects(GameObject managers)
         {
+            Set(managers.AddComponent<DamageNumberSpawner>(), "damageNumberPrefab", GameAssets.DamageNumberPrefab);
             managers.AddComponent<BloodDecalPool>().decalPrefab = GameAssets.BloodDecalPrefab;
             var decals = managers.AddComponent<BloodDecalSpawner>();
             decals.decalPrefab = GameAssets.BloodDecalPrefab;
@@ -293,17 +294,20 @@ namespace Player
             treeCamera.edgePanMargin = 0f;
             treeCamera.cursorNudgeStrength = 0f;
 
+            // The tree wakes with the scene (its Instance set) and stays empty until the menu first opens: its loader,
+            // inactive till then, fills it.
             var tree = Add<DynamicSkillTree>("Skill Tree");
-            tree.gameObject.SetActive(false);
             tree.nodeIconPrefab = GameAssets.NodeIconPrefab;
             tree.linePrefab = GameAssets.LinePrefab;
-            var loader = tree.gameObject.AddComponent<LocalSkillTreeLoader>();
+            var loader = Add<LocalSkillTreeLoader>("Loader", tree.transform);
+            loader.gameObject.SetActive(false);
             loader.csvFile = GameAssets.SkillTreeCsv;
             loader.skillTree = tree;
             loader.defaultIcon = GameAssets.BlankSprite;
 
             GameMenuUI.Menu menu = Menu(GameMenuUI.MenuType.Skilltree);
             menu.gameObjects.Add(tree.gameObject);
+            menu.gameObjects.Add(loader.gameObject);
             SkillTreeMenu(menu.canvasGroups[0].transform);
         }
 
@@ -313,19 +317,31 @@ namespace Player
 
         private static void SkillTreeMenu(Transform panel)
         {
+            var tooltip = Rect("Currency Tooltip", panel).gameObject.AddComponent<CurrencyTooltip>();
+            Set(tooltip, "tooltipText", Text("Text", tooltip.transform));
+            var tooltipGroup = tooltip.gameObject.AddComponent<CanvasGroup>();
+            tooltipGroup.alpha = 0f;
+            Set(tooltip, "canvasGroup", tooltipGroup);
             var currencies = Rect("Currencies", panel).gameObject.AddComponent<CurrencyPanel>();
             var rows = new System.Collections.Generic.List<CurrencyRow>();
             foreach (CurrencyType type in System.Enum.GetValues(typeof(CurrencyType)))
             {
                 if (type == CurrencyType.Locked) continue;
-                var row = Rect(type.ToString(), currencies.transform).gameObject.AddComponent<CurrencyRow>();
+                var row = Image(type.ToString(), currencies.transform).gameObject.AddComponent<CurrencyRow>();
                 Set(row, "currencyType", type);
+                Set(row, "currencyTooltip", tooltip);
                 Set(row, "initiallyVisible", type == CurrencyType.XP);
                 Set(row, "currencyNameText", Text("Name", row.transform));
                 Set(row, "amountText", Text("Amount", row.transform));
                 rows.Add(row);
             }
             Set(currencies, "rows", rows.ToArray());
+
+            // Arrows at the screen's edge toward affordable nodes outside the tree's view.
+            RectTransform field = Rect("Indicator Field", panel);
+            field.sizeDelta = new Vector2(Screen.width, Screen.height);
+            field.position = field.sizeDelta * 0.5f;
+            Set(field.gameObject.AddComponent<SkillTreeIndicatorField>(), "indicatorPrefab", GameAssets.IndicatorPrefab);
 
             var popup = Rect("Skill Popup", panel).gameObject.AddComponent<SkillTreeNodePopup>();
             popup.gameObject.AddComponent<CanvasGroup>();
@@ -413,7 +429,7 @@ namespace Player
             {
                 RectTransform indicator = Rect($"Spell {i}", bar.transform);
                 Set(indicator.gameObject.AddComponent<SpellIndicatorUI>(), "iconImage", Image("Icon", indicator));
-                SpellCooldown(indicator, i.ToString());
+                SpellCooldown(indicator, InputManager.UIInputAction.SpellSlot1 + i - 1);
             }
 
             gameManager.strengthSpellAura = AuraObject("Strength Aura", AuraType.Strength, gameManager.baseObject.transform);
@@ -430,7 +446,7 @@ namespace Player
             laser.showWhenReadyEffect1 = Particles("Ready Glow 1", laserObject.transform);
             laser.showWhenReadyEffect2 = Particles("Ready Glow 2", laserObject.transform);
             laser.fireTrailEffect = Particles("Fire Trail", laserObject.transform);
-            Set(laser, "spellCooldown", SpellCooldown(Rect("Orbital Laser", hud), "RMB"));
+            Set(laser, "spellCooldown", SpellCooldown(Rect("Orbital Laser", hud), InputManager.UIInputAction.OrbitalLaser));
             gameManager.orbitalLaser = laser;
         }
 
@@ -443,14 +459,14 @@ namespace Player
             return aura;
         }
 
-        /// <summary>A slot's cooldown circle with its key, both hidden while the slot holds nothing.</summary>
-        private static SpellCooldown SpellCooldown(Transform indicator, string key)
+        /// <summary>A slot's cooldown circle with its action's key, both hidden while the slot holds nothing.</summary>
+        private static SpellCooldown SpellCooldown(Transform indicator, InputManager.UIInputAction action)
         {
             RectTransform rect = Rect("Cooldown", indicator);
             rect.gameObject.AddComponent<CanvasGroup>();
             var cooldown = rect.gameObject.AddComponent<SpellCooldown>();
             Set(cooldown, "radialLoadingBar1", Image("Fill", rect));
-            Text("Key", rect, key);
+            SettingsMenu.InputPrompt(rect, action);
             return cooldown;
         }
 
