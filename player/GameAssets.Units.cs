@@ -191,7 +191,7 @@ namespace Player
             rider.initMount = boar;
             EnemyTypes[EnemyId.BoarRider].prefab = boarObject;
 
-            Enemy wagon = AddEnemy(EnemyId.GoblinWagon, "Goblin Wagon", hits: 1200, damage: 80, speed: 0.8f, cost: 20, value: 12);
+            Enemy wagon = AddEnemy(EnemyId.GoblinWagon, "Goblin Wagon", hits: 1200, damage: 40, speed: 0.8f, cost: 20, value: 12);
             Melee(wagon);
             for (int i = 0; i < 3; i++)
             {

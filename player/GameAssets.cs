@@ -75,8 +75,13 @@ namespace Player
             Set(UnitLevelRowPrefab, "gainedXpText", Text("Gained XP", UnitLevelRowPrefab.transform));
             Set(UnitLevelRowPrefab, "levelProgressSlider", Rect("XP", UnitLevelRowPrefab.transform).gameObject.AddComponent<UnityEngine.UI.Slider>());
 
+            // A Defend level is won when its boss falls: A1 sends a hundred credits of goblins, then the goblin wagon, which
+            // scouts with a little research bring down; A2's goblin chief takes knights.
             Level a1 = AddLevel("A1", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            a1.boss = EnemyTypes[EnemyId.GoblinWagon];
+            a1.maxCredits = 100f;
             Level a2 = AddLevel("A2", LevelMode.Defend, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            a2.boss = EnemyTypes[EnemyId.GoblinChief];
             a1.unlocksWhenCompleted.Add(a2);
             MenuAssets();
             SkillTreeAssets();

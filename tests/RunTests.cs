@@ -118,6 +118,43 @@ namespace Game.Tests
             Assert.Equal(scout - scout * 3 / 20 + pool / 2, Gained(DefenderType.Scout));
         }
 
+        [Fact]
+        public void ALightlyResearchedArmyBringsDownTheBossesOfA1AndA2()
+        {
+            using GameRun run = Saved(data =>
+            {
+                data.research.SetLevel(Research.Tower, 1);
+                data.research.SetLevel(Research.StartingGold, 2);
+            });
+            run.Do("click Continue", "wait 1", "click Idle Mode");
+            PlayToTheEnd(run);
+            Shows(run, "Victory!");
+            Assert.True(SaveSystem.GetSaveData("profile1").progress.IsCompleted("A1"));
+
+            run.Do("click Continue", "wait 2", "click Node_UnlockKnight", "wait 1", "click Continue", "wait 1",
+                "drag \"Drag Slot - Knight\" \"Unit Dropoff Spot 1\"", "click Map", "wait 2", "click A2", "wait 0.5", "click Start", "wait 1");
+            Assert.Equal("A2", LevelManager.Instance.CurrentLevel.levelId);
+            PlayToTheEnd(run);
+            Shows(run, "Victory!");
+            Assert.True(SaveSystem.GetSaveData("profile1").progress.IsCompleted("A2"));
+        }
+
+        // Plays the run as a player does until it ends: idle mode summons, the pointer takes each coin, clicks end each dialog.
+        private static void PlayToTheEnd(GameRun run)
+        {
+            for (float waited = 0f; !GameManager.Instance.isGameOver || DialogMenu.IsDialogActive; waited += 0.5f)
+            {
+                Assert.True(waited < 120f, "timed out");
+                run.Do("wait 0.5");
+                foreach (GoldCoin coin in GoldCoinPool.Instance.GetActiveCoins().ToList())
+                {
+                    run.Do($"point {coin.transform.position.x} {coin.transform.position.y}", "wait 0.05");
+                }
+                if (DialogMenu.IsDialogActive) run.Do("click Dialog");
+            }
+            run.Do("wait 1");
+        }
+
         // A fresh profile in slot 1, its four intro lines clicked through (a click shows a line whole, the next ends it).
         private static GameRun Fresh()
         {
