@@ -136,6 +136,9 @@ namespace Player
         // After A2, one level of each mode the game plays its own way, each unlocking the next: A3 Attack (the enemy
         // base), A4 Both (king of the hill, won when its credits are spent and its enemies dead), A5 Attack with a boss,
         // A6 Attack with a crowned boss (their bases hold out long: the bosses decide them), then the outro level G9. The sandbox level stands outside the campaign.
+        // Their pools bring the rest of the roster before the outro, in waves of at least 20 credits (the default 6 buys
+        // only goblins). A pool is what a level records as met, even its enemies dearer than its waves: the chief and the
+        // crown carrier come as bosses, the dragon with the wave a destroyed base lets out, the cursed king not at all.
         private const int BossLevelBaseHealth = 1000;
 
         private static void ModeLevels(Level previous)
@@ -143,22 +146,31 @@ namespace Player
             EnemyType boss = EnemyTypes[EnemyId.GoblinChief];
             EnemyType crownedBoss = EnemyTypes[EnemyId.CrownCarrier];
 
-            Level attack = AddLevel("A3", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            Level attack = AddLevel("A3", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin,
+                EnemyId.DodgingGoblin, EnemyId.HookGoblin, EnemyId.BombGoblin, EnemyId.Dragon);
             attack.enemyBaseHealth = 20;
-            Level hill = AddLevel("A4", LevelMode.Both, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
+            Level hill = AddLevel("A4", LevelMode.Both, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin,
+                EnemyId.GoblinShaman, EnemyId.BoarRider, EnemyId.CursedKing);
             hill.maxCredits = 60f;
             hill.centerIdleRadiusRange = new Vector2(0.5f, 1.5f);
-            Level bossLevel = AddLevel("A5", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin);
+            Level bossLevel = AddLevel("A5", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.GoblinWagon,
+                EnemyId.GoblinChief);
             bossLevel.boss = boss;
             bossLevel.enemyBaseHealth = BossLevelBaseHealth;
             bossLevel.maxCredits = 40f;
-            Level crownLevel = AddLevel("A6", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin);
+            Level crownLevel = AddLevel("A6", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ChessRook,
+                EnemyId.ChessBishop, EnemyId.ChessKnight, EnemyId.ChessQueen, EnemyId.ChessKing, EnemyId.CrownCarrier);
             crownLevel.crownedBoss = crownedBoss;
             crownLevel.enemyBaseHealth = BossLevelBaseHealth;
             crownLevel.maxCredits = 40f;
             Level outro = AddLevel("G9", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
             outro.boss = boss;
             outro.enemyBaseHealth = BossLevelBaseHealth;
+            foreach (Level level in new[] { attack, hill, bossLevel, crownLevel })
+            {
+                level.overwriteEnemySpawningValues = true;
+                level.minWaveBudget = 20f;
+            }
             foreach (Level level in new[] { attack, hill, bossLevel, crownLevel, outro })
             {
                 previous.unlocksWhenCompleted.Add(level);

@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -8,11 +11,12 @@ namespace Game.Tests
     // the menu's first slot; the save gives 320 starting gold, and idle mode summons the troops.
     public class ModeTests
     {
-        internal static GameRun Play(string levelId) => RunTests.Saved(save =>
+        internal static GameRun Play(string levelId, Action<SaveData> setup = null) => RunTests.Saved(save =>
         {
             save.progress.SetUnlocked(levelId);
             save.progress.SelectedLevelId = levelId;
             save.research.SetLevel(Research.StartingGold, 30);
+            setup?.Invoke(save);
         });
 
         private static ProgressData Progress => SaveSystem.GetSaveData("profile1").progress;
@@ -49,7 +53,7 @@ namespace Game.Tests
             string dataPath;
             using (var run = Play("A4"))
             {
-                run.Do("wait 2", "click Dialog", "wait 15");
+                run.Do("wait 2", "click Dialog", "wait 25");
                 Assert.Matches("Captured \"[1-9][0-9]%\"", run.Screen());
                 Assert.DoesNotContain("Defeat", run.Screen());
                 run.Do("wait 20");
@@ -81,6 +85,26 @@ namespace Game.Tests
             run.Do("wait 10");
             Assert.Contains("Victory!", run.Screen());
             Assert.True(Progress.IsCompleted("A5"));
+        }
+
+        [Fact]
+        public void ALevelPastA2BringsMoreOfTheRosterToTheCompendiumAndTheSandbox()
+        {
+            using var run = Play("A3", save => save.storyData.MarkViewed(StoryId.Journal));
+            EnemyProgressData kills = GameManager.Instance.enemyProgress;
+            EnemyId[] roster = Player.GameAssets.EnemyTypes.Keys.ToArray();
+            bool NewlyMet(EnemyId id) => id != EnemyId.NormalGoblin && id != EnemyId.ArcherGoblin && kills.GetEliminations(id) > 0;
+            run.Do("click Idle Mode");
+            RunTests.WaitUntil(run, () => roster.Any(NewlyMet), 30);
+            string name = Player.GameAssets.EnemyTypes[roster.First(NewlyMet)].GetLocalizedName();
+            run.Do("click End Run", "wait 3", "click Continue", "wait 2", "click Journal", "wait 1");
+            Assert.Equal(roster.Count(id => kills.GetEliminations(id) > 0),
+                Regex.Matches(run.Screen(), "Cell\\(Clone\\) \\[button\\]\n").Count);
+
+            run.Do("key Escape", "wait 1", "click Main Menu", "wait 1", "click Sandbox", "wait 1");
+            Assert.Matches($"\\[button\\]\\s+Text \"{name}\"", run.Screen());
+            run.Do("click Enemies/Spawn(Clone)");
+            Assert.Contains("Bomb Goblin(Clone)", run.Screen());
         }
 
         [Fact]
