@@ -18,7 +18,7 @@ namespace Player
 
         // The story data in plainest form. The map's stories: the story, the level whose completion shows it, its dialog
         // (a localization key) and who says it; each is resolved when its dialog ends. The dialogs a level's first
-        // completion queues: the level, the dialog and who says it.
+        // completion queues, and those its first attempt's start queues: the level, the dialog and who says it.
         private static readonly (StoryId Id, string After, string Dialog, DialogCharacter Character)[] Stories =
         {
             (StoryId.Journal, "A1", "story.journal", DialogCharacter.Queen),
@@ -27,6 +27,12 @@ namespace Player
         private static readonly (string Level, string Dialog, DialogCharacter Character)[] CompletionDialogs =
         {
             ("A1", "dialog.a1.completed", DialogCharacter.Queen),
+        };
+
+        private static readonly (string Level, string Dialog, DialogCharacter Character)[] AttemptDialogs =
+        {
+            ("A5", "dialog.d1.start", DialogCharacter.Knight),
+            ("A6", "dialog.e1.start", DialogCharacter.Knight),
         };
 
         public static void Build(ScreenFader fader, Transform hud)
@@ -239,13 +245,8 @@ namespace Player
         private static void StoryNodes(Transform parent, Dictionary<Level, RectTransform> buttons)
         {
             var storyManager = Object.FindFirstObjectByType<StoryManager>();
-            foreach (var dialog in CompletionDialogs)
-            {
-                ((List<StoryManager.LevelDialog>)Get(storyManager, "levelCompletedDialogs")).Add(new StoryManager.LevelDialog
-                {
-                    level = LevelWithId(dialog.Level), dialog = Localized(dialog.Dialog), character = dialog.Character
-                });
-            }
+            LevelDialogs(storyManager, "levelCompletedDialogs", CompletionDialogs);
+            LevelDialogs(storyManager, "levelAttemptDialogs", AttemptDialogs);
             var stories = (List<StoryDefinition>)Get(storyManager, "stories");
             foreach (var story in Stories)
             {
@@ -263,6 +264,18 @@ namespace Player
                 TextMeshProUGUI alert = Text("Alert", button.transform, "!");
                 Set(storyButton, "alertBubble", alert.gameObject.AddComponent<CanvasGroup>());
                 Path(buttons[after], (RectTransform)button.transform);
+            }
+        }
+
+        private static void LevelDialogs(StoryManager storyManager, string field,
+            (string Level, string Dialog, DialogCharacter Character)[] dialogs)
+        {
+            foreach (var dialog in dialogs)
+            {
+                ((List<StoryManager.LevelDialog>)Get(storyManager, field)).Add(new StoryManager.LevelDialog
+                {
+                    level = LevelWithId(dialog.Level), dialog = Localized(dialog.Dialog), character = dialog.Character
+                });
             }
         }
 

@@ -77,14 +77,25 @@ namespace Game.Tests
         public void BossLevelCountsDownToItsBossAndEndsAfterItsDefeat()
         {
             using var run = Play("A5");
-            run.Do("click Idle Mode", "wait 30");
-            Assert.Matches("Boss \\[slider 0.52\\]\\s+Countdown \"28.98\"", run.Screen());
+            run.Do("wait 1", "click Dialog", "click Idle Mode", "wait 30");
+            Assert.Matches("Boss \\[slider 0.5\\]\\s+Countdown \"29.92\"", run.Screen());
             run.Do("wait 40");
             Assert.Matches("End Run \\[button\\][\\s\\S]+Boss Name \"Goblin Chief\"", run.Screen());
             Assert.DoesNotContain("Victory!", run.Screen());
             run.Do("wait 10");
             Assert.Contains("Victory!", run.Screen());
             Assert.True(Progress.IsCompleted("A5"));
+        }
+
+        [Fact]
+        public void TheBossLevelsFirstAttemptOpensWithItsLineAndTheNextDoesNot()
+        {
+            using var run = Play("A5");
+            run.Do("wait 1");
+            Assert.Contains("Dialog Text \"Their chief is here. Bring him down!\"", run.Screen());
+            run.Do("click Dialog", "key Escape", "wait 1", "click Main Menu", "wait 1", "click Slot 1/Load", "wait 1");
+            Assert.Equal(2, LevelManager.Instance.GetAttemptCount("A5"));
+            Assert.DoesNotContain("Dialog Text", run.Screen());
         }
 
         [Fact]
@@ -111,7 +122,9 @@ namespace Game.Tests
         public void ThreeClicksOnTheCrownedBossCrownCompleteTheLevelAndEarnACrown()
         {
             using var run = Play("A6");
-            run.Do("click Idle Mode", "wait 85", "click Crown(Clone)", "click Crown(Clone)");
+            run.Do("wait 1");
+            Assert.Contains("Dialog Text \"The crowned king himself! Hold nothing back.\"", run.Screen());
+            run.Do("click Dialog", "click Idle Mode", "wait 85", "click Crown(Clone)", "click Crown(Clone)");
             Assert.DoesNotContain("End Run", run.Screen());
             run.Do("click Crown(Clone)", "wait 1");
             Assert.Contains("End Run [button]", run.Screen());
