@@ -85,6 +85,57 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheScoutsFirstSkillPointBuysAScoutNodeWhoseStatTheNextRunsScoutHas()
+        {
+            using GameRun run = Profile.Load(data => data.defenderProgress.GetOrCreate(DefenderType.Scout).xp = 950);
+            run.Do("click Continue", "wait 8", "key Q", "wait 10", "key Escape", "wait 1", "click End Current Run", "wait 3", "click Continue", "wait 1");
+            Assert.Contains("Dialog Text \"Your scouts grew stronger and earned a skill point. Spend it in the skill tree.\"", run.Screen());
+
+            run.Do("click Dialog", "click Dialog", "hover Node_ScoutHealth", "wait 0.5");
+            Assert.Contains("Title \"Tough Scouts\"\n        Description \"+100 Scout Health per level.\"", run.Screen());
+            Assert.Contains("Text \"Scout skill points 1 / 1\"", run.Screen());
+
+            run.Do("click Node_ScoutHealth", "hover ScoutSPRow");
+            Assert.Contains("ScoutSPRow [clickable]\n        Name \"Scout:\"\n        Amount \"0\"", run.Screen());
+            Assert.Contains("Name \"Health\"\n          Amount \"408\"", run.Screen());
+
+            run.Do("hover", "click Continue", "wait 1", "key Q");
+            Assert.Equal(408, DefenderManager.Instance.allDefenders.Single().maxHits);
+        }
+
+        [Fact]
+        public void AUnitUpgradeAndABeamUpgradeBoughtInTheTreeWorkInTheNextRun()
+        {
+            using GameRun run = Profile.Load(data =>
+            {
+                data.research.AddCurrency(CurrencyType.XP, 300);
+                data.research.AddCurrency(CurrencyType.Crowns, 1);
+                data.research.AddCurrency(SkillPointTypeHelper.ToCurrencyType(SkillPointType.Archer), 2);
+                data.armyData.units.Add(DefenderType.Archer);
+            }, Research.UnlockArcher, Research.ArcherDamage, Research.ArcherHealth, Research.ArcherAttackSpeed, Research.AstralBeam);
+            run.Do("wait 3", "click Node_ArcherDoubleShot", "click Node_BeamTrail", "click Continue", "wait 12", "key Q");
+            Assert.Equal(2, DefenderManager.Instance.allDefenders.Single().GetProjectileCount());
+
+            run.Do(SpellTests.PointAt(SpellTests.EnemiesFrom(Vector3.zero)[0]), "wait 0.5", "key Mouse1", "wait 1.5");
+            Assert.Contains("Astral Beam Flame Trap [world", run.Screen());
+        }
+
+        [Fact]
+        public void ANodeWhoseParentIsNotBoughtIsRefused()
+        {
+            using GameRun run = Profile.Load(data => data.research.AddCurrency(SkillPointTypeHelper.ToCurrencyType(SkillPointType.Archer), 2),
+                Research.UnlockArcher);
+            run.Do("wait 3");
+            Assert.Contains("Node_ArcherHealth [world", run.Screen());
+            run.Do("click Node_ArcherHealth");
+            Assert.Equal(0, GameManager.Instance.research.GetLevel(Research.ArcherHealth));
+
+            run.Do("click Node_ArcherDamage", "wait 1", "click Node_ArcherHealth");
+            Assert.Equal(1, GameManager.Instance.research.GetLevel(Research.ArcherHealth));
+            Assert.Equal(0, GameManager.Instance.research.GetCurrency(SkillPointTypeHelper.ToCurrencyType(SkillPointType.Archer)));
+        }
+
+        [Fact]
         public void FireExplosionAndTrapResearchScaleByLevel()
         {
             using var run = new GameRun();
