@@ -270,9 +270,10 @@ namespace Player
         private static void LevelDialogs(StoryManager storyManager, string field,
             (string Level, string Dialog, DialogCharacter Character)[] dialogs)
         {
+            var list = (List<StoryManager.LevelDialog>)Get(storyManager, field);
             foreach (var dialog in dialogs)
             {
-                ((List<StoryManager.LevelDialog>)Get(storyManager, field)).Add(new StoryManager.LevelDialog
+                list.Add(new StoryManager.LevelDialog
                 {
                     level = LevelWithId(dialog.Level), dialog = Localized(dialog.Dialog), character = dialog.Character
                 });

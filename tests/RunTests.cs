@@ -156,9 +156,9 @@ namespace Game.Tests
         }
 
         // Slot 1 with a profile saved by the game's SaveSystem (a used save: no intro), once the tower has risen.
-        internal static GameRun Saved(Action<SaveData> setup)
+        internal static GameRun Saved(Action<SaveData> setup, string dataPath = null)
         {
-            var run = new GameRun();
+            var run = new GameRun(dataPath: dataPath);
             var data = new SaveData();
             setup(data);
             SaveSystem.TrySetActiveProfile("profile1", out _);

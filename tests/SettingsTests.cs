@@ -161,14 +161,13 @@ namespace Game.Tests
         [Fact]
         public void ASpellSlotsPromptShowsItsSavedBinding()
         {
-            using var run = new GameRun(dataPath: SavedBindings(("SpellSlot1", "<Keyboard>/space")));
-            var data = new SaveData();
-            data.research.SetLevel(Research.Tower, 1);
-            data.research.SetLevel(Research.ArrowSpell, 1);
-            data.armyData.spells.Add(SpellType.ArrowSpell);
-            SaveSystem.TrySetActiveProfile("profile1", out _);
-            SaveSystem.Save(data);
-            run.Do("click Slot 1/Load", "wait 1", "click Continue", "wait 2");
+            using GameRun run = RunTests.Saved(data =>
+            {
+                data.research.SetLevel(Research.Tower, 1);
+                data.research.SetLevel(Research.ArrowSpell, 1);
+                data.armyData.spells.Add(SpellType.ArrowSpell);
+            }, SavedBindings(("SpellSlot1", "<Keyboard>/space")));
+            run.Do("click Continue", "wait 2");
             Assert.Contains("Spell 1\n      Cooldown\n        Input\n          Key \"Space\"", run.Screen());
         }
 
