@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AudioSource and AudioClip: no sound card; a source keeps its settings and plays in unscaled time, so isPlaying and time follow the clip length and pitch.
+// Stand-in for UnityEngine.AudioSource and AudioClip: no sound card; a source keeps its settings and plays in unscaled time, so isPlaying and time follow the clip length and pitch; Play prints the clip it starts.
 using System;
 using UnityEngine.Audio;
 
@@ -99,6 +99,7 @@ namespace UnityEngine
             m_Paused = false;
             m_Position = 0f;
             m_SyncedAt = Time.unscaledTime;
+            if (m_Started) Debug.Log($"Audio: {name} plays {m_Clip.name}");
         }
 
         public void PlayOneShot(AudioClip clip)
