@@ -196,7 +196,8 @@ namespace Player
             level.levelName = id;
             level.mode = mode;
             level.biome = biome;
-            level.scene = LevelScene.None;
+            level.scene = LevelScene.Swamp;
+            level.score = LevelScore.Swamp;
             foreach (EnemyId enemy in enemies)
             {
                 level.enemyPool.Add(new EnemyPoolEntry { enemyType = EnemyTypes[enemy], weight = 1f });

@@ -80,6 +80,7 @@ namespace Player
             Modes(gameManager, hud);
             Sandbox(hud);
             DevelopmentTools.Build();
+            GameScenery.Build(gameManager);
             GameOutro.Build(gameManager);
         }
 

@@ -147,7 +147,7 @@ namespace Game.Tests
         }
 
         // A fresh profile in slot 1, its four intro lines clicked through (a click shows a line whole, the next ends it).
-        private static GameRun Fresh()
+        internal static GameRun Fresh()
         {
             var run = new GameRun();
             run.Do("click Slot 1/Load", "wait 0.2");
