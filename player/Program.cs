@@ -84,6 +84,13 @@ namespace Player
                         Runtime.Step();
                     }
                     break;
+                case "scroll":
+                    if (rest != null && TryParse(rest, out float dy))
+                    {
+                        Device.Scroll(dy);
+                        Runtime.Step();
+                    }
+                    break;
                 case "wait":
                     if (rest != null && TryParse(rest, out float seconds)) Runtime.Wait(seconds);
                     break;

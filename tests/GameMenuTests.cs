@@ -92,6 +92,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheWheelZoomsTheMapWithinItsLimits()
+        {
+            using GameRun run = Load();
+            run.Do("click Map", "wait 1");
+            var map = (RectTransform)Player.Build.Get(Object.FindFirstObjectByType<MapUI>(), "mapImage");
+            float start = map.localScale.x;
+            foreach ((string command, float zoom) in new[] { ("scroll 2", start + 0.2f), ("scroll 100", 2.5f), ("scroll -100", 0.35f) })
+            {
+                run.Do(command);
+                Assert.Equal(zoom, map.localScale.x, 3);
+            }
+        }
+
+        [Fact]
         public void ResettingACompletedLevelIsSaved()
         {
             using GameRun run = Load();

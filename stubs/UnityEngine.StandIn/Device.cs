@@ -13,12 +13,13 @@ namespace UnityEngine.StandIn
         private static readonly List<KeyCode> s_PendingDown = new List<KeyCode>();
         private static readonly List<KeyCode> s_PendingUp = new List<KeyCode>();
         private static string s_PendingText = string.Empty;
+        private static Vector2 s_PendingScroll;
 
         /// <summary>The pointer in screen pixels (0,0 bottom left of the 1920x1080 screen).</summary>
         public static Vector2 PointerScreenPosition { get; set; } = new Vector2(960f, 540f);
 
-        /// <summary>The mouse wheel: no device command turns it.</summary>
-        public static Vector2 ScrollDelta => Vector2.zero;
+        /// <summary>The mouse wheel: what it turned this frame.</summary>
+        public static Vector2 ScrollDelta { get; private set; }
 
         /// <summary>The characters typed this frame.</summary>
         public static string InputString { get; private set; } = string.Empty;
@@ -48,6 +49,12 @@ namespace UnityEngine.StandIn
             s_PendingText += text;
         }
 
+        /// <summary>The wheel turns at the start of the next frame, for that frame.</summary>
+        public static void Scroll(float dy)
+        {
+            s_PendingScroll.y += dy;
+        }
+
         /// <summary>The pointer at a world position, through the main camera (the world itself where there is none).</summary>
         public static void PointAtWorld(Vector2 world)
         {
@@ -71,6 +78,8 @@ namespace UnityEngine.StandIn
             s_PendingDown.Clear();
             InputString = s_PendingText;
             s_PendingText = string.Empty;
+            ScrollDelta = s_PendingScroll;
+            s_PendingScroll = Vector2.zero;
         }
 
         internal static void Clear()
@@ -82,6 +91,8 @@ namespace UnityEngine.StandIn
             s_PendingUp.Clear();
             s_PendingText = string.Empty;
             InputString = string.Empty;
+            s_PendingScroll = Vector2.zero;
+            ScrollDelta = Vector2.zero;
             PointerScreenPosition = new Vector2(960f, 540f);
         }
     }
