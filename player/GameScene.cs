@@ -139,7 +139,7 @@ namespace Player
             Set(ui, "totalDefenderAmount", Text("Defender Total", canvas.transform));
         }
 
-        // A slider 99 units wide, centred on its parent: a drag to x picks the point (x + 49.5) / 99 along its range.
+        // A slider 99 units wide, centred on its parent (the screen's centre): a drag to x picks the point (x - 910.5) / 99 along its range.
         private static Slider Slider(string name, Transform parent)
         {
             RectTransform rect = Rect(name, parent);

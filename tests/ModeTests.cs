@@ -149,7 +149,7 @@ namespace Game.Tests
             using var run = new GameRun();
             run.Do("click Sandbox", "wait 1", "key F8", "wait 1");
             Assert.DoesNotContain("Enemy Total", run.Screen());
-            run.Do("key F8", "wait 1", "drag \"Enemy Count\" -45.5,0", "click Enemies/Spawn(Clone)", "click Defenders/Spawn(Clone)");
+            run.Do("key F8", "wait 1", "drag \"Enemy Count\" 914.5,540", "click Enemies/Spawn(Clone)", "click Defenders/Spawn(Clone)");
             Assert.Contains("Enemy Total \"5\"", run.Screen());
             Assert.Contains("Defender Total \"1\"", run.Screen());
         }
@@ -179,7 +179,7 @@ namespace Game.Tests
         public void SandboxSlidersSetSpeedAndStrengthAndClearRemovesAll()
         {
             using var run = new GameRun();
-            run.Do("click Sandbox", "wait 1", "drag \"Game Speed\" 0,0", "drag Difficulty 49.5,0", "click Enemies/Spawn(Clone)", "click Defenders/Spawn(Clone)");
+            run.Do("click Sandbox", "wait 1", "drag \"Game Speed\" 960,540", "drag Difficulty 1009.5,540", "click Enemies/Spawn(Clone)", "click Defenders/Spawn(Clone)");
             Assert.Equal(2f, Time.timeScale);
             Assert.Equal(30000, UnityEngine.Object.FindFirstObjectByType<Enemy>().maxHits);
             run.Do("click Clear", "wait 0.5");

@@ -23,7 +23,7 @@ namespace Game.Tests
             using (var run = Settings())
             {
                 path = run.DataPath;
-                run.Do("drag \"Master Volume\" 25,0", "click Gameplay", "click Blood", "click Video", "click \"Window Mode/Left\"");
+                run.Do("drag \"Master Volume\" 985,540", "click Gameplay", "click Blood", "click Video", "click \"Window Mode/Left\"");
                 Assert.Equal(0.75f, PlayerPrefs.GetFloat("master_volume"), 3);
                 ((AudioMixer)Build.Get(AllSettingsManager.Instance, "audioMixer")).GetFloat("MasterVolume", out float decibels);
                 Assert.Equal(20f * Mathf.Log10(0.75f), decibels, 2);
