@@ -291,8 +291,6 @@ namespace Player
             gameManager.gameObject.AddComponent<SkillDescriptionManager>();
             fader.skillTreeCamera.tag = "MainCamera";
             var treeCamera = fader.skillTreeCamera.AddComponent<SkillTreeCamera>();
-            treeCamera.edgePanMargin = 0f;
-            treeCamera.cursorNudgeStrength = 0f;
 
             // The tree wakes with the scene (its Instance set) and stays empty until the menu first opens: its loader,
             // inactive till then, fills it.
@@ -308,6 +306,7 @@ namespace Player
             GameMenuUI.Menu menu = Menu(GameMenuUI.MenuType.Skilltree);
             menu.gameObjects.Add(tree.gameObject);
             menu.gameObjects.Add(loader.gameObject);
+            Set(treeCamera, "zoomSlider", Slider("Zoom", menu.canvasGroups[0].transform));
             SkillTreeMenu(menu.canvasGroups[0].transform);
         }
 

@@ -109,6 +109,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ThePointerAtTheScreensEdgePansTheTreeAndTheWheelAndZoomSliderZoomItWithinItsLimits()
+        {
+            using GameRun run = WithXp(0);
+            run.Do("point 14 0", "wait 1");
+            Assert.True(SkillTreeCamera.Camera.transform.position.x > 10f);
+            Assert.Equal(0f, SkillTreeCamera.Camera.transform.position.y, 2);
+
+            foreach ((string command, float size) in new[] { ("scroll -10", 50f), ("scroll 10", 2f), ("drag Zoom 960,540", 26f), ("drag Zoom 1100,540", 2f) })
+            {
+                run.Do(command, "wait 1");
+                Assert.Equal(size, SkillTreeCamera.Camera.orthographicSize, 2);
+                Assert.Contains($"Zoom [slider {52 - size}]", run.Screen());
+            }
+        }
+
+        [Fact]
         public void TheScoutsFirstSkillPointBuysAScoutNodeWhoseStatTheNextRunsScoutHas()
         {
             using GameRun run = Profile.Load(data => data.defenderProgress.GetOrCreate(DefenderType.Scout).xp = 950);
@@ -137,7 +153,7 @@ namespace Game.Tests
                 data.research.AddCurrency(SkillPointTypeHelper.ToCurrencyType(SkillPointType.Archer), 2);
                 data.armyData.units.Add(DefenderType.Archer);
             }, Research.UnlockArcher, Research.ArcherDamage, Research.ArcherHealth, Research.ArcherAttackSpeed, Research.AstralBeam);
-            run.Do("wait 3", "click Node_ArcherDoubleShot", "click Node_BeamTrail", "click Continue", "wait 12", "key Q");
+            run.Do("wait 3", "scroll -1", "wait 1", "click Node_ArcherDoubleShot", "click Node_BeamTrail", "click Continue", "wait 12", "key Q");
             Assert.Equal(2, DefenderManager.Instance.allDefenders.Single().GetProjectileCount());
 
             run.Do(SpellTests.PointAt(SpellTests.EnemiesFrom(Vector3.zero)[0]), "wait 0.5", "key Mouse1", "wait 1.5");
@@ -149,7 +165,7 @@ namespace Game.Tests
         {
             using GameRun run = Profile.Load(data => data.research.AddCurrency(SkillPointTypeHelper.ToCurrencyType(SkillPointType.Archer), 2),
                 Research.UnlockArcher);
-            run.Do("wait 3");
+            run.Do("wait 3", "scroll -1", "wait 1");
             Assert.Contains("Node_ArcherHealth [world", run.Screen());
             run.Do("click Node_ArcherHealth");
             Assert.Equal(0, GameManager.Instance.research.GetLevel(Research.ArcherHealth));
