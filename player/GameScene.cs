@@ -140,7 +140,7 @@ namespace Player
             Set(ui, "totalDefenderAmount", Text("Defender Total", canvas.transform));
         }
 
-        // A slider 99 units wide, centred on its parent: a drag to x picks the point (x + 49.5) / 99 along its range.
+        // A slider 99 units wide, centred on its parent (the screen's centre): a drag to x picks the point (x - 910.5) / 99 along its range.
         private static Slider Slider(string name, Transform parent)
         {
             RectTransform rect = Rect(name, parent);
@@ -292,8 +292,6 @@ namespace Player
             gameManager.gameObject.AddComponent<SkillDescriptionManager>();
             fader.skillTreeCamera.tag = "MainCamera";
             var treeCamera = fader.skillTreeCamera.AddComponent<SkillTreeCamera>();
-            treeCamera.edgePanMargin = 0f;
-            treeCamera.cursorNudgeStrength = 0f;
 
             // The tree wakes with the scene (its Instance set) and stays empty until the menu first opens: its loader,
             // inactive till then, fills it.
@@ -309,6 +307,7 @@ namespace Player
             GameMenuUI.Menu menu = Menu(GameMenuUI.MenuType.Skilltree);
             menu.gameObjects.Add(tree.gameObject);
             menu.gameObjects.Add(loader.gameObject);
+            Set(treeCamera, "zoomSlider", Slider("Zoom", menu.canvasGroups[0].transform));
             SkillTreeMenu(menu.canvasGroups[0].transform);
         }
 
