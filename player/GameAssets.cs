@@ -19,6 +19,8 @@ namespace Player
         public static readonly List<Level> Levels = new List<Level>();
         public static DamageNumber DamageNumberPrefab { get; private set; }
         public static GoldCoin GoldCoinPrefab { get; private set; }
+        public static Pickup RubyPrefab { get; private set; }
+        public static Pickup DiamondPrefab { get; private set; }
         public static BloodDecal BloodDecalPrefab { get; private set; }
         public static ParticleSystem BloodImpactPrefab { get; private set; }
         public static DamageBreakdownSegment SegmentPrefab { get; private set; }
@@ -53,6 +55,8 @@ namespace Player
             coin.AddComponent<SpriteRenderer>().sprite = BlankSprite;
             coin.AddComponent<CircleCollider2D>().radius = 0.5f;
             GoldCoinPrefab = coin.AddComponent<GoldCoin>();
+            RubyPrefab = AddPickup("Ruby", Research.AutomaticRubyPickup);
+            DiamondPrefab = AddPickup("Diamond", Research.AutomaticDiamondPickup);
 
             GameObject decal = Go("BloodDecal", holder.transform);
             decal.AddComponent<SpriteRenderer>().sprite = BlankSprite;
@@ -212,6 +216,12 @@ namespace Player
             sprite.AddComponent<SpriteRenderer>().sprite = BlankSprite;
             go.AddComponent<CircleCollider2D>().radius = 0.4f;
             return go;
+        }
+
+        // The coin pool's rarer coins: a pickup that drifts toward the centre, collected by a click or by its magnet research.
+        private static Pickup AddPickup(string name, Research magnet)
+        {
+            return Set(Prefab(name).AddComponent<Pickup>(), "automaticPickupResearch", magnet);
         }
 
         private static Enemy AddEnemy(EnemyId id, string name, int hits, int damage, float speed, int cost, int value)

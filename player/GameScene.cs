@@ -32,6 +32,9 @@ namespace Player
             var coinPool = managers.AddComponent<GoldCoinPool>();
             coinPool.goldCoinPrefab = GameAssets.GoldCoinPrefab;
             coinPool.initialPoolSize = 20;
+            coinPool.coinOptions.Add(new GoldCoinPool.CoinOption { sprite = GameAssets.BlankSprite, color = new Color(1f, 0.84f, 0f) });
+            coinPool.coinOptions.Add(new GoldCoinPool.CoinOption { prefab = GameAssets.RubyPrefab, value = 5 });
+            coinPool.coinOptions.Add(new GoldCoinPool.CoinOption { prefab = GameAssets.DiamondPrefab, value = 25 });
             managers.AddComponent<CameraController>();
             HitEffects(managers);
 
