@@ -182,7 +182,7 @@ namespace Game.Tests
             Assert.All(texts, text => Assert.Contains(text, screen));
         }
 
-        private static int Gold() => int.Parse(GameManager.Instance.goldText.text);
+        internal static int Gold() => int.Parse(GameManager.Instance.goldText.text);
 
         private static long Damage(DefenderType type) =>
             GameManager.Instance.DamageBreakdown.Single(r => r.Dealer.TryGetDefenderType(out DefenderType t) && t == type).Damage;
