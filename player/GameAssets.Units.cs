@@ -130,7 +130,8 @@ namespace Player
             Burning(dragon);
             Go("Neck", dragon.transform).AddComponent<DragonNeck>();
 
-            Enemy king = AddEnemy(EnemyId.CursedKing, "Cursed King", hits: 20000, damage: 300, speed: 1f, cost: 150, value: 100);
+            // G9's boss: its hands take a twentieth of its hits each, and each lands a blow on the defenders beneath.
+            Enemy king = AddEnemy(EnemyId.CursedKing, "Cursed King", hits: 6000, damage: 80, speed: 1f, cost: 150, value: 100);
             var hands = king.gameObject.AddComponent<CursedKingBossBehaviour>();
             Set(hands, "firstHandPrefab", Prefab("Left Hand"));
             Set(hands, "secondHandPrefab", Prefab("Right Hand"));

@@ -135,10 +135,11 @@ namespace Player
 
         // After A2, one level of each mode the game plays its own way, each unlocking the next: A3 Attack (the enemy
         // base), A4 Both (king of the hill, won when its credits are spent and its enemies dead), A5 Attack with a boss,
-        // A6 Attack with a crowned boss (their bases hold out long: the bosses decide them), then the outro level G9. The sandbox level stands outside the campaign.
+        // A6 Attack with a crowned boss (their bases hold out long: the bosses decide them), then the outro level G9, whose
+        // boss is the cursed king (its base outlasts the king's hands). The sandbox level stands outside the campaign.
         // Their pools bring the rest of the roster before the outro, in waves of at least 20 credits (the default 6 buys
-        // only goblins). A pool is what a level records as met, even its enemies dearer than its waves: the chief and the
-        // crown carrier come as bosses, the dragon with the wave a destroyed base lets out, the cursed king not at all.
+        // only goblins). A pool is what a level records as met, even its enemies dearer than its waves: the chief, the
+        // crown carrier and the cursed king come as bosses, the dragon with the wave a destroyed base lets out.
         private const int BossLevelBaseHealth = 1000;
 
         private static void ModeLevels(Level previous)
@@ -150,7 +151,7 @@ namespace Player
                 EnemyId.DodgingGoblin, EnemyId.HookGoblin, EnemyId.BombGoblin, EnemyId.Dragon);
             attack.enemyBaseHealth = 20;
             Level hill = AddLevel("A4", LevelMode.Both, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin,
-                EnemyId.GoblinShaman, EnemyId.BoarRider, EnemyId.CursedKing);
+                EnemyId.GoblinShaman, EnemyId.BoarRider);
             hill.maxCredits = 60f;
             hill.centerIdleRadiusRange = new Vector2(0.5f, 1.5f);
             Level bossLevel = AddLevel("A5", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.GoblinWagon,
@@ -163,9 +164,10 @@ namespace Player
             crownLevel.crownedBoss = crownedBoss;
             crownLevel.enemyBaseHealth = BossLevelBaseHealth;
             crownLevel.maxCredits = 40f;
-            Level outro = AddLevel("G9", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin);
-            outro.boss = boss;
-            outro.enemyBaseHealth = BossLevelBaseHealth;
+            Level outro = AddLevel("G9", LevelMode.Attack, LevelBiome.Swamp, EnemyId.NormalGoblin, EnemyId.ArcherGoblin,
+                EnemyId.CursedKing);
+            outro.boss = EnemyTypes[EnemyId.CursedKing];
+            outro.enemyBaseHealth = 5 * BossLevelBaseHealth;
             foreach (Level level in new[] { attack, hill, bossLevel, crownLevel })
             {
                 level.overwriteEnemySpawningValues = true;

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -8,18 +9,29 @@ namespace Game.Tests
     // analytics.
     public class OutroTests
     {
-        // G9's boss comes after 60 s and falls in about ten; the outro then waits for its crown to fade in.
+        // G9's boss, the cursed king, comes after 60 s; an army with the research a player has by then (the starting gold
+        // bought out, knights in a second slot) brings it down hand by hand in about two minutes, taking each coin. The outro
+        // then waits for its crown to fade in.
         private static GameRun WinOutroLevel()
         {
-            GameRun run = ModeTests.Play("G9");
-            run.Do("click Idle Mode", "wait 85");
+            GameRun run = ModeTests.Play("G9", save =>
+            {
+                foreach (Research research in new[] { Research.Tower, Research.UnlockKnight, Research.UnitSlot }) save.research.SetLevel(research, 1);
+                save.research.SetLevel(Research.StartingGold, 5);
+                save.armyData.units.AddRange(new[] { DefenderType.Scout, DefenderType.Knight });
+                save.storyData.MarkViewed(StoryId.Journal);
+            });
+            run.Do("click Continue", "wait 1", "click Idle Mode");
+            RunTests.PlayToTheEnd(run, 240f);
+            run.Do("wait 3");
             return run;
         }
 
         [Fact]
-        public void TheOutroLevelsWinPlaysTheOutroWhoseMainMenuEndsTheCampaign()
+        public void TheCursedKingsFallWinsG9AndPlaysTheOutroWhoseMainMenuEndsTheCampaignWithTheKingInTheCompendium()
         {
             using GameRun run = WinOutroLevel();
+            Assert.Contains("Boss Name \"Cursed King\"", run.Screen());
             Assert.Contains("Outro\n  Crown [world 0,1]", run.Screen());
             Assert.DoesNotContain("Victory!", run.Screen());
             Transform queen = Object.FindFirstObjectByType<OutroElement>().transform;
@@ -34,14 +46,20 @@ namespace Game.Tests
             run.Do("wait 14", "click Outro UI/Main Menu", "wait 2");
             Assert.Contains("Save Slots", run.Screen());
             Assert.True(PlayerSaveSystem.Load().HasFinishedCampaign);
+
+            run.Do("click Slot 1/Load", "wait 1", "click Journal", "wait 1");
+            int king = Object.FindObjectsByType<CompendiumCell>(FindObjectsSortMode.None).OrderBy(cell => cell.transform.GetSiblingIndex())
+                .TakeWhile(cell => cell.EnemyDescription.enemyId != EnemyId.CursedKing).Count() + 1;
+            run.Do($"click \"Cell(Clone)#{king}\"", "wait 0.5");
+            Assert.Matches("Description\n        Name \"Cursed King\"[\\s\\S]+Eliminations \"1\"", run.Screen());
         }
 
         [Fact]
         public void TheOutrosEndlessChoiceStartsTheNextLoopAtA1()
         {
             using GameRun run = WinOutroLevel();
-            run.Do("click Crown", "click Crown", "click Crown", "wait 14", "click Endless", "wait 2");
-            Assert.Contains("Tower HP \"1/1\"", run.Screen());
+            run.Do("click Crown", "click Crown", "click Crown", "wait 14", "click Endless", "wait 2", "click Continue", "wait 1");
+            Assert.Contains("Tower HP \"10/10\"", run.Screen());
             Assert.Equal("A1", LevelManager.Instance.CurrentLevel.levelId);
             ProgressData progress = SaveSystem.GetSaveData("profile1").progress;
             Assert.Equal(1, progress.LoopsCount);

@@ -131,11 +131,11 @@ namespace Game.Tests
         }
 
         // Plays the run as a player does until it ends: idle mode summons, the pointer takes each coin, clicks end each dialog.
-        private static void PlayToTheEnd(GameRun run)
+        internal static void PlayToTheEnd(GameRun run, float seconds = 120f)
         {
             for (float waited = 0f; !GameManager.Instance.isGameOver || DialogMenu.IsDialogActive; waited += 0.5f)
             {
-                Assert.True(waited < 120f, "timed out");
+                Assert.True(waited < seconds, "timed out");
                 run.Do("wait 0.5");
                 foreach (GoldCoin coin in GoldCoinPool.Instance.GetActiveCoins().ToList())
                 {
