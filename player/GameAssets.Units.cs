@@ -40,6 +40,7 @@ namespace Player
         {
             Melee(AddDefender(DefenderType.Scout, "Scout", hits: 300, damage: 60, speed: 2.2f, cost: 10));
             Melee(AddDefender(DefenderType.Knight, "Knight", hits: 600, damage: 120, speed: 1.6f, cost: 10));
+            Set(DefenderDefinitions[DefenderType.Knight], "scaleCostMultiplierWithResearch", true);
             Melee(AddDefender(DefenderType.GoldenKnight, "Golden Knight", hits: 900, damage: 180, speed: 1.6f, cost: 10));
             Melee(AddDefender(DefenderType.ShadowKnight, "Shadow Knight", hits: 700, damage: 160, speed: 1.8f, cost: 20));
             Melee(AddDefender(DefenderType.Paladin, "Paladin", hits: 900, damage: 140, speed: 1.4f, cost: 25));

@@ -85,6 +85,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheKnightCostNodeBoughtLowersTheRiseOfTheKnightsCostAfterEachSummon()
+        {
+            foreach (bool bought in new[] { false, true })
+            {
+                using GameRun run = Profile.Load(data =>
+                {
+                    data.research.AddCurrency(CurrencyType.XP, 80);
+                    data.research.SetLevel(Research.StartingGold, 2);
+                    data.armyData.units.Add(DefenderType.Knight);
+                }, Research.UnlockKnight);
+                if (bought) run.Do("wait 3", "click Node_KnightCost");
+                run.Do("click Continue", "wait 1", "key Q", "key Q", "key Q");
+                Assert.Contains($"Cost \"{(bought ? 14 : 16)}\"", run.Screen());
+            }
+        }
+
+        [Fact]
         public void HoveringACurrencyShowsItsTooltipUntilThePointerLeaves()
         {
             using GameRun run = WithXp(100);
