@@ -154,7 +154,11 @@ namespace Game.Tests
                 data.research.AddCurrency(SkillPointTypeHelper.ToCurrencyType(SkillPointType.Archer), 2);
                 data.armyData.units.Add(DefenderType.Archer);
             }, Research.UnlockArcher, Research.ArcherDamage, Research.ArcherHealth, Research.ArcherAttackSpeed, Research.AstralBeam);
-            run.Do("wait 3", "click Node_ArcherDoubleShot", "click Node_BeamTrail", "click Continue", "wait 12", "key Q");
+            run.Do("wait 3");
+            // The beam's branch offers only nodes the code gives an effect.
+            Assert.Contains("Node_BeamTrail", run.Screen());
+            Assert.DoesNotMatch("Node_(BeamArea|BeamPlusSpells|BeamCurse|BeamEarthquake|GoldenTouch) ", run.Screen());
+            run.Do("click Node_ArcherDoubleShot", "click Node_BeamTrail", "click Continue", "wait 12", "key Q");
             Assert.Equal(2, DefenderManager.Instance.allDefenders.Single().GetProjectileCount());
 
             run.Do(SpellTests.PointAt(SpellTests.EnemiesFrom(Vector3.zero)[0]), "wait 0.5", "key Mouse1", "wait 1.5");
