@@ -85,6 +85,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheKnightCostNodeBoughtLowersTheRiseOfTheKnightsCostAfterEachSummon()
+        {
+            foreach (bool bought in new[] { false, true })
+            {
+                using GameRun run = Profile.Load(data =>
+                {
+                    data.research.AddCurrency(CurrencyType.XP, 80);
+                    data.research.SetLevel(Research.StartingGold, 2);
+                    data.armyData.units.Add(DefenderType.Knight);
+                }, Research.UnlockKnight);
+                if (bought) run.Do("wait 3", "click Node_KnightCost");
+                run.Do("click Continue", "wait 1", "key Q", "key Q", "key Q");
+                Assert.Contains($"Cost \"{(bought ? 14 : 16)}\"", run.Screen());
+            }
+        }
+
+        [Fact]
         public void HoveringACurrencyShowsItsTooltipUntilThePointerLeaves()
         {
             using GameRun run = WithXp(100);
@@ -153,7 +170,11 @@ namespace Game.Tests
                 data.research.AddCurrency(SkillPointTypeHelper.ToCurrencyType(SkillPointType.Archer), 2);
                 data.armyData.units.Add(DefenderType.Archer);
             }, Research.UnlockArcher, Research.ArcherDamage, Research.ArcherHealth, Research.ArcherAttackSpeed, Research.AstralBeam);
-            run.Do("wait 3", "scroll -1", "wait 1", "click Node_ArcherDoubleShot", "click Node_BeamTrail", "click Continue", "wait 12", "key Q");
+            run.Do("wait 3");
+            // The beam's branch offers only nodes the code gives an effect.
+            Assert.Contains("Node_BeamTrail", run.Screen());
+            Assert.DoesNotMatch("Node_(BeamArea|BeamPlusSpells|BeamCurse|BeamEarthquake|GoldenTouch) ", run.Screen());
+            run.Do("scroll -1", "wait 1", "click Node_ArcherDoubleShot", "click Node_BeamTrail", "click Continue", "wait 12", "key Q");
             Assert.Equal(2, DefenderManager.Instance.allDefenders.Single().GetProjectileCount());
 
             run.Do(SpellTests.PointAt(SpellTests.EnemiesFrom(Vector3.zero)[0]), "wait 0.5", "key Mouse1", "wait 1.5");
