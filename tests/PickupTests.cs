@@ -21,7 +21,7 @@ namespace Game.Tests
             return run;
         }
 
-        private static void Fight(GameRun run) => run.Do("click Continue", "wait 1", "point 30 30", "click Idle Mode");
+        private static void Fight(GameRun run) => run.Do("click Continue", "wait 1", "click Idle Mode", "point 30 30");
 
         private static Pickup[] Pickups(string name) =>
             Object.FindObjectsByType<Pickup>(FindObjectsSortMode.None).Where(pickup => pickup.name.StartsWith(name)).ToArray();
@@ -45,11 +45,11 @@ namespace Game.Tests
                 data.research.AddCurrency(CurrencyType.XP, 200);
                 data.research.SetLevel(Research.MoreLuck2, 3);
             }, Research.MoreGold);
-            run.Do("click Node_MoreLuck");
+            run.Do("scroll -1", "wait 1", "click Node_MoreLuck");
             Assert.Equal(1, GameManager.Instance.research.GetLevel(Research.MoreLuck));
             Fight(run);
             Pickup ruby = Coming(run, "Ruby");
-            Assert.NotEmpty(GoldCoinPool.Instance.GetActiveCoins());
+            RunTests.WaitUntil(run, () => GoldCoinPool.Instance.GetActiveCoins().Count > 0, 30);
             RunTests.WaitUntil(run, () => Distance(ruby) <= 2f, 10);
             Vector3 stopped = ruby.transform.position;
             run.Do("click Idle Mode", "wait 1");
