@@ -103,7 +103,7 @@ namespace Game.Tests
                     data.research.SetLevel(Research.MoreLuck2, luck.Item2);
                 });
                 Fight(run);
-                RunTests.WaitUntil(run, () => GameManager.Instance.kills >= 20, 120);
+                RunTests.WaitUntil(run, () => GameManager.Instance.isGameOver, 120);
                 return Pickups("").Length / (float)GameManager.Instance.kills;
             }).ToArray();
             Assert.True(rates[0] < rates[1] && rates[1] < rates[2], string.Join(", ", rates));
