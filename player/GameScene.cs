@@ -343,7 +343,6 @@ namespace Player
             // Arrows at the screen's edge toward affordable nodes outside the tree's view.
             RectTransform field = Rect("Indicator Field", panel);
             field.sizeDelta = new Vector2(Screen.width, Screen.height);
-            field.position = field.sizeDelta * 0.5f;
             Set(field.gameObject.AddComponent<SkillTreeIndicatorField>(), "indicatorPrefab", GameAssets.IndicatorPrefab);
 
             var popup = Rect("Skill Popup", panel).gameObject.AddComponent<SkillTreeNodePopup>();
