@@ -108,9 +108,14 @@ namespace Game.Tests
             run.Do("click Idle Mode");
             RunTests.WaitUntil(run, () => roster.Any(NewlyMet), 30);
             string name = Player.GameAssets.EnemyTypes[roster.First(NewlyMet)].GetLocalizedName();
+            // The grid is rebuilt as the run ends; what the defenders kill in the end sequence after it reaches the save only.
+            var metBeforeTheEnd = roster.Where(id => kills.GetEliminations(id) > 0).ToHashSet();
             run.Do("click End Run", "wait 3", "click Continue", "wait 2", "click Journal", "wait 1");
-            Assert.Equal(roster.Count(id => kills.GetEliminations(id) > 0),
-                Regex.Matches(run.Screen(), "Cell\\(Clone\\) \\[button\\]\n").Count);
+            int open = Regex.Matches(run.Screen(), "Cell\\(Clone\\) \\[button\\]\n").Count;
+            var openCells = UnityEngine.Object.FindObjectsByType<CompendiumCell>(FindObjectsSortMode.None)
+                .OrderBy(cell => cell.transform.GetSiblingIndex()).Take(open).Select(cell => cell.EnemyDescription.enemyId).ToHashSet();
+            Assert.Superset(metBeforeTheEnd, openCells);
+            Assert.Subset(roster.Where(id => kills.GetEliminations(id) > 0).ToHashSet(), openCells);
 
             run.Do("key Escape", "wait 1", "click Main Menu", "wait 1", "click Sandbox", "wait 1");
             Assert.Matches($"\\[button\\]\\s+Text \"{name}\"", run.Screen());
