@@ -19,14 +19,17 @@ namespace Game.Tests
             return run;
         }
 
+        // The compendium's cells in the grid's order.
+        internal static CompendiumCell[] Cells() => Object.FindObjectsByType<CompendiumCell>(FindObjectsSortMode.None)
+            .OrderBy(cell => cell.transform.GetSiblingIndex()).ToArray();
+
         [Fact]
         public void TheCompendiumListsKilledEnemiesFirst()
         {
             using GameRun run = OpenJournal();
             Assert.Contains("Enemies\n        Cell(Clone) [button]\n", run.Screen());
             Assert.Contains("Cell(Clone) [button, not interactable]", run.Screen());
-            CompendiumCell[] cells = Object.FindObjectsByType<CompendiumCell>(FindObjectsSortMode.None)
-                .OrderBy(cell => cell.transform.GetSiblingIndex()).ToArray();
+            CompendiumCell[] cells = Cells();
             Assert.Equal(new[] { EnemyId.ArcherGoblin, EnemyId.NormalGoblin }, cells.Take(2).Select(cell => cell.EnemyDescription.enemyId));
             Assert.Equal(new[] { 3L, 0L }, cells.Take(2).Select(cell => cell.EliminationCount));
         }
@@ -69,8 +72,7 @@ namespace Game.Tests
                 data.enemyProgress.RecordElimination(EnemyId.NormalGoblin);
             });
             run.Do("click Journal", "wait 1", "hover \"Cell(Clone)#2\"");
-            CompendiumCell[] cells = Object.FindObjectsByType<CompendiumCell>(FindObjectsSortMode.None)
-                .OrderBy(cell => cell.transform.GetSiblingIndex()).ToArray();
+            CompendiumCell[] cells = Cells();
             Assert.Equal(new[] { true, false }, cells.Take(2).Select(cell => cell.HasAlert));
         }
 

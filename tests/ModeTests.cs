@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -109,13 +110,13 @@ namespace Game.Tests
             RunTests.WaitUntil(run, () => roster.Any(NewlyMet), 30);
             string name = Player.GameAssets.EnemyTypes[roster.First(NewlyMet)].GetLocalizedName();
             // The grid is rebuilt as the run ends; what the defenders kill in the end sequence after it reaches the save only.
-            var metBeforeTheEnd = roster.Where(id => kills.GetEliminations(id) > 0).ToHashSet();
+            HashSet<EnemyId> Met() => roster.Where(id => kills.GetEliminations(id) > 0).ToHashSet();
+            HashSet<EnemyId> metBeforeTheEnd = Met();
             run.Do("click End Run", "wait 3", "click Continue", "wait 2", "click Journal", "wait 1");
             int open = Regex.Matches(run.Screen(), "Cell\\(Clone\\) \\[button\\]\n").Count;
-            var openCells = UnityEngine.Object.FindObjectsByType<CompendiumCell>(FindObjectsSortMode.None)
-                .OrderBy(cell => cell.transform.GetSiblingIndex()).Take(open).Select(cell => cell.EnemyDescription.enemyId).ToHashSet();
+            var openCells = JournalTests.Cells().Take(open).Select(cell => cell.EnemyDescription.enemyId).ToHashSet();
             Assert.Superset(metBeforeTheEnd, openCells);
-            Assert.Subset(roster.Where(id => kills.GetEliminations(id) > 0).ToHashSet(), openCells);
+            Assert.Subset(Met(), openCells);
 
             run.Do("key Escape", "wait 1", "click Main Menu", "wait 1", "click Sandbox", "wait 1");
             Assert.Matches($"\\[button\\]\\s+Text \"{name}\"", run.Screen());

@@ -48,8 +48,7 @@ namespace Game.Tests
             Assert.True(PlayerSaveSystem.Load().HasFinishedCampaign);
 
             run.Do("click Slot 1/Load", "wait 1", "click Journal", "wait 1");
-            int king = Object.FindObjectsByType<CompendiumCell>(FindObjectsSortMode.None).OrderBy(cell => cell.transform.GetSiblingIndex())
-                .TakeWhile(cell => cell.EnemyDescription.enemyId != EnemyId.CursedKing).Count() + 1;
+            int king = JournalTests.Cells().TakeWhile(cell => cell.EnemyDescription.enemyId != EnemyId.CursedKing).Count() + 1;
             run.Do($"click \"Cell(Clone)#{king}\"", "wait 0.5");
             Assert.Matches("Description\n        Name \"Cursed King\"[\\s\\S]+Eliminations \"1\"", run.Screen());
         }
