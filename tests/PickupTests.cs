@@ -37,6 +37,10 @@ namespace Game.Tests
         // The value of the coins among these that the pointer took meanwhile (a fight goes on beside the click).
         private static int Taken(List<GoldCoin> coins) => coins.Where(coin => !coin.gameObject.activeSelf).Sum(coin => coin.value);
 
+        // The value of the pickups among these that a click took: another may have drifted under the pointer beside the first.
+        private static int Clicked(Pickup[] pickups) =>
+            pickups.Where(pickup => pickup != null && !pickup.GetComponent<Collider2D>().enabled).Sum(pickup => pickup.Value);
+
         [Fact]
         public void WithLuckAKillLeavesARubyThatDriftsToTheCentreAndAClickCollectsOnce()
         {
@@ -57,16 +61,19 @@ namespace Game.Tests
 
             run.Do(SpellTests.PointAt(ruby), "wait 0.5");
             List<GoldCoin> coins = GoldCoinPool.Instance.GetActiveCoins();
+            Pickup[] pickups = Pickups("");
             int gold = RunTests.Gold();
             run.Do("key Mouse0", "wait 0.1");
-            Assert.Equal(gold + 2 * (ruby.Value + Taken(coins)), RunTests.Gold());
+            Assert.False(ruby.GetComponent<Collider2D>().enabled);
+            Assert.Equal(gold + 2 * (Clicked(pickups) + Taken(coins)), RunTests.Gold());
             Assert.Contains($"\nDamageNumber(Clone) \"{2 * ruby.Value}\"", run.Screen());
             run.Do("wait 0.5");
             Assert.True(ruby == null);
             coins = GoldCoinPool.Instance.GetActiveCoins();
+            pickups = Pickups("");
             gold = RunTests.Gold();
             run.Do("key Mouse0");
-            Assert.Equal(gold + 2 * Taken(coins), RunTests.Gold());
+            Assert.Equal(gold + 2 * (Clicked(pickups) + Taken(coins)), RunTests.Gold());
         }
 
         [Theory]
