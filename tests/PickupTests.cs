@@ -59,21 +59,23 @@ namespace Game.Tests
             run.Do("click Idle Mode", "wait 1");
             Assert.Equal(stopped, ruby.transform.position);
 
+            // A click brings in twice what it and the pointer took (MoreGold).
+            void Click(params string[] commands)
+            {
+                List<GoldCoin> coins = GoldCoinPool.Instance.GetActiveCoins();
+                Pickup[] pickups = Pickups("");
+                int gold = RunTests.Gold();
+                run.Do(commands);
+                Assert.Equal(gold + 2 * (Clicked(pickups) + Taken(coins)), RunTests.Gold());
+            }
+
             run.Do(SpellTests.PointAt(ruby), "wait 0.5");
-            List<GoldCoin> coins = GoldCoinPool.Instance.GetActiveCoins();
-            Pickup[] pickups = Pickups("");
-            int gold = RunTests.Gold();
-            run.Do("key Mouse0", "wait 0.1");
+            Click("key Mouse0", "wait 0.1");
             Assert.False(ruby.GetComponent<Collider2D>().enabled);
-            Assert.Equal(gold + 2 * (Clicked(pickups) + Taken(coins)), RunTests.Gold());
             Assert.Contains($"\nDamageNumber(Clone) \"{2 * ruby.Value}\"", run.Screen());
             run.Do("wait 0.5");
             Assert.True(ruby == null);
-            coins = GoldCoinPool.Instance.GetActiveCoins();
-            pickups = Pickups("");
-            gold = RunTests.Gold();
-            run.Do("key Mouse0");
-            Assert.Equal(gold + 2 * (Clicked(pickups) + Taken(coins)), RunTests.Gold());
+            Click("key Mouse0");
         }
 
         [Theory]
