@@ -175,8 +175,15 @@ public class SkillTreePillHolder : MonoBehaviour
 
             sr.size = new Vector2(spriteWidth, sr.size.y);
 
-            SpriteRenderer outline =
-                srTransform.GetComponentInChildren<SpriteRenderer>(true);
+            SpriteRenderer outline = null;
+            foreach (SpriteRenderer candidate in srTransform.GetComponentsInChildren<SpriteRenderer>(true))
+            {
+                if (candidate != sr)
+                {
+                    outline = candidate;
+                    break;
+                }
+            }
             if (outline != null && outline != sr)
             {
                 outline.size = new Vector2(spriteWidth, outline.size.y);
