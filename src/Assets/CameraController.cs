@@ -46,6 +46,7 @@ public class CameraController : MonoBehaviour
     private float initialZoom;
     private float[] defaultZooms = Array.Empty<float>();
     private float defaultZoom;
+    private bool zoomAwayFromDefault;
 
     public bool IsAllowedToShowCinematicZooms()
     {
@@ -145,10 +146,12 @@ public class CameraController : MonoBehaviour
             cachedCamera = GetComponent<Camera>();
         }
 
-        if (!HasActiveFocus())
+        if (!HasActiveFocus() && !zoomAwayFromDefault)
         {
             CacheCurrentZoomAsDefault();
         }
+
+        zoomAwayFromDefault = true;
 
         weightedFocusTarget = target;
         weightedFocusWeight = Mathf.Max(0f, weight);
@@ -304,7 +307,7 @@ public class CameraController : MonoBehaviour
             if (totalWeight > 0f)
             {
                 Vector2 cursorWorldPosition = GetCursorWorldPosition();
-                Vector2 weightedWorldPosition = (cursorWorldPosition * cursorWeight) / totalWeight;
+                Vector2 weightedWorldPosition = (cursorWorldPosition * cursorWeight + new Vector2(originLocalPosition.x, originLocalPosition.y) * originWeight) / totalWeight;
                 weightedPosition = new Vector3(weightedWorldPosition.x, weightedWorldPosition.y, originLocalPosition.z);
             }
         }
@@ -371,12 +374,14 @@ public class CameraController : MonoBehaviour
             else
             {
                 ApplyDefaultZooms();
+                zoomAwayFromDefault = false;
             }
 
             return;
         }
 
         float t = 1f - Mathf.Exp(-focusZoomSmooth * Time.deltaTime);
+        bool reachedDefault = !HasActiveFocus();
         for (int i = 0; i < controlledCameras.Length; i++)
         {
             Camera controlledCamera = controlledCameras[i];
@@ -388,6 +393,12 @@ public class CameraController : MonoBehaviour
             float targetZoom = HasActiveFocus() ? GetFocusZoom(i) : GetDefaultZoom(i);
             float nextZoom = Mathf.Lerp(GetZoom(controlledCamera), targetZoom, t);
             ApplyZoom(controlledCamera, nextZoom);
+            reachedDefault &= Mathf.Approximately(nextZoom, targetZoom);
+        }
+
+        if (reachedDefault)
+        {
+            zoomAwayFromDefault = false;
         }
     }
 
