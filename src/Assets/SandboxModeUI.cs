@@ -446,7 +446,7 @@ public sealed class SandboxModeUI : MonoBehaviour
 
     private void ResolveReferences()
     {
-        if (sandboxManager is null)
+        if (sandboxManager == null)
         {
             sandboxManager = FindAnyObjectByType<SandboxModeManager>(FindObjectsInactive.Include);
         }

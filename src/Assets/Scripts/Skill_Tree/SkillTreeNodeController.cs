@@ -514,7 +514,7 @@ public class SkillTreeNodeController : MonoBehaviour
 
     private void ResolveUnitUnlockPopup()
     {
-        if (unitUnlockPopup is null)
+        if (unitUnlockPopup == null)
             unitUnlockPopup = FindAnyObjectByType<PresentImagePopup>(FindObjectsInactive.Include);
     }
 }

@@ -44,17 +44,17 @@ public class SettingsScreen : MonoBehaviour
 
     private void Start()
     {
-        if (muteWhenUnfocusedToggle is null)
+        if (muteWhenUnfocusedToggle == null)
         {
             muteWhenUnfocusedToggle = FindToggleByLabel("Mute When Unfocused");
         }
 
-        if (muteWhenUnfocusedToggle is null)
+        if (muteWhenUnfocusedToggle == null)
         {
             muteWhenUnfocusedToggle = FindToggleByLabel("Mute when unfocused");
         }
 
-        if (shadowsToggle is null)
+        if (shadowsToggle == null)
         {
             shadowsToggle = FindToggleByLabel("Shadows");
         }
