@@ -224,7 +224,7 @@ public class PerformanceTest : MonoBehaviour
         randomOffset.z = 0f;
 
         Defender prefab = Random.value > 0.5f ? knightPrefab : archerPrefab;
-        DefenderType type = Random.value > 0.5f ? DefenderType.Knight : DefenderType.Archer;
+        DefenderType type = prefab == knightPrefab ? DefenderType.Knight : DefenderType.Archer;
 
         Defender defender = Instantiate(prefab, randomOffset, Quaternion.identity);
         defender.defenderType = type;
