@@ -70,6 +70,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void GoldOverTimeAddsAGoldEveryTwoSecondsAlsoInARunBegunRightAfterTheLast()
+        {
+            using GameRun run = Profile.Load(Research.GoldOverTime);
+            int Rise()
+            {
+                run.Do("wait 1");
+                int gold = Gold();
+                run.Do("wait 6");
+                return Gold() - gold;
+            }
+
+            run.Do("wait 2", "click Continue");
+            Assert.Equal(3, Rise());
+            run.Do("key Escape", "wait 1", "click End Current Run", "wait 1", "click Continue", "wait 1", "click Continue");
+            Assert.Equal(3, Rise());
+        }
+
+        [Fact]
         public void IdleModeSummonsWhileAffordableAtCostsRisingByAFifth()
         {
             using GameRun run = Saved(data => data.research.SetLevel(Research.StartingGold, 5));

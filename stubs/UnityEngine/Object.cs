@@ -122,9 +122,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Runtime.FindObjects<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
 
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => Runtime.FindObjects<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
-
         private static T First<T>(bool includeInactive) where T : Object
         {
             List<T> found = Runtime.FindObjects<T>(includeInactive);

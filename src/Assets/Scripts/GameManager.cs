@@ -104,6 +104,8 @@ public class GameManager : MonoBehaviour
     private int runCount = 0;
     private Coroutine waitForEnemiesThenEndGameCoroutine;
     private Coroutine debouncedSaveCoroutine;
+    private Coroutine goldOverTimeCoroutine;
+    private Coroutine healTowerOverTimeCoroutine;
     private readonly List<DefenderXpGain> latestDefenderXpGains = new List<DefenderXpGain>();
     public float xpGrowthRate = 0.5f;
     [Header("Completed Level Scaling")]
@@ -1356,7 +1358,7 @@ public class GameManager : MonoBehaviour
 
     private void ClearTraps()
     {
-        foreach (Trap trap in UnityEngine.Object.FindObjectsByType<Trap>(FindObjectsInactive.Include))
+        foreach (Trap trap in UnityEngine.Object.FindObjectsByType<Trap>(FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             if (trap != null)
             {
@@ -1462,8 +1464,10 @@ public class GameManager : MonoBehaviour
             SpawnStartingSpecialUnits();
         }
         UpdateUI();
-        StartCoroutine(GoldOverTime());
-        StartCoroutine(HealTowerOverTime());
+        if (goldOverTimeCoroutine != null) StopCoroutine(goldOverTimeCoroutine);
+        goldOverTimeCoroutine = StartCoroutine(GoldOverTime());
+        if (healTowerOverTimeCoroutine != null) StopCoroutine(healTowerOverTimeCoroutine);
+        healTowerOverTimeCoroutine = StartCoroutine(HealTowerOverTime());
         QueueLevelIntroductions(currentLevel);
     }
 
