@@ -16,8 +16,17 @@ public sealed class RetroBeamChainSegment : MonoBehaviour
 	private bool pulseExpanding = true;
 	private Vector3 start;
 	private Vector3 end;
+	private Material lineMaterial;
 
 	private void Awake() => Destroy(gameObject, .5f);
+
+	private void OnDestroy()
+	{
+		if (lineMaterial != null)
+		{
+			Destroy(lineMaterial);
+		}
+	}
 
 	public bool Initialize(RetroArsenal.RetroBeamStatic template)
 	{
@@ -38,6 +47,7 @@ public sealed class RetroBeamChainSegment : MonoBehaviour
 
 		line.useWorldSpace = true;
 		line.positionCount = 2;
+		lineMaterial = line.material;
 
 		textureScrollSpeed = template.textureScrollSpeed;
 		textureLengthScale = Mathf.Max(.0001f, template.textureLengthScale);
