@@ -148,6 +148,11 @@ public class CrownPickup : MonoBehaviour
 
         while (t < duration)
         {
+            if (clickScaleRoutine != null)
+            {
+                StopCoroutine(clickScaleRoutine);
+                clickScaleRoutine = null;
+            }
             float normalized = t / duration;
             transform.position = Vector3.Lerp(startPos, endPos, normalized);
             crownSpriteRenderer.transform.localScale = Vector3.Lerp(startScale, endScale, normalized);
