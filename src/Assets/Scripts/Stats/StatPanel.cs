@@ -130,10 +130,10 @@ public sealed class StatPanel : MonoBehaviour
 
     private void EnsureLayoutReferences()
     {
-        if (panelRect is null)
+        if (panelRect == null)
             panelRect = transform as RectTransform;
 
-        if (rowContainer is null)
+        if (rowContainer == null)
             rowContainer = panelRect;
     }
 }
