@@ -646,7 +646,7 @@ public class DynamicSkillTree : MonoBehaviour
 
         foreach (var conn in connections) DestroyVisual(conn != null ? conn.gameObject : null);
         connections.Clear();
-        foreach (var node in nodeDict.Values) DestroyVisual(node.nodeObject);
+        foreach (var node in nodeDict.Values) DestroyVisual(node.nodeObject != null ? node.nodeObject.gameObject : null);
 
         foreach (var node in nodeDict.Values)
         {
