@@ -1,5 +1,7 @@
 using System.Linq;
 using Player;
+using Unity.Collections;
+using Unity.Mathematics;
 using UnityEngine;
 using Xunit;
 
@@ -243,6 +245,18 @@ namespace Game.Tests
             Assert.True(Vector2.Distance(new Vector2(-3f, 3f), knight.transform.position) < 0.1f);
             run.Do("drag \"Ballista(Clone)\" 3,-1", "wait 4");
             Assert.True(Vector2.Distance(new Vector2(3f, -1f), ballista.transform.position) < 0.2f);
+        }
+
+        [Fact]
+        public void AUnitMovesNoFasterThanItsSpeedHoweverStronglyItIsSteered()
+        {
+            var commands = new NativeArray<UnitMovementCommand>(new[]
+            {
+                new UnitMovementCommand { unitIndex = 0, desired = new float2(3f, 4f), speed = 2f, deltaTime = 0.5f, currentSpeedMultiplier = 1f }
+            }, Allocator.Temp);
+            var results = new NativeArray<UnitMovementResult>(1, Allocator.Temp);
+            new UnitMovementIntegrationJob { Commands = commands, Results = results }.Execute(0);
+            Assert.Equal(1f, math.length(results[0].position), 4);
         }
     }
 

@@ -603,7 +603,7 @@ public class Defender : FactionUnit
         }
 
         Vector3 moveDirection = magnitude > 0.0001f
-            ? desired / magnitude
+            ? desired / desired.magnitude
             : Vector3.zero;
 
         float speed = MovementSpeed * magnitude * GetAuraSpeedMultiplier();

@@ -33,7 +33,7 @@ public struct UnitMovementIntegrationJob : IJobParallelFor
             return;
         }
 
-        float2 direction = command.desired / math.max(magnitude, 0.0001f);
+        float2 direction = command.desired / math.max(math.length(command.desired), 0.0001f);
         float2 displacement = direction * command.speed * magnitude *
                               command.currentSpeedMultiplier;
         Results[index] = new UnitMovementResult
