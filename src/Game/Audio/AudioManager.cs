@@ -836,7 +836,7 @@ public class AudioManager : MonoBehaviour
 
     private IEnumerator DestroyWhenFinished(GameObject go, AudioSource source)
     {
-        while (source != null && source.isPlaying)
+        while (source != null && (source.isPlaying || pausedMusicSources.Contains(source)))
         {
             yield return null;
         }
