@@ -276,6 +276,7 @@ public class VineLineRenderer : MonoBehaviour, IGrowingLineRenderer
         distanceSinceLastSegment = 0f;
         growStartTime = Time.time;
         grow = true;
+        enabled = true;
         fullExpand = true;
     }
 
