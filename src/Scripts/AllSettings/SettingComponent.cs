@@ -41,28 +41,43 @@ public class SettingComponent : MonoBehaviour
 
     public void Initialize(SettingType type, Slider targetSlider)
     {
+        RemoveControlListeners();
         settingType = type;
         slider = targetSlider;
         toggle = null;
         valueField = null;
+        if (isActiveAndEnabled)
+        {
+            AddControlListeners();
+        }
         RefreshFromSettings();
     }
 
     public void Initialize(SettingType type, Toggle targetToggle)
     {
+        RemoveControlListeners();
         settingType = type;
         toggle = targetToggle;
         slider = null;
         valueField = null;
+        if (isActiveAndEnabled)
+        {
+            AddControlListeners();
+        }
         RefreshFromSettings();
     }
 
     public void Initialize(SettingType type, ValueField targetValueField)
     {
+        RemoveControlListeners();
         settingType = type;
         valueField = targetValueField;
         slider = null;
         toggle = null;
+        if (isActiveAndEnabled)
+        {
+            AddControlListeners();
+        }
         RefreshFromSettings();
     }
 
