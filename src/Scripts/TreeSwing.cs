@@ -14,6 +14,7 @@ public class TreeSwing : MonoBehaviour
     public float bossSpeedMultiplier = 1.5f;
 
     private float timeOffset;
+    private float swingPhase;
 
     private void Awake()
     {
@@ -48,7 +49,8 @@ public class TreeSwing : MonoBehaviour
             }
         }
 
-        float rotation = Mathf.Sin(Time.time * speed * speedMultiplier + timeOffset) * angle * angleMultiplier;
+        swingPhase += Time.deltaTime * speed * speedMultiplier;
+        float rotation = Mathf.Sin(swingPhase + timeOffset) * angle * angleMultiplier;
         transform.localRotation = Quaternion.Euler(0f, 0f, rotation);
     }
 }
