@@ -139,6 +139,8 @@ public class CursorPositionManager : MonoBehaviour
             {
                 continue;
             }
+
+            return true;
         }
 
         return false;
