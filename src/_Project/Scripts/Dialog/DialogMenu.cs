@@ -126,6 +126,16 @@ public sealed class DialogMenu : MonoBehaviour, IPointerClickHandler
         typewriter.onTypewriterStart.AddListener(OnTypewriterStarted);
         typewriter.onTextShowed.AddListener(OnTextShowed);
         typewriter.onCharacterVisible.AddListener(OnCharacterVisible);
+
+        if (hasCurrentDialog)
+        {
+            SetDialogActive(true);
+            ShowDialog();
+            screenBlocker?.SetActive(currentDialog.BlockScreen);
+            portrait?.SetCharacter(currentDialog.Character);
+            portrait?.SetTalking();
+            typewriter.ShowText(currentDialog.Text);
+        }
     }
 
     private void OnDisable()
