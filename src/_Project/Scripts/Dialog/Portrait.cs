@@ -61,7 +61,7 @@ public sealed class Portrait : MonoBehaviour
         phase = Mathf.Repeat(phase + speed * Mathf.PI * 2f * Time.unscaledDeltaTime, Mathf.PI * 2f);
         float t = (Mathf.Sin(phase) + 1f) * 0.5f;
         Vector2 pos = imageRectTransform.anchoredPosition;
-        pos.y = Mathf.Lerp(MinimumY, MaximumY, t);
+        pos.y = initialY + Mathf.Lerp(MinimumY, MaximumY, t);
         imageRectTransform.anchoredPosition = pos;
     }
 
