@@ -5,6 +5,7 @@ using UnityEngine;
 public class CinematicBars : MonoBehaviour
 {
     private CanvasGroup canvasGroup;
+    private Coroutine fadeRoutine;
 
     public static CinematicBars Instance { get; private set; }
 
@@ -32,12 +33,16 @@ public class CinematicBars : MonoBehaviour
         {
             return;
         }
-        StartCoroutine(AnimateAlpha(0f, 1f, 0.5f));
+        if (fadeRoutine != null)
+        {
+            StopCoroutine(fadeRoutine);
+        }
+        fadeRoutine = StartCoroutine(AnimateAlpha(0f, 1f, 0.5f));
     }
 
     public void AnimateOff()
     {
-        StartCoroutine(AnimateAlpha(1f, 0f, 0.5f));
+        fadeRoutine = StartCoroutine(AnimateAlpha(1f, 0f, 0.5f));
     }
 
     public void AnimateForDuration(float duration)
