@@ -184,7 +184,7 @@ public class SkillTreePillHolder : MonoBehaviour
                     break;
                 }
             }
-            if (outline != null && outline != sr)
+            if (outline != null)
             {
                 outline.size = new Vector2(spriteWidth, outline.size.y);
             }
