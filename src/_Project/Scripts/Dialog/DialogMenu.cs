@@ -129,12 +129,7 @@ public sealed class DialogMenu : MonoBehaviour, IPointerClickHandler
 
         if (hasCurrentDialog)
         {
-            SetDialogActive(true);
-            ShowDialog();
-            screenBlocker?.SetActive(currentDialog.BlockScreen);
-            portrait?.SetCharacter(currentDialog.Character);
-            portrait?.SetTalking();
-            typewriter.ShowText(currentDialog.Text);
+            PresentCurrentDialog();
         }
     }
 
@@ -246,14 +241,19 @@ public sealed class DialogMenu : MonoBehaviour, IPointerClickHandler
         QueuedDialog queuedDialog = queuedDialogs.Dequeue();
         currentDialog = queuedDialog;
         hasCurrentDialog = true;
+        currentDialogCompleted = queuedDialog.OnComplete;
+        PresentCurrentDialog();
+    }
+
+    private void PresentCurrentDialog()
+    {
         ShowDialog();
         SetDialogActive(true);
         InputManager.Instance?.CaptureAction(InputManager.UIInputAction.Submit, this);
-        screenBlocker?.SetActive(queuedDialog.BlockScreen);
-        portrait?.SetCharacter(queuedDialog.Character);
+        screenBlocker?.SetActive(currentDialog.BlockScreen);
+        portrait?.SetCharacter(currentDialog.Character);
         portrait?.SetTalking();
-        currentDialogCompleted = queuedDialog.OnComplete;
-        typewriter.ShowText(queuedDialog.Text);
+        typewriter.ShowText(currentDialog.Text);
     }
 
     private void CompleteCurrentDialog()
