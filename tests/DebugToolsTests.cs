@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -32,8 +33,13 @@ namespace Game.Tests
         public void SaveAndLoadCopiesOfTheActiveSave()
         {
             using var run = Console();
+            string snap = Path.Combine(run.DataPath, "Saves", "Named", "snap.sav");
             Assert.Equal("Saved \"snap\".", Answer(run, "/save snap"));
-            Assert.True(SaveSystem.HasSaveData("snap"));
+            Assert.True(File.Exists(snap));
+            // A save named as a profile leaves that profile's slot alone; one named as the active profile is saved too.
+            Assert.Equal("Saved \"profile2\".", Answer(run, "/save profile2"));
+            Assert.False(SaveSystem.HasSaveData("profile2"));
+            Assert.Equal("Saved \"profile1\".", Answer(run, "/save profile1"));
             Assert.Equal("The name \"new\" is reserved for /load new.", Answer(run, "/save new"));
             Answer(run, "/set unit Scout level 3");
             Assert.Equal("Save \"gone\" was not found.", Answer(run, "/load gone"));
@@ -42,7 +48,7 @@ namespace Game.Tests
             Answer(run, "/set unit Scout level 3");
             run.Do("type /load new");
             Assert.Equal(1, ScoutLevel);
-            Assert.True(SaveSystem.HasSaveData("snap"));
+            Assert.True(File.Exists(snap));
         }
 
         [Fact]

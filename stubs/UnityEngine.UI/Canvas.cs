@@ -16,6 +16,7 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
+        public int sortingOrder { get; set; }
 
         /// <summary>The canvas closest to the root among this one and the canvases above it.</summary>
         public Canvas rootCanvas

@@ -144,7 +144,7 @@ public class SaveSystem
                 return false;
             }
 
-            Directory.CreateDirectory(SAVE_FOLDER);
+            Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
             File.Copy(activePath, destinationPath, true);
             Debug.Log($"Named save \"{saveName}\" saved to: {destinationPath}");
             error = "";
@@ -277,7 +277,7 @@ public class SaveSystem
             return false;
         }
 
-        fullPath = Path.Combine(SAVE_FOLDER, saveName + SAVE_EXTENSION);
+        fullPath = Path.Combine(SAVE_FOLDER, "Named", saveName + SAVE_EXTENSION);
         return true;
     }
 
